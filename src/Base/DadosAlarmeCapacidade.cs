@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Solribex.Presentation.View.Base.Dados;
 using System;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 
 using PropertyChanged;
 
-using Solribex.Presentation.View.Base.Dados;
 using System.ComponentModel;
 using System.Collections.Generic;
 
