@@ -4,6 +4,8 @@ using Solribex.Mathematics.Model.TimeDate;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base
 {
+    using Cadastro = Solribex.Maquina.Cadastro;
+
     /// <summary>
     /// Equality and the hash code use only the display strings and AlarmeResumido.
     /// IdentidadeSessaoDeTrabalho is left out, so entries from different work sessions with the

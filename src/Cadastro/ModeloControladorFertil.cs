@@ -1,7 +1,6 @@
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.CriacaoGeometria;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioCapacidade.ModuloBase.Trabalhos;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioCapacidade.ModuloBase.Trabalhos.Dados;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.Alarmes;
@@ -12,18 +11,12 @@ using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil
 using Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos;
 using Solribex.Maquina.Mensagens.ModuloControlador.Alarmes.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
-using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Eventos;
 using Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDeTrabalho.Dados;
 using Solribex.Mapa.Mensagens;
 using Solribex.Mapa.Mensagens.LayersImutaveis;
 using Solribex.Mapa.Mensagens.LayersMutaveis.Dados;
 using Solribex.Mapa.Mensagens.Mapas.Dados;
-using Solribex.Mapa.Mensagens.Mapas.Eventos;
-using Solribex.Mathematics.Infraestrutura;
 using Solribex.Mathematics.Infraestrutura.KDTree.Constrained.DoublePrecision;
-using Solribex.Mathematics.Infraestrutura.KDTree.Constrained.Geographic.Utm.Spherical;
-using Solribex.Mathematics.Infraestrutura.Numerics.Geographic.GeoCoordinateSystems;
-using Solribex.Mathematics.Infraestrutura.Numerics.Geographic.GeoCoordinateSystems.Transforms;
 using Solribex.Mathematics.Model.Drawing;
 using Solribex.Mathematics.Model.Dimensions;
 using Solribex.Mathematics.Model.Dimensions.Area;
@@ -190,12 +183,15 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
 
     protected override async Task ControladorInicializado(CancellationToken cancellationToken)
     {
+        rpmTeoricoP1 = new float[DispositivoControlando.Secoes.Count];
+        rpmTeoricoP2 = new float[DispositivoControlando.Secoes.Count];
+        rpmTeoricoP3 = new float[DispositivoControlando.Secoes.Count];
         await base.ControladorInicializado(cancellationToken);
     }
 
     protected override Task ControladorFinalizado(CancellationToken cancellationToken)
     {
-        return Task.CompletedTask;
+        return base.ControladorFinalizado(cancellationToken);
     }
 
     /// <summary>
@@ -245,10 +241,10 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
             SensoresSecaoEditavel[i].DoseRealP3 = CalculoDose(SensoresSecaoEditavel[i].RpmRealP3!.Value, DispositivoControlando.Secoes[i].Largura!.Value, ParametrosSecaoEditavel[i].CalibracaoP3!.Value);
 
             // Percent error against the section target. Example: target 200, real 180 gives -10.
-            // It is forced to 0 when the aggregate target is 0.
-            SensoresSecaoEditavel[i].ErroDaDoseP1 = SensoresEditavel.DoseTeoricaP1.Valor != 0 ? ((SensoresSecaoEditavel[i].DoseRealP1 - SensoresSecaoEditavel[i].DoseTeoricaP1) / SensoresSecaoEditavel[i].DoseTeoricaP1) * 100f : 0;
-            SensoresSecaoEditavel[i].ErroDaDoseP2 = SensoresEditavel.DoseTeoricaP2.Valor != 0 ? ((SensoresSecaoEditavel[i].DoseRealP2 - SensoresSecaoEditavel[i].DoseTeoricaP2) / SensoresSecaoEditavel[i].DoseTeoricaP2) * 100f : 0;
-            SensoresSecaoEditavel[i].ErroDaDoseP3 = SensoresEditavel.DoseTeoricaP3.Valor != 0 ? ((SensoresSecaoEditavel[i].DoseRealP3 - SensoresSecaoEditavel[i].DoseTeoricaP3) / SensoresSecaoEditavel[i].DoseTeoricaP3) * 100f : 0;
+            // It is forced to 0 when the aggregate or the section target is 0.
+            SensoresSecaoEditavel[i].ErroDaDoseP1 = SensoresEditavel.DoseTeoricaP1.Valor != 0 && SensoresSecaoEditavel[i].DoseTeoricaP1 != 0 ? ((SensoresSecaoEditavel[i].DoseRealP1 - SensoresSecaoEditavel[i].DoseTeoricaP1) / SensoresSecaoEditavel[i].DoseTeoricaP1) * 100f : 0;
+            SensoresSecaoEditavel[i].ErroDaDoseP2 = SensoresEditavel.DoseTeoricaP2.Valor != 0 && SensoresSecaoEditavel[i].DoseTeoricaP2 != 0 ? ((SensoresSecaoEditavel[i].DoseRealP2 - SensoresSecaoEditavel[i].DoseTeoricaP2) / SensoresSecaoEditavel[i].DoseTeoricaP2) * 100f : 0;
+            SensoresSecaoEditavel[i].ErroDaDoseP3 = SensoresEditavel.DoseTeoricaP3.Valor != 0 && SensoresSecaoEditavel[i].DoseTeoricaP3 != 0 ? ((SensoresSecaoEditavel[i].DoseRealP3 - SensoresSecaoEditavel[i].DoseTeoricaP3) / SensoresSecaoEditavel[i].DoseTeoricaP3) * 100f : 0;
 
             // SensorAduboP1..P3 are filled with three speed readings (raw, filtered and screen),
             // not with product sensors.
@@ -322,7 +318,7 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
             {
                 if (DateTime.UtcNow.Subtract(Sensores.SolucaoGps.Value.DataHoraUltimoRecebimento).GetTotalMilliseconds() > (Parametros.TempoPerdaGps ?? 0) * 1000f || Sensores.SolucaoGps.Value.MensagemCorrompida)
                 {
-                    if (alarmePerdaSinalGps == null) alarmePerdaSinalGps = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.PerdadaSinalGPS);
+                    if (alarmePerdaSinalGps == null) alarmePerdaSinalGps = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.PerdaSinalGps);
                 }
                 else
                 {
@@ -344,7 +340,7 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
                 if (Sensores.SolucaoGps.Value.Solucao != (int)Sensores.SolucaoGps.Value.SolucaoReferencia && Sensores.SolucaoGps.Value.Solucao != 5)
                 {
                     if (alarmeMudaSolucaoGps == null) alarmeMudaSolucaoGps = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.MudouSolucaoGps);
-                    alarmeMudaSolucaoGps.Texto = Enum.GetName(typeof(TipoSolucaoGps), (int)Sensores.SolucaoGps.Value.Solucao);
+                    if (alarmeMudaSolucaoGps != null) alarmeMudaSolucaoGps.Texto = Enum.GetName(typeof(TipoSolucaoGps), (int)Sensores.SolucaoGps.Value.Solucao);
                 }
                 else
                 {
@@ -367,7 +363,7 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
                 {
                     if (alarmeRpmMaximo == null)
                     {
-                        alarmeRpmMaximoTemp ??= new(new(DispositivoAplicando.Identidade, FabricaIdentidadeAlarmeFertil.RPMMaximo, StatusControlador.DataHora), SessaoDeTrabalho.Identidade, StatusControlador.SensorPosicao.Posicao, StatusControlador.DataHora - StatusControlador.DataHora, 0f);
+                        alarmeRpmMaximoTemp ??= new(new(DispositivoAplicando.Identidade, FabricaIdentidadeAlarmeFertil.RpmMaximo, StatusControlador.DataHora), SessaoDeTrabalho.Identidade, StatusControlador.SensorPosicao.Posicao, StatusControlador.DataHora - StatusControlador.DataHora, 0f);
                         alarmeRpmMaximoTemp.Duracao = StatusControlador.DataHora - alarmeRpmMaximoTemp.Identidade.DataHora;
                         // Debounce: the temporary entry starts when the condition first appears,
                         // and the real alarm is registered only after the condition has held for
@@ -375,7 +371,7 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
                         // alarm. The same pattern is used for rpm minimum, valve, dose and depth.
                         if (alarmeRpmMaximoTemp.Duracao.GetValueOrDefault().InMilliseconds > AlarmTimer.InMilliseconds)
                         {
-                            alarmeRpmMaximo = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RPMMaximo);
+                            alarmeRpmMaximo = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RpmMaximo);
                             alarmeRpmMaximoTemp = null;
                         }
                     }
@@ -389,7 +385,7 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
                     {
                         alarmeRpmMaximo.Duracao = StatusControlador.DataHora - alarmeRpmMaximo.Identidade.DataHora;
 
-                        alarmeRpmMaximoTemp ??= CriarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RPMMaximo);
+                        alarmeRpmMaximoTemp ??= CriarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RpmMaximo);
                         alarmeRpmMaximoTemp.Duracao = StatusControlador.DataHora - alarmeRpmMaximoTemp.Identidade.DataHora;
 
                         if (Math.Abs((alarmeRpmMaximoTemp.Duracao.GetValueOrDefault() + alarmeRpmMaximo.Duracao.GetValueOrDefault()).InMilliseconds) > AlarmTimer.InMilliseconds)
@@ -412,15 +408,15 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
                 }
 
                 // alarme de rpm minima
-                if ((Parametros.RpmMotorMaximo != null && Parametros.RpmMotorMaximo != 0) && ((SensoresEditavel.RpmRealP1.Valor < (Parametros.RpmMotorMaximo ?? 0) || SensoresEditavel.RpmRealP2.Valor < (Parametros.RpmMotorMaximo ?? 0) || SensoresEditavel.RpmRealP3.Valor < (Parametros.RpmMotorMaximo ?? 0)) && SensoresEditavel.RpmRealP1.Valor >= (Parametros.RpmMotorTrabalhando ?? 0)))
+                if ((Parametros.RpmMotorMinimo != null && Parametros.RpmMotorMinimo != 0) && (((SensoresEditavel.RpmRealP1.Valor > 0 && SensoresEditavel.RpmRealP1.Valor < (Parametros.RpmMotorMinimo ?? 0)) || (SensoresEditavel.RpmRealP2.Valor > 0 && SensoresEditavel.RpmRealP2.Valor < (Parametros.RpmMotorMinimo ?? 0)) || (SensoresEditavel.RpmRealP3.Valor > 0 && SensoresEditavel.RpmRealP3.Valor < (Parametros.RpmMotorMinimo ?? 0))) && SensoresEditavel.RpmRealP1.Valor >= (Parametros.RpmMotorTrabalhando ?? 0)))
                 {
                     if (alarmeRpmMinimo == null)
                     {
-                        alarmeRpmMinimoTemp ??= new(new(DispositivoAplicando.Identidade, FabricaIdentidadeAlarmeFertil.RPMMinimo, StatusControlador.DataHora), SessaoDeTrabalho.Identidade, StatusControlador.SensorPosicao.Posicao, StatusControlador.DataHora - StatusControlador.DataHora, 0f);
+                        alarmeRpmMinimoTemp ??= new(new(DispositivoAplicando.Identidade, FabricaIdentidadeAlarmeFertil.RpmMinimo, StatusControlador.DataHora), SessaoDeTrabalho.Identidade, StatusControlador.SensorPosicao.Posicao, StatusControlador.DataHora - StatusControlador.DataHora, 0f);
                         alarmeRpmMinimoTemp.Duracao = StatusControlador.DataHora - alarmeRpmMinimoTemp.Identidade.DataHora;
                         if (alarmeRpmMinimoTemp.Duracao.GetValueOrDefault().InMilliseconds > AlarmTimer.InMilliseconds)
                         {
-                            alarmeRpmMinimo = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RPMMinimo);
+                            alarmeRpmMinimo = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RpmMinimo);
                             alarmeRpmMinimoTemp = null;
                         }
                     }
@@ -431,7 +427,7 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
                     {
                         alarmeRpmMinimo.Duracao = StatusControlador.DataHora - alarmeRpmMinimo.Identidade.DataHora;
 
-                        alarmeRpmMinimoTemp ??= CriarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RPMMinimo);
+                        alarmeRpmMinimoTemp ??= CriarAlarmeResumido(FabricaIdentidadeAlarmeFertil.RpmMinimo);
                         alarmeRpmMinimoTemp.Duracao = StatusControlador.DataHora - alarmeRpmMinimoTemp.Identidade.DataHora;
                         if (Math.Abs((alarmeRpmMinimoTemp.Duracao.GetValueOrDefault() + alarmeRpmMinimo.Duracao.GetValueOrDefault()).InMilliseconds) > AlarmTimer.InMilliseconds)
                         {
@@ -640,9 +636,9 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
         }
 
         // Only section 0's theoretical rpm feeds the sensor targets.
-        MetasSensor.RpmRealP1.Media = rpmTeoricoP1[0];
-        MetasSensor.RpmRealP2.Media = rpmTeoricoP2[0];
-        MetasSensor.RpmRealP3.Media = rpmTeoricoP3[0];
+        MetasSensor.RpmRealP1.Media = rpmTeoricoP1.Length > 0 ? rpmTeoricoP1[0] : 0;
+        MetasSensor.RpmRealP2.Media = rpmTeoricoP2.Length > 0 ? rpmTeoricoP2[0] : 0;
+        MetasSensor.RpmRealP3.Media = rpmTeoricoP3.Length > 0 ? rpmTeoricoP3[0] : 0;
 
         Indicadores.PorcentagemQualidade = PorcentagemQualidade;
         Indicadores.TempoTrabalhado = SessaoDeTrabalho.TempoTrabalhado.Value;
@@ -792,9 +788,9 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
         {
             IdentidadeMapaLayerMutavel? layer = null;
 
-            if (!(SensoresEditavel.DoseTeoricaP1.Valor == 0 &&
-                SensoresEditavel.DoseTeoricaP2.Valor == 0 &&
-                SensoresEditavel.DoseTeoricaP3.Valor == 0))
+            if (!((Sensores.DoseTeoricaP1 ?? 0) == 0 &&
+                (Sensores.DoseTeoricaP2 ?? 0) == 0 &&
+                (Sensores.DoseTeoricaP3 ?? 0) == 0))
             {
                 var item = await CriarItemShapeP1(shapepoligono.Value, cancellationToken).WithSync();
                 LegendWithPaint legenda = LegendP1();
@@ -842,9 +838,9 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
         {
             IdentidadeMapaLayerMutavel? layer = null;
 
-            if (!(SensoresEditavel.DoseTeoricaP1.Valor == 0 &&
-                SensoresEditavel.DoseTeoricaP2.Valor == 0 &&
-                SensoresEditavel.DoseTeoricaP3.Valor == 0))
+            if (!((Sensores.DoseTeoricaP1 ?? 0) == 0 &&
+                (Sensores.DoseTeoricaP2 ?? 0) == 0 &&
+                (Sensores.DoseTeoricaP3 ?? 0) == 0))
             {
                 var item = await CriarItemShapeP2(shapepoligonoP2.Value, cancellationToken).WithSync();
                 LegendWithPaint legenda = LegendP2();
@@ -884,9 +880,9 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
         {
             IdentidadeMapaLayerMutavel? layer = null;
 
-            if (!(SensoresEditavel.DoseTeoricaP1.Valor == 0 &&
-                SensoresEditavel.DoseTeoricaP2.Valor == 0 &&
-                SensoresEditavel.DoseTeoricaP3.Valor == 0))
+            if (!((Sensores.DoseTeoricaP1 ?? 0) == 0 &&
+                (Sensores.DoseTeoricaP2 ?? 0) == 0 &&
+                (Sensores.DoseTeoricaP3 ?? 0) == 0))
             {
                 var item = await CriarItemShapeP3(shapepoligonoP3.Value, cancellationToken).WithSync();
                 LegendWithPaint legenda = LegendP3();
@@ -916,6 +912,53 @@ public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasS
 
         #endregion
     }
+
+    /// <summary>
+    /// Builds a prescription layer item: one geometry per polygon, with its dose as the Coluna1
+    /// attribute, and caches the five legends of those doses for the product.
+    /// </summary>
+    private static ItemGeometria CriarItemShape(InformacaoTaxaVariada informacao, out LegendWithPaint[] legendas)
+    {
+        var poligonos = informacao.ListaPoligonos.SelectMany(x => x.Poligonos).ToList();
+        var doses = poligonos.Select(x => x.Coluna1).ToArray();
+        legendas = [LegendWithPaint.QuebrasNaturais(doses, 3), LegendWithPaint.QuebrasNaturais(doses, 6), LegendWithPaint.Quantil(doses, 5), LegendWithPaint.MesmoIntervalo(doses, 5), LegendWithPaint.DesvioPadrao(doses)];
+        return new ItemGeometria(poligonos.Select(x => x.Poligono).ToList(), new Dictionary<string, float[]> { ["Coluna1"] = doses });
+    }
+
+    private Task<ItemGeometria> CriarItemShapeP1(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
+    {
+        var item = CriarItemShape(informacao, out var l);
+        (legendaP1Natural3, legendaP1Natural6, legendaP1Quantil, legendaP1SameRange, legendaP1StandardDeviation) = (l[0], l[1], l[2], l[3], l[4]);
+        return item;
+    }, cancellationToken);
+
+    private Task<ItemGeometria> CriarItemShapeP2(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
+    {
+        var item = CriarItemShape(informacao, out var l);
+        (legendaP2Natural3, legendaP2Natural6, legendaP2Quantil, legendaP2SameRange, legendaP2StandardDeviation) = (l[0], l[1], l[2], l[3], l[4]);
+        return item;
+    }, cancellationToken);
+
+    private Task<ItemGeometria> CriarItemShapeP3(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
+    {
+        var item = CriarItemShape(informacao, out var l);
+        (legendaP3Natural3, legendaP3Natural6, legendaP3Quantil, legendaP3SameRange, legendaP3StandardDeviation) = (l[0], l[1], l[2], l[3], l[4]);
+        return item;
+    }, cancellationToken);
+
+    // The layer is drawn with the quantile legend; the other cached legends are alternatives for the view.
+    private LegendWithPaint LegendP1() => legendaP1Quantil!;
+
+    private LegendWithPaint LegendP2() => legendaP2Quantil!;
+
+    private LegendWithPaint LegendP3() => legendaP3Quantil!;
+
+    /// <summary>
+    /// The polygons are keyed by their centroid; the callers keep only a candidate whose polygon
+    /// contains the position.
+    /// </summary>
+    private static TreeNode2D<ShapePoligono>? ConstruirKdtreeShape(IEnumerable<ShapePoligono> poligonos) =>
+        TreeNode2D<ShapePoligono>.Construir(poligonos.Select(x => (x.Poligono.Centroide, x)));
 
     private void ChecarTaxaVariadaP1(int maxReturn = 3, double distance = -1)
     {

@@ -123,3 +123,26 @@ public sealed class Polyline2D(IReadOnlyList<Point2D> vertices)
         return vertices[^1];
     }
 }
+
+/// <summary> Poligono de posicoes geograficas (anel exterior), com teste de ponto no poligono. </summary>
+public sealed record GeoPolygon2D(IReadOnlyList<Position2D> Vertices)
+{
+    public Position2D Centroide => new(Vertices.Average(v => v.Longitude), Vertices.Average(v => v.Latitude));
+
+    /// <summary> Verdadeiro se a posicao esta dentro do poligono (regra par-impar); falso para null. </summary>
+    public bool IsAt(Position2D? posicao)
+    {
+        if (posicao is not { } p)
+            return false;
+        bool dentro = false;
+        for (int i = 0, j = Vertices.Count - 1; i < Vertices.Count; j = i++)
+        {
+            Position2D a = Vertices[i], b = Vertices[j];
+            if ((a.Latitude > p.Latitude) != (b.Latitude > p.Latitude)
+                && p.Longitude < ((b.Longitude - a.Longitude) * (p.Latitude - a.Latitude) / (b.Latitude - a.Latitude)) + a.Longitude)
+                dentro = !dentro;
+        }
+
+        return dentro;
+    }
+}

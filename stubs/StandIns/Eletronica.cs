@@ -1,0 +1,158 @@
+// Plain stand-in: a eletronica da maquina (um dispositivo). O anfitriao diz que componentes tem; ela
+// responde aos pedidos e comandos dos controladores de motor hidraulico e dos sensores de posicao. Um motor
+// comandado roda a rotacao comandada (ate ao seu maximo), conta voltas com rpm x tempo e publica o seu
+// estado; um comando com voltas para ao fim delas. Componente desconhecido ou desligado: aviso de falha.
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Solribex.Framework.Aplicacao.Messaging;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Eventos;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Eventos;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
+using Solribex.Mathematics.Model.Geographic;
+using Solribex.Mathematics.Model.TimeDate;
+
+namespace Solribex.StandIns;
+
+public sealed class Eletronica : IDisposable
+{
+    private readonly Bus bus;
+    private readonly IdentidadeMicrocontrolador microcontrolador;
+    private readonly ConcurrentDictionary<IdentidadeComponente, Motor> motores = new();
+    private readonly ConcurrentDictionary<IdentidadeComponente, bool> sensores = new();
+    private readonly ConcurrentDictionary<IdentidadeComponente, bool> desligados = new();
+    private readonly Timer relogio;
+    private readonly List<IDisposable> tratadores;
+
+    private sealed class Motor(IdentidadeComponente identidade, float rpmMaximo)
+    {
+        public readonly ControladorMotor Dados = new(identidade);
+        public readonly float RpmMaximo = rpmMaximo;
+        public double Voltas, Fim = double.MaxValue;
+        public long Ultimo = Stopwatch.GetTimestamp();
+    }
+
+    public Eletronica(Bus bus, IdentidadeMicrocontrolador microcontrolador)
+    {
+        (this.bus, this.microcontrolador) = (bus, microcontrolador);
+        tratadores =
+        [
+            bus.RegisterHandler<ObterControladorMotor, Result<ControladorMotor, AvisosControladorMotor>>((m, _) => Task.FromResult(
+                MotorLigado(m.Componente) is { } motor ? Result<ControladorMotor, AvisosControladorMotor>.Ok(Copia(motor.Dados))
+                : Result<ControladorMotor, AvisosControladorMotor>.Falha(AvisosControladorMotor.MotorHidraulicoNaoConectado))),
+            bus.RegisterHandler<ObterTodosControladoresMotor, Result<ControladorMotor[], AvisosControladorMotor>>((m, _) => Task.FromResult(
+                m.Microcontrolador == microcontrolador ? Result<ControladorMotor[], AvisosControladorMotor>.Ok([.. motores.Values.Where(x => MotorLigado(x.Dados.Identidade) is not null).Select(x => Copia(x.Dados))])
+                : Result<ControladorMotor[], AvisosControladorMotor>.Falha(AvisosControladorMotor.Generico))),
+            bus.RegisterHandler<ConfigurarControladorMotor, AvisosControladorMotor>(Configurar),
+            bus.RegisterHandler<AlterarComandoControladorMotor, AvisosControladorMotor>(Comandar),
+            bus.RegisterHandler<ObterSensorPosicao, Result<SensorPosicao, AvisosSensorPosicao>>((m, _) => Task.FromResult(Sensor(m.Componente, false))),
+            bus.RegisterHandler<ObterSensorPosicaoPreciso, Result<SensorPosicao, AvisosSensorPosicao>>((m, _) => Task.FromResult(Sensor(m.Componente, true))),
+            bus.RegisterHandler<ObterTodosSensoresPosicao, Result<SensorPosicao[], AvisosSensorPosicao>>((m, _) => Task.FromResult(
+                m.Microcontrolador == microcontrolador ? Result<SensorPosicao[], AvisosSensorPosicao>.Ok([.. sensores.Keys.Where(s => !desligados.ContainsKey(s)).Select(s => new SensorPosicao(s))])
+                : Result<SensorPosicao[], AvisosSensorPosicao>.Falha(AvisosSensorPosicao.NaoEncontrado))),
+            bus.RegisterHandler<ObterMicrocontrolador, Result<IdentidadeMicrocontrolador, AvisosSensorPosicao>>((_, _) =>
+                Task.FromResult(Result<IdentidadeMicrocontrolador, AvisosSensorPosicao>.Ok(microcontrolador))),
+        ];
+        relogio = new(_ => Rodar(), null, 50, 50);
+    }
+
+    public void AdicionarMotorHidraulico(IdentidadeComponente identidade, float rpmMaximo) => motores[identidade] = new(identidade, rpmMaximo);
+
+    public void AdicionarSensorPosicao(IdentidadeComponente identidade, bool preciso = false) => sensores[identidade] = preciso;
+
+    /// <summary> Liga ou desliga (sem comunicacao) um componente. </summary>
+    public void Ligar(IdentidadeComponente identidade, bool ligado)
+    {
+        if (ligado) desligados.TryRemove(identidade, out _);
+        else desligados[identidade] = true;
+    }
+
+    /// <summary> Estado atual do motor (rotacao e total de voltas). </summary>
+    public StatusControladorMotor Estado(IdentidadeComponente identidade) => motores[identidade].Dados.Status;
+
+    /// <summary> O sensor publica a posicao, a velocidade (km/h) e a hora GPS dadas. </summary>
+    public Task Posicionar(IdentidadeComponente sensor, Position2D posicao, float velocidade, CoarseSolribexEpochDateTime dataHora) =>
+        bus.Publish(new StatusSensorPosicaoAlterado(sensor, new(posicao, velocidade, dataHora)));
+
+    public void Dispose()
+    {
+        relogio.Dispose();
+        tratadores.ForEach(t => t.Dispose());
+    }
+
+    private static ControladorMotor Copia(ControladorMotor motor) => new(motor.Identidade) { Status = motor.Status, Comando = motor.Comando, Configuracao = motor.Configuracao };
+
+    private Motor? MotorLigado(IdentidadeComponente? identidade) =>
+        identidade is not null && !desligados.ContainsKey(identidade) && motores.TryGetValue(identidade, out var motor) ? motor : null;
+
+    private Result<SensorPosicao, AvisosSensorPosicao> Sensor(IdentidadeComponente? identidade, bool preciso) =>
+        identidade is not null && !desligados.ContainsKey(identidade) && sensores.TryGetValue(identidade, out var p) && p == preciso
+            ? Result<SensorPosicao, AvisosSensorPosicao>.Ok(new(identidade)) : Result<SensorPosicao, AvisosSensorPosicao>.Falha(AvisosSensorPosicao.NaoEncontrado);
+
+    private async Task<AvisosControladorMotor> Configurar(ConfigurarControladorMotor m, CancellationToken ct)
+    {
+        if (MotorLigado(m.Componente) is not { } motor)
+            return AvisosControladorMotor.MotorHidraulicoNaoConectado;
+        motor.Dados.Configuracao = m.Configuracao;
+        await bus.Publish(new ConfiguracaoControladorMotorAlterado(m.Componente, m.Configuracao), ct).ConfigureAwait(false);
+        return AvisosControladorMotor.Nenhum;
+    }
+
+    private async Task<AvisosControladorMotor> Comandar(AlterarComandoControladorMotor m, CancellationToken ct)
+    {
+        if (MotorLigado(m.Componente) is not { } motor)
+            return AvisosControladorMotor.MotorHidraulicoNaoConectado;
+        StatusControladorMotor status;
+        lock (motor)
+        {
+            Avancar(motor);
+            motor.Dados.Comando = m.Comando;
+            motor.Fim = m.Comando.Voltas > 0 ? motor.Voltas + m.Comando.Voltas : double.MaxValue;
+            status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = Math.Min(m.Comando.Rotacao, motor.RpmMaximo) };
+        }
+
+        await bus.Publish(new ComandoControladorMotorAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
+        await bus.Publish(new StatusControladorMotorAlterado(m.Componente, status), ct).ConfigureAwait(false);
+        return AvisosControladorMotor.Nenhum;
+    }
+
+    /// <summary> Soma as voltas desde o ultimo passo; chegado ao fim do comando, o motor para. </summary>
+    private static void Avancar(Motor motor)
+    {
+        long agora = Stopwatch.GetTimestamp();
+        float rpm = motor.Dados.Status.RotacoesPorMinuto;
+        motor.Voltas = Math.Min(motor.Fim, motor.Voltas + (rpm / 60 * Stopwatch.GetElapsedTime(motor.Ultimo, agora).TotalSeconds));
+        motor.Ultimo = agora;
+        motor.Dados.Status = new(motor.Voltas >= motor.Fim ? 0 : rpm, (uint)motor.Voltas, new StatusSaidaTransistor());
+    }
+
+    private void Rodar()
+    {
+        if (!Monitor.TryEnter(motores))
+            return;
+        using var saida = new Saida(() => Monitor.Exit(motores));
+        foreach (var motor in motores.Values.Where(m => m.Dados.Status.RotacoesPorMinuto > 0 && !desligados.ContainsKey(m.Dados.Identidade)))
+        {
+            StatusControladorMotor status;
+            lock (motor)
+            {
+                Avancar(motor);
+                status = motor.Dados.Status;
+            }
+
+            bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+        }
+    }
+
+    private sealed class Saida(Action acao) : IDisposable
+    {
+        public void Dispose() => acao();
+    }
+}
