@@ -330,14 +330,24 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
         try
         {
             while (await relogio.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
-                await Executar(async () =>
-                {
-                    await Controlando().ConfigureAwait(false);
-                    await ChecandoAlarmes().ConfigureAwait(false);
-                }).ContinueWith(t => Trace.TraceError(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted).ConfigureAwait(false);
+                await Executar(Passagem).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
+        }
+    }
+
+    /// <summary> Uma passagem; uma falha fica no Trace e a seguinte corre na mesma. </summary>
+    private async Task Passagem()
+    {
+        try
+        {
+            await Controlando().ConfigureAwait(false);
+            await ChecandoAlarmes().ConfigureAwait(false);
+        }
+        catch (Exception erro)
+        {
+            Trace.TraceError(erro.ToString());
         }
     }
 

@@ -137,22 +137,23 @@ public sealed class Eletronica : IDisposable
     {
         if (!Monitor.TryEnter(motores))
             return;
-        using var saida = new Saida(() => Monitor.Exit(motores));
-        foreach (var motor in motores.Values.Where(m => m.Dados.Status.RotacoesPorMinuto > 0 && !desligados.ContainsKey(m.Dados.Identidade)))
+        try
         {
-            StatusControladorMotor status;
-            lock (motor)
+            foreach (var motor in motores.Values.Where(m => m.Dados.Status.RotacoesPorMinuto > 0 && !desligados.ContainsKey(m.Dados.Identidade)))
             {
-                Avancar(motor);
-                status = motor.Dados.Status;
+                StatusControladorMotor status;
+                lock (motor)
+                {
+                    Avancar(motor);
+                    status = motor.Dados.Status;
+                }
+
+                bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
             }
-
-            bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
         }
-    }
-
-    private sealed class Saida(Action acao) : IDisposable
-    {
-        public void Dispose() => acao();
+        finally
+        {
+            Monitor.Exit(motores);
+        }
     }
 }

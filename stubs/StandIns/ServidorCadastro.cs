@@ -24,7 +24,7 @@ namespace Solribex.StandIns;
 /// <summary> Apontamento guardado; Aberto ate ser encerrado. </summary>
 public sealed record RegistroAlarme(ApontamentoAlarmeResumido Apontamento, bool Aberto);
 
-public sealed class Cadastro : IDisposable
+public sealed class ServidorCadastro : IDisposable
 {
     private readonly ConcurrentDictionary<IdentidadeDispositivo, DispositivoControlando> dispositivos = new();
     private readonly ConcurrentDictionary<(IdentidadeDispositivo, IdentidadeTipoControlador), ParametrosControlador> parametros = new();
@@ -35,7 +35,7 @@ public sealed class Cadastro : IDisposable
     private readonly List<IDisposable> tratadores;
     private SessaoDoDispositivo? sessaoDoDispositivo;
 
-    public Cadastro(Bus bus) => tratadores =
+    public ServidorCadastro(Bus bus) => tratadores =
     [
         bus.RegisterHandler<ObterSessaoDoDispositivo, Result<SessaoDoDispositivo, AvisosSessaoDoDispositivo>>((_, _) => Task.FromResult(sessaoDoDispositivo is null
             ? Result<SessaoDoDispositivo, AvisosSessaoDoDispositivo>.Falha(AvisosSessaoDoDispositivo.SessaoNaoIniciada) : Result<SessaoDoDispositivo, AvisosSessaoDoDispositivo>.Ok(Copia(sessaoDoDispositivo)))),
