@@ -18,14 +18,13 @@ using Framework.Aplicacao.Messaging;
 /// Controller whose configuration check needs a position sensor, two buttons, and one H-bridge
 /// output plus one button per section.
 /// </summary>
-public class ControladorFertilIsobus : ModeloControladorFertil, IDisposable
+public class ControladorFertilIsobus : Cadastro.ModeloControladorFertil, IDisposable
 {
     private DisposableContainer? disposable;
 
     public ControladorFertilIsobus(Bus bus, SynchronizationContext? synchronizationContext) : base(bus, synchronizationContext)
     {
-        // The type identity is taken from the three-product positional type.
-        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.FertilProduto3Posicional);
+        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Isobus);
     }
 
     /// <summary>

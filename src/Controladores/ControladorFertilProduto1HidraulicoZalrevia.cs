@@ -1,5 +1,4 @@
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Aplicacao.Storage;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
@@ -30,7 +29,7 @@ public class ControladorFertilProduto1HidraulicoZalrevia :
     public ControladorFertilProduto1HidraulicoZalrevia(Bus bus, SynchronizationContext synchronizationContext)
         : base(bus, synchronizationContext)
     {
-        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.FertilAereoProduto1Hidraulico);
+        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia);
     }
 
     /// <summary>

@@ -1,8 +1,5 @@
 using System;
-using Solribex.Buffers;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloApresentacao;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioAvisos.Auxiliares;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componentes;
@@ -12,11 +9,8 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Controla
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
-using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Respostas;
-using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.ExceptionsControlador;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
-using Solribex.Resources;
 using Solribex.Threading;
 using Solribex.Validation;
 

@@ -2,7 +2,6 @@ using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componentes;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.ComponentesTeorico;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Eventos;
@@ -28,7 +27,7 @@ public class ControladorFertilProduto1PosicionalZalrevia : Cadastro.ModeloContro
 
     public ControladorFertilProduto1PosicionalZalrevia(Framework.Aplicacao.Messaging.Bus bus, SynchronizationContext synchronizationContext) : base(bus, synchronizationContext)
     {
-        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.ProdutoDimensionalPosicional);
+        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia);
     }
 
     /// <summary>

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Modelo;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.AgentesEmbarcado;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componentes;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadastro;
@@ -43,7 +41,7 @@ public class ControladorFertilProduto2Hidraulico : ModeloControladorFertil
 
     public ControladorFertilProduto2Hidraulico(Bus bus, SynchronizationContext? synchronizationContext) : base(bus, synchronizationContext)
     {
-        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.ControladorFertilProduto2Hidraulico);
+        IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto2Hidraulico);
     }
 
     public override async Task<bool> ChecarConfiguracao(CancellationToken cancellationToken = default)

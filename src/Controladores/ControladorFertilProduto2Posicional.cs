@@ -42,7 +42,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
         public ControladorFertilProduto2Posicional(Bus bus, SynchronizationContext synchronizationContext)
             : base(bus, synchronizationContext)
         {
-            IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.ControladorFertilProduto2Posicional);
+            IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto2Posicional);
         }
 
         public async override Task<bool> ChecarConfiguracao(CancellationToken cancellationToken = default)

@@ -1,4 +1,3 @@
-using Solribex.Framework.Modelo.Values;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componentes;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;

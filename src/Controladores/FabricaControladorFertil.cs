@@ -30,23 +30,23 @@ public sealed class FabricaControladorFertil(
     {
         return identidade switch
         {
-            IdentidadeTipoControladorFertil.ControlarUmProdutoPosicional =>
+            IdentidadeTipoControladorFertil.Produto1Posicional =>
                 new ControladorFertilProduto1Posicional(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarDoisProdutosPosicional =>
+            IdentidadeTipoControladorFertil.Produto2Posicional =>
                 new ControladorFertilProduto2Posicional(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarTresProdutosPosicional =>
+            IdentidadeTipoControladorFertil.Produto3Posicional =>
                 new ControladorFertilProduto3Posicional(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarUmProdutoHidraulico =>
+            IdentidadeTipoControladorFertil.Produto1Hidraulico =>
                 new ControladorFertilProduto1Hidraulico(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarDoisProdutosHidraulico =>
+            IdentidadeTipoControladorFertil.Produto2Hidraulico =>
                 new ControladorFertilProduto2Hidraulico(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarTresProdutosHidraulico =>
+            IdentidadeTipoControladorFertil.Produto3Hidraulico =>
                 new ControladorFertilProduto3Hidraulico(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarUmProdutoPosicionalZalrevia =>
+            IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia =>
                 new ControladorFertilProduto1PosicionalZalrevia(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarUmProdutoHidraulicoZalrevia =>
+            IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia =>
                 new ControladorFertilProduto1HidraulicoZalrevia(bus, synchronizationContext),
-            IdentidadeTipoControladorFertil.ControlarIsobus =>
+            IdentidadeTipoControladorFertil.Isobus =>
                 new ControladorFertilIsobus(bus, synchronizationContext),
             _ => throw new ArgumentException($"Identidade de tipo de controlador fertil desconhecida: {identidade}")
         };

@@ -36,6 +36,16 @@ public sealed class Result<T, TAviso>
     }
 }
 
+public static class ResultExtensions
+{
+    /// <summary> TryGetValue com o aviso lido como anulavel (aviso enum). </summary>
+    public static bool TryGetValue<T, TAviso>(this Result<T, TAviso> resultado, [MaybeNullWhen(false)] out T value, out TAviso? aviso) where TAviso : struct
+    {
+        aviso = resultado.Aviso;
+        return resultado.TryGetValue(out value, out _);
+    }
+}
+
 /// <summary> Tratador de eventos que o assinante pode desligar a qualquer momento. </summary>
 public sealed class TransientEventMessageHandler<TEvento>(Func<TEvento, CancellationToken, Task> tratador)
 {

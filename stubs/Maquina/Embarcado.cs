@@ -134,12 +134,6 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.Sensores
     }
 }
 
-namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso
-{
-    public sealed record ObterSensorPosicaoPreciso(IdentidadeDispositivo Solicitante, IdentidadeComponente? Componente, bool anexarDados, bool lerSensor)
-        : IMensagem<Result<SensorPosicao, AvisosSensorPosicao>>;
-}
-
 namespace Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores
 {
     public sealed record ObterMicrocontrolador(IdentidadeDispositivo Solicitante, IdentidadeEletronica Eletronica)
@@ -189,6 +183,9 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
         public static async Task<bool> Checar(Bus bus, IdentidadeDispositivo solicitante, IEnumerable<ComponenteTeorico> motores, CancellationToken cancellationToken = default) =>
             await Obter(bus, solicitante, motores, cancellationToken).ConfigureAwait(false) is not null;
 
+        public static Task<bool> Checar(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico motor, CancellationToken cancellationToken = default) =>
+            Checar(bus, solicitante, [motor], cancellationToken);
+
         /// <summary> Atribui aos lugares os motores do microcontrolador, por ordem (os adicionais depois dos motores). </summary>
         public static async Task<bool> ConfigurarTeorico(Bus bus, IdentidadeDispositivo solicitante, IdentidadeMicrocontrolador microcontrolador,
             IEnumerable<ComponenteTeorico> motores, IEnumerable<ComponenteTeorico> adicionais, CancellationToken cancellationToken = default)
@@ -233,6 +230,9 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
 
             return [.. lista];
         }
+
+        public static async Task<ControladorMotor?> Obter(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico motor, CancellationToken cancellationToken = default) =>
+            (await Obter(bus, solicitante, [motor], cancellationToken).ConfigureAwait(false))?[0];
 
         /// <summary> Envia a cada motor a configuracao guardada do seu lugar (teoricos[i] com motores[i]). </summary>
         public static async Task<bool> Configurar(Bus bus, IdentidadeDispositivo solicitante, ControladorMotorTeorico[] teoricos, ControladorMotor[] motores,

@@ -1,7 +1,9 @@
 // Plain stand-in: a eletronica da maquina (um dispositivo). O anfitriao diz que componentes tem; ela
-// responde aos pedidos e comandos dos controladores de motor hidraulico e dos sensores de posicao. Um motor
+// responde aos pedidos e comandos dos controladores de motor hidraulico e dos sensores de posicao (os
+// motores posicionais e os componentes basicos estao em Eletronica.Posicional.cs e Eletronica.Basico.cs). Um motor
 // comandado roda a rotacao comandada (ate ao seu maximo), conta voltas com rpm x tempo e publica o seu
-// estado; um comando com voltas para ao fim delas. Componente desconhecido ou desligado: aviso de falha.
+// estado; um comando com voltas para ao fim delas. Componente desconhecido ou desligado: aviso de falha;
+// ao desligar ou religar um componente publica o seu evento de descadastrado ou cadastrado.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Solribex.Framework.Aplicacao.Messaging;
@@ -9,7 +11,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransi
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Eventos;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Eventos;
@@ -21,7 +22,7 @@ using Solribex.Mathematics.Model.TimeDate;
 
 namespace Solribex.StandIns;
 
-public sealed class Eletronica : IDisposable
+public sealed partial class Eletronica : IDisposable
 {
     private readonly Bus bus;
     private readonly IdentidadeMicrocontrolador microcontrolador;
@@ -53,12 +54,13 @@ public sealed class Eletronica : IDisposable
             bus.RegisterHandler<ConfigurarControladorMotor, AvisosControladorMotor>(Configurar),
             bus.RegisterHandler<AlterarComandoControladorMotor, AvisosControladorMotor>(Comandar),
             bus.RegisterHandler<ObterSensorPosicao, Result<SensorPosicao, AvisosSensorPosicao>>((m, _) => Task.FromResult(Sensor(m.Componente, false))),
-            bus.RegisterHandler<ObterSensorPosicaoPreciso, Result<SensorPosicao, AvisosSensorPosicao>>((m, _) => Task.FromResult(Sensor(m.Componente, true))),
             bus.RegisterHandler<ObterTodosSensoresPosicao, Result<SensorPosicao[], AvisosSensorPosicao>>((m, _) => Task.FromResult(
-                m.Microcontrolador == microcontrolador ? Result<SensorPosicao[], AvisosSensorPosicao>.Ok([.. sensores.Keys.Where(s => !desligados.ContainsKey(s)).Select(s => new SensorPosicao(s))])
+                m.Microcontrolador == microcontrolador ? Result<SensorPosicao[], AvisosSensorPosicao>.Ok([.. sensores.Keys.Where(s => !sensores[s] && !desligados.ContainsKey(s)).Select(s => new SensorPosicao(s))])
                 : Result<SensorPosicao[], AvisosSensorPosicao>.Falha(AvisosSensorPosicao.NaoEncontrado))),
             bus.RegisterHandler<ObterMicrocontrolador, Result<IdentidadeMicrocontrolador, AvisosSensorPosicao>>((_, _) =>
                 Task.FromResult(Result<IdentidadeMicrocontrolador, AvisosSensorPosicao>.Ok(microcontrolador))),
+            .. TratadoresPosicionais(),
+            .. TratadoresBasicos(),
         ];
         relogio = new(_ => Rodar(), null, 50, 50);
     }
@@ -67,11 +69,14 @@ public sealed class Eletronica : IDisposable
 
     public void AdicionarSensorPosicao(IdentidadeComponente identidade, bool preciso = false) => sensores[identidade] = preciso;
 
-    /// <summary> Liga ou desliga (sem comunicacao) um componente. </summary>
-    public void Ligar(IdentidadeComponente identidade, bool ligado)
+    /// <summary> Liga ou desliga (sem comunicacao) um componente e publica o seu evento de cadastrado ou descadastrado. </summary>
+    public Task Ligar(IdentidadeComponente identidade, bool ligado)
     {
         if (ligado) desligados.TryRemove(identidade, out _);
         else desligados[identidade] = true;
+        if (motores.ContainsKey(identidade))
+            return ligado ? bus.Publish(new ControladorMotorCadastrado(identidade)) : bus.Publish(new ControladorMotorDescadastrado(identidade));
+        return posicionais.ContainsKey(identidade) ? LigarPosicional(identidade, ligado) : LigarBasico(identidade, ligado);
     }
 
     /// <summary> Estado atual do motor (rotacao e total de voltas). </summary>
@@ -150,6 +155,8 @@ public sealed class Eletronica : IDisposable
 
                 bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
             }
+
+            RodarPosicionais();
         }
         finally
         {
