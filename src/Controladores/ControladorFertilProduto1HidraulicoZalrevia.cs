@@ -104,7 +104,7 @@ public class ControladorFertilProduto1HidraulicoZalrevia :
         disposable.Add(Bus.RegisterEventHandler<ConfiguracaoSaidaTransistorAlterada>(new TransientEventMessageHandler<ConfiguracaoSaidaTransistorAlterada>(EventoEletronica)));
         disposable.Add(Bus.RegisterEventHandler<StatusSaidaTransistorAlterado>(new TransientEventMessageHandler<StatusSaidaTransistorAlterado>(EventoEletronica)));
 
-        disposable.Add(Bus.RegisterEventHandler<SaidaTransistorDescadastrada>(new TransientEventMessageHandler<SaidaTransistorDescadastrada>(EventoEletronica)));
+        disposable.Add(Bus.RegisterEventHandler<SaidaTransistorCadastrada>(new TransientEventMessageHandler<SaidaTransistorCadastrada>(EventoEletronica)));
         disposable.Add(Bus.RegisterEventHandler<SaidaTransistorDescadastrada>(new TransientEventMessageHandler<SaidaTransistorDescadastrada>(EventoEletronica)));
     }
     protected override async Task ControladorFinalizado(CancellationToken cancellationToken)

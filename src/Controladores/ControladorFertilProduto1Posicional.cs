@@ -156,18 +156,11 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
             disposable.Add(Bus.RegisterEventHandler(new TransientEventMessageHandler<ControladorMotorPosicionalCadastrado>(EventoEletronica)));
 
             await base.ControladorInicializado(cancellationToken);
-            if (Configurado)
-            {
-                // An already configured controller must have loaded its motors; otherwise the
-                // operation fails with ComponenteNaoEncontrado.
+            // A configured controller loads its motors; if that fails without them, the operation
+            // fails with ComponenteNaoEncontrado. An unconfigured one waits for a motor registration
+            // event.
+            if (Configurado && !await InicializarEletronica(cancellationToken))
                 Verify.Operation(controladorMotors is not null, StringsFertil.ComponenteNaoEncontrado);
-            }
-            else
-            {
-                // The result is ignored here. If it fails, the controller stays unconfigured until
-                // a motor registration event retries.
-                await InicializarEletronica(cancellationToken);
-            }
         }
 
         protected override async Task ControladorFinalizado(CancellationToken cancellationToken)

@@ -101,7 +101,7 @@ public class ControladorFertilProduto1PosicionalZalrevia : Cadastro.ModeloContro
         disposable.Add(Bus.RegisterEventHandler<ComandoSaidaTransistorAlterado>(new TransientEventMessageHandler<ComandoSaidaTransistorAlterado>(EventoEletronica)));
         disposable.Add(Bus.RegisterEventHandler<ConfiguracaoSaidaTransistorAlterada>(new TransientEventMessageHandler<ConfiguracaoSaidaTransistorAlterada>(EventoEletronica)));
         disposable.Add(Bus.RegisterEventHandler<StatusSaidaTransistorAlterado>(new TransientEventMessageHandler<StatusSaidaTransistorAlterado>(EventoEletronica)));
-        disposable.Add(Bus.RegisterEventHandler<SaidaTransistorDescadastrada>(new TransientEventMessageHandler<SaidaTransistorDescadastrada>(EventoEletronica)));
+        disposable.Add(Bus.RegisterEventHandler<SaidaTransistorCadastrada>(new TransientEventMessageHandler<SaidaTransistorCadastrada>(EventoEletronica)));
         disposable.Add(Bus.RegisterEventHandler<SaidaTransistorDescadastrada>(new TransientEventMessageHandler<SaidaTransistorDescadastrada>(EventoEletronica)));
     }
 

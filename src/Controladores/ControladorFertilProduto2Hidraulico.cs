@@ -105,19 +105,13 @@ public class ControladorFertilProduto2Hidraulico : ModeloControladorFertil
     {
         await base.ControladorInicializado(cancellationToken).WithSync();
 
-        var configurado = Configurado;
-
-        if (!configurado)
+        // A configured controller loads its motors; if that fails, it requires both motor arrays to
+        // be set. An unconfigured one waits for a motor registration event.
+        if (Configurado && !(await InicializarEletronica(cancellationToken).WithSync()))
         {
-            // If the electronics cannot be initialised, the method returns before the null checks
-            // and without subscribing to motor events.
-            if (!(await InicializarEletronica(cancellationToken).WithSync())) return;
+            Verify.Operation(controladorMotorsP1 is not null, StringsFertil.ComponenteNaoEncontrado);
+            Verify.Operation(controladorMotorsP2 is not null, StringsFertil.ComponenteNaoEncontrado);
         }
-
-        // This is reached only when the motors were already configured or initialisation
-        // succeeded, and it requires both motor arrays to be set.
-        Verify.Operation(controladorMotorsP1 is not null, StringsFertil.ComponenteNaoEncontrado);
-        Verify.Operation(controladorMotorsP2 is not null, StringsFertil.ComponenteNaoEncontrado);
 
         // Handlers from any previous initialisation are released first, so each event is handled
         // only once.

@@ -80,12 +80,12 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
     protected override async Task ControladorInicializado(CancellationToken cancellationToken)
     {
         await base.ControladorInicializado(cancellationToken);
-        if (Configurado == false)
+        if (Configurado)
         {
             var configurado = await InicializarEletronica(cancellationToken);
             if (configurado == false)
             {
-                // Reached only when automatic setup failed; if no motors were ever resolved,
+                // Reached only when loading the motors failed; if no motors were ever resolved,
                 // initialization stops with a missing-component error instead of running with no
                 // motors.
                 Verify.Operation(controladorMotorsP1 is not null, StringsFertil.ComponenteNaoEncontrado);

@@ -31,7 +31,7 @@ public sealed partial class Eletronica
         bus.RegisterHandler<ObterSaidaTransistor, Result<SaidaTransistor, AvisosSaidaTransistor>>((m, _) =>
             Responder(Basico<SaidaTransistor>(m.Componente) is { } s ? Copia(s) : null, AvisosSaidaTransistor.NaoEncontrada)),
         bus.RegisterHandler<ObterTodasSaidasTransistor, Result<SaidaTransistor[], AvisosSaidaTransistor>>((m, _) =>
-            Responder(m.Microcontrolador == microcontrolador ? basicos.Keys.Select(Basico<SaidaTransistor>).OfType<SaidaTransistor>().Select(Copia).ToArray() : null,
+            Responder(m.Microcontrolador == microcontrolador ? basicos.Keys.Select(Basico<SaidaTransistor>).OfType<SaidaTransistor>().OrderBy(x => x.Identidade.Valor).Select(Copia).ToArray() : null,
                 AvisosSaidaTransistor.NaoEncontrada)),
         bus.RegisterHandler<ConfigurarSaidaTransistor, AvisosSaidaTransistor>(async (m, ct) =>
         {

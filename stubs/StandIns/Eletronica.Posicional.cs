@@ -38,7 +38,7 @@ public sealed partial class Eletronica
             : Result<ControladorMotorPosicional, AvisosControladorMotorPosicional>.Falha(AvisosControladorMotorPosicional.MotorPosicionalNaoConectado))),
         bus.RegisterHandler<ObterTodosControladoresMotorPosicional, Result<ControladorMotorPosicional[], AvisosControladorMotorPosicional>>((m, _) => Task.FromResult(
             m.Microcontrolador == microcontrolador
-                ? Result<ControladorMotorPosicional[], AvisosControladorMotorPosicional>.Ok([.. posicionais.Values.Where(x => PosicionalLigado(x.Dados.Identidade) is not null).Select(x => Copia(x.Dados))])
+                ? Result<ControladorMotorPosicional[], AvisosControladorMotorPosicional>.Ok([.. posicionais.Values.Where(x => PosicionalLigado(x.Dados.Identidade) is not null).OrderBy(x => x.Dados.Identidade.Valor).Select(x => Copia(x.Dados))])
                 : Result<ControladorMotorPosicional[], AvisosControladorMotorPosicional>.Falha(AvisosControladorMotorPosicional.Generico))),
         bus.RegisterHandler<ConfigurarControladorMotorPosicional, AvisosControladorMotorPosicional>(Configurar),
         bus.RegisterHandler<AlterarComandoControladorMotorPosicional, AvisosControladorMotorPosicional>(Comandar),

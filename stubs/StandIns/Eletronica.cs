@@ -49,7 +49,7 @@ public sealed partial class Eletronica : IDisposable
                 MotorLigado(m.Componente) is { } motor ? Result<ControladorMotor, AvisosControladorMotor>.Ok(Copia(motor.Dados))
                 : Result<ControladorMotor, AvisosControladorMotor>.Falha(AvisosControladorMotor.MotorHidraulicoNaoConectado))),
             bus.RegisterHandler<ObterTodosControladoresMotor, Result<ControladorMotor[], AvisosControladorMotor>>((m, _) => Task.FromResult(
-                m.Microcontrolador == microcontrolador ? Result<ControladorMotor[], AvisosControladorMotor>.Ok([.. motores.Values.Where(x => MotorLigado(x.Dados.Identidade) is not null).Select(x => Copia(x.Dados))])
+                m.Microcontrolador == microcontrolador ? Result<ControladorMotor[], AvisosControladorMotor>.Ok([.. motores.Values.Where(x => MotorLigado(x.Dados.Identidade) is not null).OrderBy(x => x.Dados.Identidade.Valor).Select(x => Copia(x.Dados))])
                 : Result<ControladorMotor[], AvisosControladorMotor>.Falha(AvisosControladorMotor.Generico))),
             bus.RegisterHandler<ConfigurarControladorMotor, AvisosControladorMotor>(Configurar),
             bus.RegisterHandler<AlterarComandoControladorMotor, AvisosControladorMotor>(Comandar),

@@ -24,7 +24,7 @@ namespace Solribex.StandIns;
 /// <summary> Apontamento guardado; Aberto ate ser encerrado. </summary>
 public sealed record RegistroAlarme(ApontamentoAlarmeResumido Apontamento, bool Aberto);
 
-public sealed class ServidorCadastro : IDisposable
+public sealed partial class ServidorCadastro : IDisposable
 {
     private readonly ConcurrentDictionary<IdentidadeDispositivo, DispositivoControlando> dispositivos = new();
     private readonly ConcurrentDictionary<(IdentidadeDispositivo, IdentidadeTipoControlador), ParametrosControlador> parametros = new();
@@ -61,6 +61,7 @@ public sealed class ServidorCadastro : IDisposable
         bus.RegisterHandler<ObterInformacaoTaxaVariadaP1, Result<InformacaoTaxaVariada, AvisosTaxaVariada>>((_, _) => Task.FromResult(Prescricao(1))),
         bus.RegisterHandler<ObterInformacaoTaxaVariadaP2, Result<InformacaoTaxaVariada, AvisosTaxaVariada>>((_, _) => Task.FromResult(Prescricao(2))),
         bus.RegisterHandler<ObterInformacaoTaxaVariadaP3, Result<InformacaoTaxaVariada, AvisosTaxaVariada>>((_, _) => Task.FromResult(Prescricao(3))),
+        .. TratadoresTeoricos(bus),
     ];
 
     /// <summary> Copia dos apontamentos guardados, pela ordem de registo. </summary>
