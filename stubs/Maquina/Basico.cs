@@ -41,10 +41,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTr
 {
     public sealed class ComandoSaidaTransistorAlterado(IdentidadeComponente id) : EventoComponente(id);
 
-    public sealed class ConfiguracaoSaidaTransistorAlterada(IdentidadeComponente id, ConfiguracaoSaidaTransistor configuracao) : EventoComponente(id)
-    {
-        public ConfiguracaoSaidaTransistor ConfiguracaoSaidaTransistor { get; } = configuracao;
-    }
+    public sealed class ConfiguracaoSaidaTransistorAlterada(IdentidadeComponente id) : EventoComponente(id);
 
     public sealed class StatusSaidaTransistorAlterado(IdentidadeComponente id) : EventoComponente(id);
 

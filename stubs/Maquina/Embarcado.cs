@@ -162,14 +162,16 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
             sensor.IdentidadeComponente is { } id && ((await bus.Send(new ObterSensorPosicao(solicitante, id, true, true), cancellationToken).ConfigureAwait(false)).Success
                 || (await bus.Send(new ObterSensorPosicaoPreciso(solicitante, id, true, true), cancellationToken).ConfigureAwait(false)).Success);
 
-        /// <summary> Atribui ao lugar o primeiro sensor do microcontrolador. </summary>
+        /// <summary> Atribui ao lugar o primeiro sensor do microcontrolador ou, sem nenhum, o primeiro sensor preciso. </summary>
         public static async Task<bool> ConfigurarTeoricoComPreciso(Bus bus, IdentidadeDispositivo solicitante, IdentidadeMicrocontrolador microcontrolador,
             ComponenteTeorico sensor, CancellationToken cancellationToken = default)
         {
             var todos = await bus.Send(new ObterTodosSensoresPosicao(solicitante, microcontrolador), cancellationToken).ConfigureAwait(false);
-            if (!todos.Success || todos.Value.Length == 0)
+            var precisos = todos.Success && todos.Value.Length > 0 ? null
+                : await bus.Send(new ObterTodosSensoresPosicaoPreciso(solicitante, null), cancellationToken).ConfigureAwait(false);
+            if (precisos is not null && (!precisos.Success || precisos.Value.Length == 0))
                 return false;
-            sensor.IdentidadeComponente = todos.Value[0].Identidade;
+            sensor.IdentidadeComponente = precisos is null ? todos.Value[0].Identidade : precisos.Value[0].Identidade;
             return true;
         }
 

@@ -38,7 +38,7 @@ public sealed partial class Eletronica
             if (Basico<SaidaTransistor>(m.Componente) is not { } saida)
                 return AvisosSaidaTransistor.NaoEncontrada;
             saida.Configuracao = m.Configuracao;
-            await bus.Publish(new ConfiguracaoSaidaTransistorAlterada(m.Componente, m.Configuracao), ct).ConfigureAwait(false);
+            await bus.Publish(new ConfiguracaoSaidaTransistorAlterada(m.Componente), ct).ConfigureAwait(false);
             return AvisosSaidaTransistor.Nenhum;
         }),
         bus.RegisterHandler<ObterSaidaPonteH, Result<SaidaPonteH, AvisosSaidaPonteH>>((m, _) => Responder(Basico<SaidaPonteH>(m.Componente), AvisosSaidaPonteH.NaoEncontrada)),
