@@ -79,8 +79,8 @@ public abstract class ModeloApresentacaoControladorFertilIdentidadeEntrada<TEntr
             out AvisosSessaoDoDispositivo aviso))
         {
             await MessageDialog.ShowAsync 
-            (titulo: $"Sessao do Dispositivo não inicializado", 
-                $"Aviso: '{aviso}'.", level: EventLevel.Warning, button: MessageDialogResult.Ok).WithSync ();
+            ($"Aviso: '{aviso}'.", 
+                $"Sessao do Dispositivo não inicializado", EventLevel.Warning, MessageDialogResult.Ok).WithSync ();
                     await this.TaskComandoVoltar ().WithSync ();
             return;
         }
