@@ -9,7 +9,6 @@ using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadast
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposAplicacao;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosAplicando;
 using Solribex.Presentation.View;
-using SolribexMaquina.ApresentacaoXamarin.Shared.VersaoApp;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using System.Linq;
@@ -37,7 +36,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         {
             // A no-op command that is executed after a successful save, presumably to trigger a
             // popup bound in the view.
-            ShowPopupSalvar = new SynchronizedCommand(() => { }, SynchronizationBehavior.Square , makeAwait: true);
+            ShowPopupSalvar = new SynchronizedCommand(() => { }, SynchronizationBehavior.Square , true);
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -74,6 +73,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         protected override async Task OnRunStarting(IdentidadeTipoControladorFertil input)
         {
             await base.OnRunStarting(input).WithSync();
+            if (ModeloControlador is null) return;
 
             Validation.Requires.NotNull(ModeloControlador, nameof(ModeloControlador));
             var param = ModeloControlador.ParametrosEditaveis;
@@ -83,19 +83,21 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             ProcessarDadosDoProduto(DadosCapacidadeP1, param.TanqueP1, param.PorcentagemNivelTanqueP1, param.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1);
             DadosCapacidadeCollection.Add(DadosCapacidadeP1);
 
-            // Product 2 is shown for the adubo and pulverizacao types. The GNSS types show product
+            // Products 2 and 3 are loaded for every type, so that saving keeps their stored values.
+            ProcessarDadosDoProduto(DadosCapacidadeP2, param.TanqueP2, param.PorcentagemNivelTanqueP2, param.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2);
+            ProcessarDadosDoProduto(DadosCapacidadeP3, param.TanqueP3, param.PorcentagemNivelTanqueP3, param.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
+
+            // Product 2 is shown for the 2- and 3-product types. The 1-product types show product
             // 1 only.
-            if (input is IdentidadeTipoControladorFertil.POSICIONAL_ADUBO or IdentidadeTipoControladorFertil.POSICIONAL_PULVERIZACAO
-                or IdentidadeTipoControladorFertil.HIDRAULICO_ADUBO or IdentidadeTipoControladorFertil.HIDRAULICO_PULVERIZACAO)
+            if (input is IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional
+                or IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto3Hidraulico)
             {
-                ProcessarDadosDoProduto(DadosCapacidadeP2, param.TanqueP2, param.PorcentagemNivelTanqueP2, param.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2);
                 DadosCapacidadeCollection.Add(DadosCapacidadeP2);
             }
 
-            // Product 3 is shown only for the spraying (pulverizacao) types.
-            if (input is IdentidadeTipoControladorFertil.HIDRAULICO_PULVERIZACAO or IdentidadeTipoControladorFertil.POSICIONAL_PULVERIZACAO)
+            // Product 3 is shown only for the 3-product types.
+            if (input is IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto3Posicional)
             {
-                ProcessarDadosDoProduto(DadosCapacidadeP3, param.TanqueP3, param.PorcentagemNivelTanqueP3, param.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
                 DadosCapacidadeCollection.Add(DadosCapacidadeP3);
             }
 
@@ -131,7 +133,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 string mensagem = StringsFertil.CampoNaoPodeSerMaiorQue;
 
                 await MessageDialog.ShowAsync(string.Format(System.Globalization.CultureInfo.CurrentCulture, mensagem, StringsFertil.AlarmesTanque, StringsFertil.CapacidadeTanque), StringsFertil.Atencao,
-                        Solribex.Presentation.View.EventLevel.LOW, MessageDialogResult.OK).WithSync();
+                        Solribex.Presentation.View.EventLevel.LOW, MessageDialogResult.Ok).WithSync();
                 return false;
             }
 

@@ -12,11 +12,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao;
 public partial class ModeloApresentacaoConfiguracaoControlador
     : ModeloApresentacaoControladorFertilIdentidade
 {
-    string tipoControlador = string.Empty;
-
     public ObservableCollection<DadosParametrosControladorProduto> Produtos { get; } = [];
-
-    DadosParametrosControladorProduto produtoSelecionado = new();
 
     public ModeloApresentacaoConfiguracaoControlador(
         Bus bus,
@@ -45,10 +41,10 @@ public partial class ModeloApresentacaoConfiguracaoControlador
     public partial double LarguraDoTrabalho { get; private set; }
 
     [ObservableProperty]
-    public partial string TipoControlador { get; set; }
+    public partial string TipoControlador { get; set; } = string.Empty;
 
     [ObservableProperty]
-    public partial DadosParametrosControladorProduto ProdutoSelecionado { get; set; }
+    public partial DadosParametrosControladorProduto ProdutoSelecionado { get; set; } = new();
 
     [ObservableProperty]
     public partial int IndiceProdutoSelecionado { get; set; }
@@ -59,6 +55,7 @@ public partial class ModeloApresentacaoConfiguracaoControlador
     protected override async Task OnRunStarting(IdentidadeTipoControladorFertil input)
     {
         await base.OnRunStarting(input).WithSync();
+        if (ModeloControlador is null) return;
 
         // DispositivoControlando is needed for the section count and width below, so the check
         // runs before any loading.
@@ -157,9 +154,9 @@ public partial class ModeloApresentacaoConfiguracaoControlador
         if(IsSalvarEnabled)
         {
             var result = await MessageDialog.ShowQuestionAsync(StringsFertil.AlteracoesNaoSalvarConteudo, StringsFertil.AlteracoesNaoSalvasTitulo).WithSync();
-            // Only Cancel keeps the operator on the screen. Any other answer continues and
+            // Only Negative keeps the operator on the screen. Any other answer continues and
             // discards the edits.
-            if(result == MessageDialogResult.Cancel)
+            if(result == MessageDialogResult.Negative)
                 return;
         }
 
@@ -184,12 +181,12 @@ public partial class ModeloApresentacaoConfiguracaoControlador
 
         // Produto 2 - para controladores com 2 ou mais produtos
         if(identidadeTipoControlador
-        is IdentidadeTipoControladorFertil.ControladorFertil2Acionamentos
-        or IdentidadeTipoControladorFertil.Padrao
-        or IdentidadeTipoControladorFertil.ControladorFertil2AcionamentosMapa
-        or IdentidadeTipoControladorFertil.PadraoMachineInfo)
+        is IdentidadeTipoControladorFertil.Produto2Posicional
+        or IdentidadeTipoControladorFertil.Produto3Posicional
+        or IdentidadeTipoControladorFertil.Produto2Hidraulico
+        or IdentidadeTipoControladorFertil.Produto3Hidraulico)
         {
-            // Two-drive types and the Padrao types get a second product.
+            // The 2- and 3-product types get a second product.
             Produtos.Add(new DadosParametrosControladorProduto
             {
                 NomeProduto = ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2,
@@ -200,10 +197,10 @@ public partial class ModeloApresentacaoConfiguracaoControlador
 
         // Produto 3 - para controladores com 3 produtos
         if(identidadeTipoControlador
-        is IdentidadeTipoControladorFertil.Padrao
-        or IdentidadeTipoControladorFertil.PadraoMachineInfo)
+        is IdentidadeTipoControladorFertil.Produto3Posicional
+        or IdentidadeTipoControladorFertil.Produto3Hidraulico)
         {
-            // Only the Padrao types get a third product.
+            // Only the 3-product types get a third product.
             Produtos.Add(new DadosParametrosControladorProduto
             {
                 NomeProduto = ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3,
@@ -237,7 +234,7 @@ public partial class ModeloApresentacaoConfiguracaoControlador
         }
     }
 
-    void OnVelocidadeSimuladaChanged()
+    partial void OnVelocidadeSimuladaChanged(float value)
     {
         IsSalvarEnabled = ProdutoSelecionado!.RpmCalibracao > 0
         && ProdutoSelecionado!.VoltasCalibracao > 0

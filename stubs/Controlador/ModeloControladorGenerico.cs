@@ -14,6 +14,7 @@ using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.ApontamentosAlarmeResumido;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Eventos;
 using Solribex.Maquina.Mensagens.ModuloControlador.Alarmes.Dados;
+using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosAplicando;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosAplicando.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
@@ -187,14 +188,15 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
 
     public abstract Task<bool> ConfigurarAutomaticamente(CancellationToken cancellationToken = default);
 
-    /// <summary> Le do cadastro a maquina e os parametros deste tipo de controlador; uma entrada por secao em cada lista. </summary>
+    /// <summary> Le do cadastro a maquina, o dispositivo que aplica e os parametros deste tipo de controlador; uma entrada por secao em cada lista. </summary>
     public async Task LerConfiguracao(SessaoDoDispositivo sessaoDoDispositivo)
     {
         SessaoDoDispositivo = sessaoDoDispositivo;
         var dispositivo = await Bus.Send(new ObterDispositivoControlando(Solicitante)).ConfigureAwait(false);
         Verify.Operation(dispositivo.Success, $"Dispositivo nao registado: {dispositivo.Aviso}");
         DispositivoControlando = dispositivo.Value;
-        DispositivoAplicando = new(new(Solicitante));
+        var aplicando = await Bus.Send(new ObterDispositivoAplicando(Solicitante)).ConfigureAwait(false);
+        DispositivoAplicando = aplicando.Success ? aplicando.Value : new(new(Solicitante));
         var parametros = await Bus.Send(new ObterParametrosControlador(Solicitante, IdentidadeTipoControlador)).ConfigureAwait(false);
         int secoes = DispositivoControlando.Secoes.Count;
         Parametros = parametros.Success ? (TParametro)parametros.Value.Geral : new();

@@ -78,7 +78,11 @@ namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosAplicando.Dad
 {
     public sealed record IdentidadeDispositivoAplicando(IdentidadeDispositivo IdentidadeDispositivo);
 
-    public sealed record DispositivoAplicando(IdentidadeDispositivoAplicando Identidade);
+    /// <summary> O dispositivo que aplica; ColecaoParametros guarda os parametros da aplicacao (nome -> valor). </summary>
+    public sealed record DispositivoAplicando(IdentidadeDispositivoAplicando Identidade)
+    {
+        public Dictionary<string, System.Text.Json.JsonElement> ColecaoParametros { get; set; } = [];
+    }
 }
 
 namespace Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDoDispositivo.Dados
