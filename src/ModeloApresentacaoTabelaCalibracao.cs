@@ -182,8 +182,8 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
         // navigates back before any list is filled.
         if (ModeloControlador.DispositivoControlando.Secoes.Count == 0)
         {
-            await MessageDialog.ShowAsync(StringsFertil.AplicacaoTabelaCalibracaoSemSecoesTitulo,
-                                                StringsFertil.AplicacaoTabelaCalibracaoSemSecoesMensagem, 
+            await MessageDialog.ShowAsync(StringsFertil.AplicacaoTabelaCalibracaoSemSecoesMensagem,
+                                                StringsFertil.AplicacaoTabelaCalibracaoSemSecoesTitulo, 
                                                 EventLevel.Error);
 
             await TaskComandoVoltar();

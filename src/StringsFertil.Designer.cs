@@ -660,6 +660,24 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to O dispositivo controlando não possui seções configuradas..
+        /// </summary>
+        public static string AplicacaoTabelaCalibracaoSemSecoesMensagem {
+            get {
+                return ResourceManager.GetString("AplicacaoTabelaCalibracaoSemSecoesMensagem", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tabela de calibração.
+        /// </summary>
+        public static string AplicacaoTabelaCalibracaoSemSecoesTitulo {
+            get {
+                return ResourceManager.GetString("AplicacaoTabelaCalibracaoSemSecoesTitulo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Aplicativo.
         /// </summary>
         public static string Aplicativo {

@@ -90,6 +90,9 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFe
         public float? RpmMaximoP1 { get; set; }
         public float? RpmMaximoP2 { get; set; }
         public float? RpmMaximoP3 { get; set; }
+        public float? RpmMinimoP1 { get; set; }
+        public float? RpmMinimoP2 { get; set; }
+        public float? RpmMinimoP3 { get; set; }
     }
 }
 
