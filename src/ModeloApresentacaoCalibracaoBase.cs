@@ -4,12 +4,8 @@ using System.Text;
 using System.Threading;
 using System.Windows.Input;
 
-using Solribex.Framework.Aplicacao.Helpers;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Aplicacao.Messaging.Bus;
-using Solribex.Framework.Infraestrutura.Internationalization;
 using Solribex.Maquina.Cadastro.ModeloAplicacao;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.Controladores;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.Alarmes;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.ApontamentosAlarmeResumido;
@@ -17,7 +13,6 @@ using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadast
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
-using Solribex.Maquina.Presentation;
 using Solribex.Mathematics.Model.Dimensions.Time;
 using Solribex.Mathematics.Model.TimeDate;
 using Solribex.Presentation.View;
@@ -631,7 +626,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
 
     protected override Task OnRunFinishing()
     {
-        base.Dispose(true);
+        Dispose(true);
         disposable?.Dispose();
         return base.OnRunFinishing();
     }
@@ -731,14 +726,14 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
         // so no calibrations are created, and the combos would end up empty.
         qtdProdutosUsados = identidadeTipoControladorFertil switch
         {
-            IdentidadeTipoControladorFertil.FertilSimples or
-            IdentidadeTipoControladorFertil.AgricolaMestre1LinhaSimples or
-            IdentidadeTipoControladorFertil.MotorPressuritacao or
-            IdentidadeTipoControladorFertil.Fertil55KCde5Linhas => 1,
-            IdentidadeTipoControladorFertil.FertilDuplo or
-            IdentidadeTipoControladorFertil.AgricolaMestre1LinhaDupla => 2,
-            IdentidadeTipoControladorFertil.FertilTriplo or
-            IdentidadeTipoControladorFertil.AgricolaMestre1LinhaTripla => 3,
+            IdentidadeTipoControladorFertil.Produto1Hidraulico or
+            IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia or
+            IdentidadeTipoControladorFertil.Produto1Posicional or
+            IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia => 1,
+            IdentidadeTipoControladorFertil.Produto2Hidraulico or
+            IdentidadeTipoControladorFertil.Produto2Posicional => 2,
+            IdentidadeTipoControladorFertil.Produto3Hidraulico or
+            IdentidadeTipoControladorFertil.Produto3Posicional => 3,
             _ => 0
         };
 
@@ -847,11 +842,11 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
 
         var indexComboProduto = ObterIndiceComboProduto(calibracao.NomeProduto);
         var indexSecao = ObterIndiceSecao(calibracao.NomeSecao);
-        // The name says average, but the value is the sum of the per-section kg per turn for the
-        // product. Example: 0.1 + 0.12 gives 0.22.
+        // The product-wide value is the mean of the per-section kg per turn for the product.
+        // Example: 0.1 and 0.12 give 0.11.
         var mediaCalibracao = calibracoes
             .Where(c => c.NomeProduto == calibracao.NomeProduto)
-            .Sum(c => c.PesoMedioPorVolta);
+            .Average(c => c.PesoMedioPorVolta);
 
         // The product's position in the combo picks the P1, P2 or P3 slot. This matches the order
         // in which products were generated, as long as the product names are distinct.
@@ -937,6 +932,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
 
         if (await ComandarMotorDoProdutoSecaoSelecionados().WithSync() == false)
         {
+            foreach (var c in calibracoes) { c.MotorEmCalibracao = false; c.AguardandoStatusDoMotor = false; }
             var compositMensagemUmaSecao = CompositeFormat.Parse(StringsFertil.FalhaExecutarSecaoConteudo);
 
             var parametrosMensagemUmaSecao = new object[]
@@ -1207,7 +1203,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
             .Where(c => c.NomeProduto == ProdutoSelecionado)
             .ToList();
 
-        // Each section gets its own kg per turn, and the product-wide parameter gets the sum over
+        // Each section gets its own kg per turn, and the product-wide parameter gets the mean over
         // its sections.
         foreach (var calibracao in calibracoesDoProdutoSelecionado)
         {

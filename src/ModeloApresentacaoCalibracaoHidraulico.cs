@@ -8,8 +8,6 @@ using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil
 using Solribex.Presentation.View;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposAplicacao.Calibracoes;
-using SolribexMaquina.ApresentacaoXamarin.Shared.VersaoApp;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using System.Threading;
@@ -36,8 +34,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // Only the four hydraulic identities get past this check. A positional controller must
             // use ModeloApresentacaoCalibracaoPosicional, because the messages sent here target a
             // different component family.
-            if(input.Identidade is not (IdentidadeTipoControladorFertil.HIDRAULICO_PULVERIZACAO or IdentidadeTipoControladorFertil.HIDRAULICO_ADUBO
-                or IdentidadeTipoControladorFertil.HIDRAULICO_GNSS or IdentidadeTipoControladorFertil.HIDRAULICO_GNSS_FISHEYE))
+            if(input.Identidade is not (IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto2Hidraulico
+                or IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia))
             {
                 throw new InvalidOperationException("Informe um tipo de controlador hidraulico válido.");
             }
@@ -68,9 +66,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                     nameof(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo));
             var idDispositivo = ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo;
 
-            // Only the selected calibration's motor is read before the command is sent, so its
-            // starting turn count can be recorded as a baseline.
-            if (idComponente == CalibracaoSelecionada?.IdentidadeComponente)
+            // Only the selected calibration's motor is read before it is started, so its starting
+            // turn count can be recorded as a baseline; a stop is always sent.
+            if (!pararMotor && idComponente == CalibracaoSelecionada?.IdentidadeComponente)
             {
                 var consulta = await Bus.Send(
                     new ObterControladorMotor(idDispositivo, idComponente, anexarDados: true, lerSensor: true))

@@ -1,14 +1,12 @@
 using System;
 using System.Threading.Tasks;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposAplicacao.Calibracoes;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Presentation.View;
-using SolribexMaquina.ApresentacaoXamarin.Shared.VersaoApp;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using System.Threading;
 
@@ -38,8 +36,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         {
             // Only the four positional identities are accepted. Hydraulic types belong to
             // ModeloApresentacaoCalibracaoHidraulico.
-            if(input.Identidade is not (IdentidadeTipoControladorFertil.POSICIONAL_PULVERIZACAO or IdentidadeTipoControladorFertil.POSICIONAL_ADUBO or
-                IdentidadeTipoControladorFertil.POSICIONAL_GNSS or IdentidadeTipoControladorFertil.POSICIONAL_GNSS_FISHEYE))
+            if(input.Identidade is not (IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or
+                IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia))
             {
                 throw new InvalidOperationException("Informe um tipo de controlador posicional válido.");
             }
@@ -64,9 +62,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 nameof(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo));
             var idDispositivo = ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo;
 
-            // The baseline turn count is refreshed only for the currently selected calibration's
-            // component.
-            if (idComponente == CalibracaoSelecionada?.IdentidadeComponente)
+            // The baseline turn count is refreshed only when the currently selected calibration's
+            // component is started; a stop is always sent.
+            if (!pararMotor && idComponente == CalibracaoSelecionada?.IdentidadeComponente)
             {
                 var consulta = await Bus.Send(
                     new ObterControladorMotorPosicional(idDispositivo, idComponente, anexarDados: true, lerSensor: true))

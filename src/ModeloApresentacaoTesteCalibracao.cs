@@ -13,7 +13,6 @@ using Solribex.Mathematics.Model.Dimensions.Time;
 using Solribex.Mathematics.Model.TimeDate;
 using Solribex.Maquina.Cadastro.ModeloAplicacao;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.ModeloApresentacao;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.Alarmes;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.ApontamentosAlarmeResumido;
@@ -24,14 +23,10 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Controla
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
-using Solribex.Maquina.Mensagens.ModuloControlador.Sincronismo;
-using Solribex.Maquina.Mensagens.ModuloControlador.Indexadores.Paginas;
-using Solribex.Maquina.Mensagens.ModuloControlador.Indexadores.Posicoes;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
 using Solribex.Presentation.View;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
-using Solribex.Maquina.Mensagens.ModuloEmbarcado.Resultados;
 using Solribex.Validation;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
@@ -472,8 +467,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // ComandarMotor treat that as unsupported.
             tipoMotor = identidadeTipoControladorFertil switch
             {
-                IdentidadeTipoControladorFertil.Hidraulico or IdentidadeTipoControladorFertil.FertilCroppie or IdentidadeTipoControladorFertil.SementeiraFertilCentrifuga or IdentidadeTipoControladorFertil.SementeiraFertilMecanica => TipoMotor.Hidraulico,
-                IdentidadeTipoControladorFertil.EletricoPosicional or IdentidadeTipoControladorFertil.Sementeira or IdentidadeTipoControladorFertil.SementeiraFertil or IdentidadeTipoControladorFertil.SementeiraFertilEletrico => TipoMotor.EletricoPosicional,
+                IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia => TipoMotor.Hidraulico,
+                IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional => TipoMotor.EletricoPosicional,
                 _ => null,
             };
 
@@ -481,9 +476,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 			// and 2 map to the P1, P2 and P3 parameters everywhere in this class.
 			qtdProdutosUsados = identidadeTipoControladorFertil switch
 			{
-				IdentidadeTipoControladorFertil.Sementeira or IdentidadeTipoControladorFertil.Hidraulico or IdentidadeTipoControladorFertil.EletricoPosicional or IdentidadeTipoControladorFertil.SementeiraFertilMecanica => 1,
-				IdentidadeTipoControladorFertil.FertilCroppie or IdentidadeTipoControladorFertil.SementeiraFertil => 2,
-				IdentidadeTipoControladorFertil.SementeiraFertilCentrifuga or IdentidadeTipoControladorFertil.SementeiraFertilEletrico => 3,
+				IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia or IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia => 1,
+				IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto2Posicional => 2,
+				IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto3Posicional => 3,
 				_ => 0,
 			};
 
@@ -773,32 +768,32 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 			switch (tipoMotor)
             {
                 case TipoMotor.Hidraulico:
-                    // Only the selected component's turn counter is read, because progress on
-                    // screen is tracked against that one motor. A failed read aborts the command
-                    // before the motor is started.
-                    if (identidadeComponente == calibracaoSelecionada?.IdentidadeComponente)
+                    // Only the selected component's turn counter is read when it is started,
+                    // because progress on screen is tracked against that one motor. A failed read
+                    // aborts the command before the motor is started; a stop is always sent.
+                    if (!pararMotor && identidadeComponente == calibracaoSelecionada?.IdentidadeComponente)
                     {
                         ControladorMotor? controladorMotor = null;
                         Result<ControladorMotor, AvisosControladorMotor> consulta = await bus.Send(new ObterControladorMotor(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, true, true));
-                        if (!consulta.TryGetValue(out controladorMotor, out AvisosControladorMotor aviso) || aviso != AvisosControladorMotor.SemAviso || controladorMotor is null) return false;
+                        if (!consulta.TryGetValue(out controladorMotor, out AvisosControladorMotor aviso) || aviso != AvisosControladorMotor.Nenhum || controladorMotor is null) return false;
                         GiroInicialDoMotor = controladorMotor?.Status.TotalDeVoltas ?? 0;
                     }
 
                     // An empty command stops the motor. Otherwise the motor is asked to run at the
                     // given rpm for the given number of turns, and the call succeeds only on
-                    // SemAviso.
-                    return await bus.Send(new AlterarComandoControladorMotor(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, pararMotor ? new() : new(rpm, (uint)voltas))) == AvisosControladorMotor.SemAviso;
+                    // Nenhum.
+                    return await bus.Send(new AlterarComandoControladorMotor(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, pararMotor ? new() : new(rpm, (uint)voltas))) == AvisosControladorMotor.Nenhum;
 
                 case TipoMotor.EletricoPosicional:
-                    if (identidadeComponente == calibracaoSelecionada?.IdentidadeComponente)
+                    if (!pararMotor && identidadeComponente == calibracaoSelecionada?.IdentidadeComponente)
                     {
                         ControladorMotorPosicional? controladorMotorPosicional = null;
                         Result<ControladorMotorPosicional, AvisosControladorMotorPosicional> consulta = await bus.Send(new ObterControladorMotorPosicional(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, true, true));
-                        if (!consulta.TryGetValue(out controladorMotorPosicional, out AvisosControladorMotorPosicional aviso) || aviso != AvisosControladorMotorPosicional.SemAviso || controladorMotorPosicional is null) return false;
+                        if (!consulta.TryGetValue(out controladorMotorPosicional, out AvisosControladorMotorPosicional aviso) || aviso != AvisosControladorMotorPosicional.Nenhum || controladorMotorPosicional is null) return false;
 						GiroInicialDoMotor = controladorMotorPosicional?.Status.TotalDeVoltas ?? 0;
                     }
 
-					return await bus.Send(new AlterarComandoControladorMotorPosicional(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, pararMotor ? new() : new(rpm, (uint)voltas))) == AvisosControladorMotorPosicional.SemAviso;
+					return await bus.Send(new AlterarComandoControladorMotorPosicional(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, pararMotor ? new() : new(rpm, (uint)voltas))) == AvisosControladorMotorPosicional.Nenhum;
             }
 
             // Reached when tipoMotor is null, so no motor is ever commanded in that case.
@@ -824,14 +819,14 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 				return;
 			}
 
-			// In all-sections mode a single weighing is added to every section of the product.
-			// Each section's average is still computed separately at save time.
+			// In all-sections mode a single weighing is split evenly among the sections of the
+			// product. Each section's average is still computed separately at save time.
 			if (ModoTesteTodasAsSecoes == true)
 			{
-				// Adiciona o peso normal para as calibrações do produto e calcula a média individualmente na hora de Salvar, usado quando todas as seções estão sendo testadas
+				// Adiciona o rateio do peso para as calibrações do produto e calcula a média individualmente na hora de Salvar, usado quando todas as seções estão sendo testadas
 				foreach (Calibracao calibracao in calibracoes.Where(c => c.NomeProduto == ProdutoSelecionado))
 				{
-					calibracao.PesosColetados.Add(PesoColetado);
+					calibracao.PesosColetados.Add(PesoColetado / ModeloControlador.DispositivoControlando.Secoes.Count);
 				}
 			}
 			else
@@ -911,7 +906,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 			// The calibration event is logged only when a work session exists, and only after the
 			// save has succeeded.
 			if (ModeloControlador.SessaoDeTrabalho is not null) await ApontarAlarmeSistemaCalibrado();
-			await messageDialog.ShowAsync(StringsFertil.ConfiguracoesSalvas, StringsFertil.Sucesso, EventLevel.Error);
+			await messageDialog.ShowAsync(StringsFertil.CalibracaoSalva, StringsFertil.Sucesso, EventLevel.Error);
 			// Resets the screen, which rebuilds every calibration from the freshly saved
 			// parameters.
 			FuncaoComandoLimparTudo();

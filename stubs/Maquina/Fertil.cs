@@ -81,9 +81,9 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFe
         public float? CalibracaoP1 { get; set; } = 0;
         public float? CalibracaoP2 { get; set; } = 0;
         public float? CalibracaoP3 { get; set; } = 0;
-        public float? VoltasCalibracaoP1 { get; set; }
-        public float? VoltasCalibracaoP2 { get; set; }
-        public float? VoltasCalibracaoP3 { get; set; }
+        public int? VoltasCalibracaoP1 { get; set; }
+        public int? VoltasCalibracaoP2 { get; set; }
+        public int? VoltasCalibracaoP3 { get; set; }
         public float? RpmCalibracaoP1 { get; set; }
         public float? RpmCalibracaoP2 { get; set; }
         public float? RpmCalibracaoP3 { get; set; }
