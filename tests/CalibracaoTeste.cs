@@ -24,7 +24,7 @@ public sealed class CalibracaoTeste : IDisposable
 {
     private readonly List<IDisposable> descartar = [];
 
-    public void Dispose() => descartar.ForEach(d => d.Dispose());
+    public void Dispose() => Enumerable.Reverse(descartar).ToList().ForEach(d => d.Dispose());
 
     private sealed record Bancada<T>(Maquina Maquina, ModeloControladorFertil Controlador, T Tela, DialogoTeste Dialogo);
 
