@@ -147,7 +147,7 @@ public sealed class ConfiguracaoControladorTeste : TelaPorTipoTeste<ModeloAprese
     {
         var tela = await Abrir(Produto2Posicional);
         Assert.Equal((3, 2.0, "Produto 2 Posicional"), (tela.QuantidadeDeSessoes, tela.LarguraDoTrabalho, tela.TipoControlador));
-        Assert.Equal([(50f, 100f), (50f, 100f)], tela.Produtos.Select(p => (p.VoltasCalibracao, p.RpmCalibracao)));
+        Assert.Equal([(50, 100f), (50, 100f)], tela.Produtos.Select(p => (p.VoltasCalibracao, p.RpmCalibracao)));
         int salvos = 0;
         tela.ShowPopupSalvar = new SynchronizedCommand(() => salvos++);
 
@@ -155,7 +155,7 @@ public sealed class ConfiguracaoControladorTeste : TelaPorTipoTeste<ModeloAprese
         await Executar(tela.ComandoSalvar);
 
         var g = await Guardados(Produto2Posicional);
-        Assert.Equal((60f, 120f, 50f, 100f, 8f), (g!.VoltasCalibracaoP1, g.RpmCalibracaoP1, g.VoltasCalibracaoP2, g.RpmCalibracaoP2, g.VelocidadeSimulada));
+        Assert.Equal(((int?)60, (float?)120, (int?)50, (float?)100, (float?)8), (g!.VoltasCalibracaoP1, g.RpmCalibracaoP1, g.VoltasCalibracaoP2, g.RpmCalibracaoP2, g.VelocidadeSimulada));
         Assert.Equal(1, salvos);
         Assert.False(tela.IsSalvarEnabled);
     }

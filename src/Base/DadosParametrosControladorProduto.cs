@@ -9,7 +9,7 @@ public partial class DadosParametrosControladorProduto : ObservableObject
 
     /// <summary> Voltas do motor na calibracao </summary>
     [ObservableProperty]
-    public partial float VoltasCalibracao { get; set; }
+    public partial int VoltasCalibracao { get; set; }
 
     /// <summary> Rotacao do motor na calibracao (rpm) </summary>
     [ObservableProperty]
