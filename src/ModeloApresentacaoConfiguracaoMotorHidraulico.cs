@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Solribex;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Modelo;
 using Solribex.Mathematics.Model.Dimensions;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
 using Solribex.Maquina.Cadastro.ServicoAplicacao;
@@ -43,7 +42,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
     private readonly Bus bus;
     private readonly MessageDialog messageDialog;
 
-    private static readonly ConfiguracaoControladorMotor ConfiguracaoControladorMotorDefault = new ConfiguracaoControladorMotor(
+    internal static readonly ConfiguracaoControladorMotor ConfiguracaoControladorMotorDefault = new ConfiguracaoControladorMotor(
         8f,
         new Percent(0f),
         new Percent(100f),
@@ -164,7 +163,8 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
     {
         await base.OnRunStarting(input).WithSync();
 
-        Requires.NotNull(ModeloControlador, nameof(ModeloControlador));
+        // Without a session the base has already warned and gone back.
+        if (ModeloControlador is null) return;
 
         if (!await IniciarPropriedades(input).WithSync()) return;
 
@@ -190,9 +190,9 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
         // screen is sized from this value.
         var qtdProdutos = identidadeTipoControladorFertil switch
         {
-            IdentidadeTipoControladorFertil.Carga or IdentidadeTipoControladorFertil.Convencional => 1,
-            IdentidadeTipoControladorFertil.Adubadora => 2,
-            IdentidadeTipoControladorFertil.Duoflow => 3,
+            IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia => 1,
+            IdentidadeTipoControladorFertil.Produto2Hidraulico => 2,
+            IdentidadeTipoControladorFertil.Produto3Hidraulico => 3,
             _ => 0
         };
 
@@ -377,7 +377,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
 
             // sucesso only turns false and desconectado only turns true, so one bad section
             // decides the result for the whole "Todas" save.
-            sucesso = sucesso && (aviso == AvisosControladorMotor.None || aviso == AvisosControladorMotor.MotorHidraulicoNaoConectado);
+            sucesso = sucesso && (aviso == AvisosControladorMotor.Nenhum || aviso == AvisosControladorMotor.MotorHidraulicoNaoConectado);
             desconectado = desconectado || aviso == AvisosControladorMotor.MotorHidraulicoNaoConectado;
         }
 
@@ -399,13 +399,13 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
 
             // The theoretical warning is passed on through a cast. Both enums must share values
             // for the None and MotorHidraulicoNaoConectado checks to hold.
-            if (respostaAlterarControladorMotorTeorico != AvisosControladorMotorTeorico.None)
+            if (respostaAlterarControladorMotorTeorico != AvisosControladorMotorTeorico.Nenhum)
                 return (AvisosControladorMotor)respostaAlterarControladorMotorTeorico;
 
             // The cache is updated only after the stored model accepts the change and before any
             // contact with the electronics. A later electronics failure does not roll it back.
-            // With "Todas", every updated entry refers to the same instance.
-            configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoControladorMotorHidraulicoAtual;
+            // Each entry takes its own copy, so later unsaved edits do not reach it.
+            configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoControladorMotorHidraulicoAtual.Clone();
 
             // A missing or default component identity means no physical unit is bound. The stored
             // save stands and the result is reported as disconnected.
@@ -433,7 +433,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
 
                 // Any rejection by the electronics is reported as disconnected rather than as an
                 // error, so the overall save still counts as success.
-                if (respostaAlterarControladorMotor != AvisosControladorMotor.None)
+                if (respostaAlterarControladorMotor != AvisosControladorMotor.Nenhum)
                     return AvisosControladorMotor.MotorHidraulicoNaoConectado;
             }
             catch
@@ -441,7 +441,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
                 return AvisosControladorMotor.MotorHidraulicoNaoConectado;
             }
 
-            return AvisosControladorMotor.None;
+            return AvisosControladorMotor.Nenhum;
         }
     }
 
@@ -454,7 +454,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
 
         if (SecaoSelecionada.Equals("Todas", StringComparison.CurrentCultureIgnoreCase))
         {
-            indexProduto = NomesProdutos.IndexOf(ProdutoSelecionado) - 1;
+            indexProduto = NomesProdutos.IndexOf(ProdutoSelecionado);
             indexProduto = indexProduto < 0 ? 0 : indexProduto;
 
             return (indexProduto, 0);

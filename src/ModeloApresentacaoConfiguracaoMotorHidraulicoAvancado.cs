@@ -232,7 +232,8 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
     {
         await base.OnRunStarting(input);
 
-        Requires.NotNull(ModeloControlador, nameof(ModeloControlador));
+        // Without a session the base has already warned and gone back.
+        if (ModeloControlador is null) return;
 
         identidadeTipoControladorFertil = input;
 
@@ -270,14 +271,14 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
     {
         Requires.NotNull(ModeloControlador?.DispositivoControlando, "ModeloControlador?.DispositivoControlando");
 
-        // The controller type sets the product count: P3 and P3v2 have 1, P4 has 2 and P5 has 3.
+        // The controller type sets the product count: Produto1 kinds have 1, Produto2 has 2 and Produto3 has 3.
         // Any other type gives 0 products, which leaves NomesProdutos empty before it is indexed
         // below.
         int qtdProdutos = identidadeTipoControladorFertil switch
         {
-            IdentidadeTipoControladorFertil.ControladorFertilP3 or IdentidadeTipoControladorFertil.ControladorFertilP3v2 => 1,
-            IdentidadeTipoControladorFertil.ControladorFertilP4 => 2,
-            IdentidadeTipoControladorFertil.ControladorFertilP5 => 3,
+            IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia => 1,
+            IdentidadeTipoControladorFertil.Produto2Hidraulico => 2,
+            IdentidadeTipoControladorFertil.Produto3Hidraulico => 3,
             _ => 0
         };
 
@@ -610,16 +611,16 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
         var componenteTeorico = ObterComponenteTeorico(indexProduto, indexSecao);
         if (componenteTeorico is null || ConfiguracaoAtual is null) return false;
 
-        // The stored slot takes the edited instance itself, not a copy. In "all sections" mode
-        // every section of the product ends up referencing the same object.
-        configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoAtual;
+        // The stored slot takes a copy of the edited instance, so later unsaved edits do not
+        // reach it.
+        configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoAtual.Clone();
         AvisosControladorMotorTeorico aviso = await bus.Send(
                                                     new ConfigurarControladorMotorTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
                                                     componenteTeorico.Identidade, ConfiguracaoAtual));
 
 
-        // Pendente counts as success along with Okay.
-        return aviso is AvisosControladorMotorTeorico.Okay or AvisosControladorMotorTeorico.Pendente;
+        // Pendente counts as success along with Nenhum.
+        return aviso is AvisosControladorMotorTeorico.Nenhum or AvisosControladorMotorTeorico.Pendente;
     }
 
 
@@ -714,7 +715,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
     /// depends on how ConfiguracaoControladorMotor defines equality.
     /// </summary>
     private bool EstaZerada(ConfiguracaoControladorMotor config) => config == new ConfiguracaoControladorMotor();
-    private ConfiguracaoControladorMotor GerarConfiguracaoPadrao() => new();
+    private ConfiguracaoControladorMotor GerarConfiguracaoPadrao() => ModeloApresentacaoConfiguracaoMotorHidraulico.ConfiguracaoControladorMotorDefault.Clone();
     private float zonaMorta;
     private float potenciaMaxima;
     private float potenciaMinima;

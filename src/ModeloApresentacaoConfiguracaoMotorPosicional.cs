@@ -2,8 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.DispositivosControlando.Dados;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando.DispositivoControlandoComponente;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
@@ -139,7 +137,8 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
     {
         await base.OnRunStarting(input);
 
-        Requires.NotNull(ModeloControlador, nameof(ModeloControlador));
+        // Without a session the base has already warned and gone back.
+        if (ModeloControlador is null) return;
 
         if (!await IniciarPropriedades(input)) return;
         // Loading the first selection raises change notifications, so the save button is reset
@@ -159,14 +158,14 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
     private async Task<bool> IniciarPropriedades(IdentidadeTipoControladorFertil identidadeTipoControladorFertil)
     {
         Requires.NotNull(ModeloControlador?.DispositivoControlando, "ModeloControlador?.DispositivoControlando");
-        // The number of products depends on the controller type: 1 for the independent types, 2
-        // for M200, 3 for M300, and 0 for any other type.
+        // The number of products depends on the controller type: 1 for the Produto1 types, 2
+        // for Produto2, 3 for Produto3, and 0 for any other type.
         var qtdProdutos = identidadeTipoControladorFertil switch
         {
-            IdentidadeTipoControladorFertil.ControladorFertilIndependente
-            or IdentidadeTipoControladorFertil.ControladorFertilIndependenteY => 1,
-            IdentidadeTipoControladorFertil.ControladorFertilIndependenteMoedorM200 => 2,
-            IdentidadeTipoControladorFertil.ControladorFertilIndependenteMoedorM300 => 3,
+            IdentidadeTipoControladorFertil.Produto1Posicional
+            or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia => 1,
+            IdentidadeTipoControladorFertil.Produto2Posicional => 2,
+            IdentidadeTipoControladorFertil.Produto3Posicional => 3,
             _ => 0,
         };
         var qtdSecoes = ModeloControlador.DispositivoControlando.Secoes.Count;
@@ -409,22 +408,21 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
         if (componenteTeorico is not { Identidade: not null } || ConfiguracaoControladorMotorPosicionalAtual == null)
             return AvisosControladorMotorPosicionalTeorico.ErroNulo;
 
-        // The edited object itself, not a copy, is stored, so with "Todas" every section slot of
-        // every product ends up referencing the same instance.
-        configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoControladorMotorPosicionalAtual;
+        // A copy of the edited object is stored, so later unsaved edits do not reach the slot.
+        configuracaoProdutoMotor[indexProduto][indexSecao] = ConfiguracaoControladorMotorPosicionalAtual.Clone();
         var resposta = await bus.Send(new ConfigurarControladorMotorPosicionalTeorico(
             ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.Identidade,
             ConfiguracaoControladorMotorPosicionalAtual));
-        // After the model is stored, the matching physical controller is read back and its
-        // configuration is pushed to the electronics; the result of that push is not part of the
-        // returned warning.
+        // After the model is stored, the matching physical controller is read back and the edited
+        // configuration is pushed to it; the result of that push is not part of the returned
+        // warning.
         var motor = await bus.Send(new ObterControladorMotorPosicional(
             ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente, true, true));
         motor.TryGetValue(out var controlador, out _);
         if (controlador != null)
             await bus.Send(new ConfigurarControladorMotorPosicional(
                 ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, controlador.Identidade,
-                controlador.Configuracao));
+                ConfiguracaoControladorMotorPosicionalAtual));
         return resposta;
     }
 

@@ -12,9 +12,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
     using System.Windows.Input;
     using Solribex;
     using Solribex.Framework.Aplicacao.Messaging;
-    using Solribex.Framework.Modelo;
     using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
-    using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioMaquina.Maquinas.Modelos;
     using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
     using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposAplicacao;
     using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
@@ -181,7 +179,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         {
             await base.OnRunStarting(input);
 
-            Requires.NotNull(this.ModeloControlador, nameof(ModeloApresentacaoControladorFertilIdentidade.ModeloControlador));
+            // Without a session the base has already warned and gone back.
+            if (this.ModeloControlador is null) return;
 
             // Every shown path returns true, so SalvarHabilitado is always cleared here.
             if (!await this.IniciarPropriedades(input))
@@ -228,17 +227,17 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         private async Task<bool> IniciarPropriedades(IdentidadeTipoControladorFertil identidadeTipoControladorFertil)
         {
-            Requires.NotNull(this.ModeloControlador?.DispositivoControlando, nameof(this.ModeloControlador?.DispositivoControlando));
+            Requires.NotNull(this.ModeloControlador?.DispositivoControlando, "ModeloControlador?.DispositivoControlando");
 
             // The identity fixes how many products this screen handles, from 1 to 3. Any other
             // identity yields 0 products, leaving NomesProdutos empty for the index at the end of
             // this method.
             var qtdProdutos = identidadeTipoControladorFertil switch
             {
-                IdentidadeTipoControladorFertil.FertilAutoCalibragem or
-                IdentidadeTipoControladorFertil.FertilController => 1,
-                IdentidadeTipoControladorFertil.FertilSer => 2,
-                IdentidadeTipoControladorFertil.FertilSer3Duos => 3,
+                IdentidadeTipoControladorFertil.Produto1Posicional or
+                IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia => 1,
+                IdentidadeTipoControladorFertil.Produto2Posicional => 2,
+                IdentidadeTipoControladorFertil.Produto3Posicional => 3,
                 _ => 0
             };
             var qtdSecoes = this.ModeloControlador.DispositivoControlando.Secoes.Count;
@@ -292,7 +291,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         private async Task<ConfiguracaoControladorMotorPosicional> ObterConfiguracaoSecaoProduto(int indexProduto, int indexSecao)
         {
-            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, nameof(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo));
+            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
 
             var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao);
 
@@ -352,7 +351,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         private ComponenteTeorico? ObterComponenteTeorico(int indexProduto, int indexSecao)
         {
-            Requires.NotNull(this.ModeloControlador?.DispositivoControlando, nameof(this.ModeloControlador?.DispositivoControlando));
+            Requires.NotNull(this.ModeloControlador?.DispositivoControlando, "ModeloControlador?.DispositivoControlando");
 
             // Product 0 maps to ComponenteTeorico0, product 1 to ComponenteTeorico2 and product 2
             // to ComponenteTeorico4. Any other index returns null.
@@ -420,12 +419,12 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         private async Task<bool> ObterDadosDaEletronica(int indexProduto, int indexSecao)
         {
-            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, nameof(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo));
+            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
 
             var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao)!;
 
             var resultado = await this.bus.Send(
-                new ObterControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente!, rapido: true, enviarComando: true)
+                new ObterControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente!, true, true)
             );
 
             if (!resultado.TryGetValue(out var controlador, out _))
@@ -499,7 +498,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         private async Task<bool> ConfigurarComponenteRealEletronica(int indexProduto, int indexSecao, bool salvando = false)
         {
-            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, nameof(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo));
+            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
 
             var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao);
 
@@ -601,16 +600,15 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         private async Task<bool> ConfigurarComponenteTeorico(int indexProduto, int indexSecao)
         {
-            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, nameof(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo));
+            Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
 
             var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao);
 
             if (componenteTeorico?.Identidade != null && this.ConfiguracaoAtual != null)
             {
-                // The array slot takes the ConfiguracaoAtual instance itself, not a clone. After a
-                // "Todas" save every section slot of the product refers to that same object until
-                // a reselection clones it again.
-                this.configuracaoProdutoMotor[indexProduto][indexSecao] = this.ConfiguracaoAtual;
+                // The array slot takes a clone of ConfiguracaoAtual, so later unsaved edits do not
+                // reach it.
+                this.configuracaoProdutoMotor[indexProduto][indexSecao] = this.ConfiguracaoAtual.Clone();
 
                 var aviso = await this.bus.Send(
                     new ConfigurarControladorMotorPosicionalTeorico(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.Identidade, this.ConfiguracaoAtual)
@@ -620,7 +618,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 return aviso switch
                 {
                     AvisosControladorMotorPosicionalTeorico.Nenhum or
-                    AvisosControladorMotorPosicionalTeorico.ConfiguracaoSalvaSemConectarNoDispositivo => true,
+                    AvisosControladorMotorPosicionalTeorico.EletronicaDesconectada => true,
                     _ => false,
                 };
             }
@@ -865,10 +863,13 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                     MessageDialogResult.Affirmative
                 );
 
-            // Only a Confirmed answer restores the defaults.
-            if (result == MessageDialogResult.Confirmed)
+            // Only an Affirmative answer restores the defaults; the edit handler moves to the new
+            // configuration.
+            if (result == MessageDialogResult.Affirmative)
             {
+                this.ConfiguracaoAtual.PropertyChanged -= this.OnConfiguracaoPropiedadeAlterada;
                 this.ConfiguracaoAtual = this.GerarConfiguracaoPadrao();
+                this.ConfiguracaoAtual.PropertyChanged += this.OnConfiguracaoPropiedadeAlterada;
                 // Defaults exist only in ConfiguracaoAtual until saved, so they count as an
                 // unsaved change.
                 this.SalvarHabilitado = true;

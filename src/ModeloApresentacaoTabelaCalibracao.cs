@@ -175,7 +175,8 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
     {
         await base.OnRunStarting(input);
        
-        Requires.NotNull(ModeloControlador, nameof(ModeloControlador));
+        // Without a session the base has already warned and gone back.
+        if (ModeloControlador is null) return;
         Requires.NotNull(ModeloControlador.DispositivoControlando, $"{nameof(ModeloControlador)}.{nameof(ModeloControlador.DispositivoControlando)}");
         
         // A device with no sections leaves nothing to select, so an error is shown and the screen
@@ -197,16 +198,16 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
         // Product 1 is always listed. Products 2 and 3 are listed only when their minimum dose is
         // present, while their maximum doses are copied regardless.
         dosesProdutosMin[0] = input.DoseTeoricaP1Min;
-        Produtos.Add(ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1);
+        Produtos.Add(ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.Produto1);
         if (input.DoseTeoricaP2Min != null)
         {
             dosesProdutosMin[1] = input.DoseTeoricaP2Min.Value;
-            Produtos.Add(ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2);
+            Produtos.Add(ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.Produto2);
         }
         if (input.DoseTeoricaP3Min != null)
         {
             dosesProdutosMin[2] = input.DoseTeoricaP3Min.Value;
-            Produtos.Add(ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
+            Produtos.Add(ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.Produto3);
         }
 
         dosesProdutosMax[0] = input.DoseTeoricaP1Max;

@@ -40,8 +40,6 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 
     public sealed record StatusControladorMotor(float RotacoesPorMinuto, uint TotalDeVoltas, StatusSaidaTransistor StatusSaidaTransistor);
 
-    public sealed class ConfiguracaoControladorMotor;
-
     public sealed class ControladorMotor(IdentidadeComponente identidade)
     {
         public IdentidadeComponente Identidade { get; } = identidade;
@@ -91,7 +89,8 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 
 namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotor.Dados
 {
-    public enum AvisosControladorMotorTeorico { Nenhum, Pendente, NaoEncontrado }
+    /// <summary> Pendente (gravado, motor sem resposta) vale o mesmo que AvisosControladorMotor.MotorHidraulicoNaoConectado. </summary>
+    public enum AvisosControladorMotorTeorico { Nenhum, NaoEncontrado, Pendente = (int)AvisosControladorMotor.MotorHidraulicoNaoConectado }
 
     /// <summary> Configuracao guardada no cadastro para o lugar de um motor. </summary>
     public sealed class ControladorMotorTeorico

@@ -22,8 +22,6 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
     /// <summary> Rotacao lida e a filtrada, total de voltas (cumulativo) e potencia de saida (%). </summary>
     public sealed record StatusControladorMotorPosicional(float RotacoesPorMinuto, float RotacoesPorMinutoFiltrado, uint TotalDeVoltas, float OutputPower);
 
-    public sealed class ConfiguracaoControladorMotorPosicional;
-
     public sealed class ControladorMotorPosicional(IdentidadeComponente identidade)
     {
         public IdentidadeComponente Identidade { get; } = identidade;
@@ -72,7 +70,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 
 namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados
 {
-    public enum AvisosControladorMotorPosicionalTeorico { Nenhum, NaoEncontrado }
+    public enum AvisosControladorMotorPosicionalTeorico { Nenhum, NaoEncontrado, EletronicaDesconectada, ErroNulo }
 
     /// <summary> Configuracao guardada no cadastro para o lugar de um motor posicional. </summary>
     public sealed class ControladorMotorPosicionalTeorico

@@ -48,7 +48,7 @@ public sealed partial class Eletronica
         ligado ? bus.Publish(new ControladorMotorPosicionalCadastrado(identidade)) : bus.Publish(new ControladorMotorPosicionalDescadastrado(identidade));
 
     private static ControladorMotorPosicional Copia(ControladorMotorPosicional motor) =>
-        new(motor.Identidade) { Status = motor.Status, Comando = motor.Comando, Configuracao = motor.Configuracao };
+        new(motor.Identidade) { Status = motor.Status, Comando = motor.Comando, Configuracao = motor.Configuracao?.Clone() };
 
     private MotorPosicional? PosicionalLigado(IdentidadeComponente? identidade) =>
         identidade is not null && !desligados.ContainsKey(identidade) && posicionais.TryGetValue(identidade, out var motor) ? motor : null;
@@ -57,7 +57,7 @@ public sealed partial class Eletronica
     {
         if (PosicionalLigado(m.Componente) is not { } motor)
             return AvisosControladorMotorPosicional.MotorPosicionalNaoConectado;
-        motor.Dados.Configuracao = m.Configuracao;
+        motor.Dados.Configuracao = m.Configuracao?.Clone();
         await bus.Publish(new ConfiguracaoControladorMotorPosicionalAlterado(m.Componente, m.Configuracao), ct).ConfigureAwait(false);
         return AvisosControladorMotorPosicional.Nenhum;
     }

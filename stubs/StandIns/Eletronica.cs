@@ -92,7 +92,7 @@ public sealed partial class Eletronica : IDisposable
         tratadores.ForEach(t => t.Dispose());
     }
 
-    private static ControladorMotor Copia(ControladorMotor motor) => new(motor.Identidade) { Status = motor.Status, Comando = motor.Comando, Configuracao = motor.Configuracao };
+    private static ControladorMotor Copia(ControladorMotor motor) => new(motor.Identidade) { Status = motor.Status, Comando = motor.Comando, Configuracao = motor.Configuracao.Clone() };
 
     private Motor? MotorLigado(IdentidadeComponente? identidade) =>
         identidade is not null && !desligados.ContainsKey(identidade) && motores.TryGetValue(identidade, out var motor) ? motor : null;
@@ -105,7 +105,7 @@ public sealed partial class Eletronica : IDisposable
     {
         if (MotorLigado(m.Componente) is not { } motor)
             return AvisosControladorMotor.MotorHidraulicoNaoConectado;
-        motor.Dados.Configuracao = m.Configuracao;
+        motor.Dados.Configuracao = m.Configuracao.Clone();
         await bus.Publish(new ConfiguracaoControladorMotorAlterado(m.Componente, m.Configuracao), ct).ConfigureAwait(false);
         return AvisosControladorMotor.Nenhum;
     }

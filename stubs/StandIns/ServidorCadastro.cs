@@ -62,6 +62,7 @@ public sealed partial class ServidorCadastro : IDisposable
         bus.RegisterHandler<ObterInformacaoTaxaVariadaP2, Result<InformacaoTaxaVariada, AvisosTaxaVariada>>((_, _) => Task.FromResult(Prescricao(2))),
         bus.RegisterHandler<ObterInformacaoTaxaVariadaP3, Result<InformacaoTaxaVariada, AvisosTaxaVariada>>((_, _) => Task.FromResult(Prescricao(3))),
         .. TratadoresTeoricos(bus),
+        .. TratadoresConfiguracao(bus),
     ];
 
     /// <summary> Copia dos apontamentos guardados, pela ordem de registo. </summary>
