@@ -222,10 +222,10 @@ public class ModeloApresentacaoSimulacao : ModeloApresentacaoBase<ModeloControla
         // is visible.
         switch (identidadeTipoControladorFertil)
         {
-            case IdentidadeTipoControladorFertil.PulverizadoraFertil:
-            case IdentidadeTipoControladorFertil.SemeadorFertil:
-            case IdentidadeTipoControladorFertil.Fertil:
-            case IdentidadeTipoControladorFertil.PulverizadoraSemeadoraFertil:
+            case IdentidadeTipoControladorFertil.Produto1Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia:
+            case IdentidadeTipoControladorFertil.Produto1Posicional:
+            case IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia:
                 Produto1Visivel = true;
                 // A hidden product keeps the name from its constructor or from an earlier run,
                 // because names are only written for products that are visible.
@@ -234,8 +234,8 @@ public class ModeloApresentacaoSimulacao : ModeloApresentacaoBase<ModeloControla
                 Produto3Visivel = false;
                 break;
 
-            case IdentidadeTipoControladorFertil.AplicadoraFertilizanteFertil:
-            case IdentidadeTipoControladorFertil.FertilLiquido:
+            case IdentidadeTipoControladorFertil.Produto2Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto2Posicional:
                 Produto1Visivel = true;
                 Produto1.Name = ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1;
                 Produto2Visivel = true;
@@ -243,8 +243,8 @@ public class ModeloApresentacaoSimulacao : ModeloApresentacaoBase<ModeloControla
                 Produto3Visivel = false;
                 break;
 
-            case IdentidadeTipoControladorFertil.PulverizadoraSemeadoraAplicadoraFertilizanteFertil:
-            case IdentidadeTipoControladorFertil.FertilLiquidoBiologico:
+            case IdentidadeTipoControladorFertil.Produto3Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto3Posicional:
                 Produto1Visivel = true;
                 Produto1.Name = ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1;
                 Produto2Visivel = true;

@@ -31,10 +31,10 @@ public class ModeloApresentacaoSimulacaoHidraulico : ModeloApresentacaoSimulacao
         IdentidadeTipoControladorFertil? identidade = input.Identidade;
         // Only the four hydraulic identities pass; a null Identidade also fails every comparison
         // and throws, so the base run never starts without a known controller type.
-        if (identidade != IdentidadeTipoControladorFertil.FertilEletronicaHidraulicaMotor
-            && identidade != IdentidadeTipoControladorFertil.FertilEletronicaHidraulicaMotorValvula
-            && identidade != IdentidadeTipoControladorFertil.FertilMecanicaHidraulicaMotorValvula
-            && identidade != IdentidadeTipoControladorFertil.FertilMecanicaHidraulicaMotor)
+        if (identidade != IdentidadeTipoControladorFertil.Produto1Hidraulico
+            && identidade != IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia
+            && identidade != IdentidadeTipoControladorFertil.Produto2Hidraulico
+            && identidade != IdentidadeTipoControladorFertil.Produto3Hidraulico)
             throw new InvalidOperationException("Informe um tipo de controlador hidraulico válido.");
 
         return base.OnRunStarting(input);
@@ -46,10 +46,10 @@ public class ModeloApresentacaoSimulacaoHidraulico : ModeloApresentacaoSimulacao
     protected override async Task<bool> EnviarComandoControlador(IdentidadeComponente identidadeComponente, float rpm, bool parar = false)
     {
         // Stopping is sent as an explicit command of 0 rpm rather than a separate stop message.
-        // Any reply other than Sucesso is reported as false, so callers cannot tell which warning
+        // Any reply other than Nenhum is reported as false, so callers cannot tell which warning
         // came back.
         AvisosControladorMotor aviso = await this.Bus.Send<AvisosControladorMotor>(new AlterarComandoControladorMotor(SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, parar ? new ComandoControladorMotor(0) : new ComandoControladorMotor(rpm)), CancellationToken.None).WithSync();
-        return aviso == AvisosControladorMotor.Sucesso;
+        return aviso == AvisosControladorMotor.Nenhum;
     }
 
     private Task EventoStatusControladorMotorAlterado(StatusControladorMotorAlterado notification, CancellationToken cancellationToken)
@@ -78,10 +78,10 @@ public class ModeloApresentacaoSimulacaoPosicional : ModeloApresentacaoSimulacao
         IdentidadeTipoControladorFertil? identidade = input.Identidade;
         // Only the four positional identities are accepted; a null or hydraulic identity throws
         // before base.OnRunStarting runs.
-        if (identidade != IdentidadeTipoControladorFertil.FertilEletronicaPosicionalMotorValvula
-            && identidade != IdentidadeTipoControladorFertil.FertilEletronicaPosicionalMotor
-            && identidade != IdentidadeTipoControladorFertil.FertilMecanicaPosicionalMotorValvula
-            && identidade != IdentidadeTipoControladorFertil.FertilMecanicaPosicionalMotor)
+        if (identidade != IdentidadeTipoControladorFertil.Produto1Posicional
+            && identidade != IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia
+            && identidade != IdentidadeTipoControladorFertil.Produto2Posicional
+            && identidade != IdentidadeTipoControladorFertil.Produto3Posicional)
             throw new InvalidOperationException("Informe um tipo de controlador posicional válido.");
 
         await base.OnRunStarting(input).WithSync();
@@ -96,7 +96,7 @@ public class ModeloApresentacaoSimulacaoPosicional : ModeloApresentacaoSimulacao
         // is whatever that constructor produces, not an explicit rpm of 0 as in the hydraulic
         // presenter.
         AvisosControladorMotorPosicional aviso = await this.Bus.Send<AvisosControladorMotorPosicional>(new AlterarComandoControladorMotorPosicional(SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, parar ? new ComandoControladorMotorPosicional() : new ComandoControladorMotorPosicional(rpm)), CancellationToken.None).WithSync();
-        return aviso == AvisosControladorMotorPosicional.Sucesso;
+        return aviso == AvisosControladorMotorPosicional.Nenhum;
     }
 
     private Task EventoStatusControladorMotorPosicionalAlterado(StatusControladorMotorPosicionalAlterado notification, CancellationToken cancellationToken)

@@ -14,7 +14,6 @@ using Solribex.Mathematics.Model.Dimensions.Speed;
 using Solribex.Presentation.View;
 using Solribex.Presentation.View.UseCase;
 using Solribex.Threading;
-using Solribex.Threading.CompilerServices;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao;
 
@@ -50,7 +49,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     private readonly Dictionary<IdentidadeComponente, SimulacaoStatusSecao> componentePorSecao = new();
 
     private DisposableContainer disposables = new();
-    private PeriodicTimer timer = new(TimeSpan.FromSeconds(1));
+    private PeriodicTimer? timer = new(TimeSpan.FromSeconds(1));
     private CancellationTokenSource cancellationTokenDispose = new();
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -326,7 +325,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
         // A positive stored speed is used as is. A null speed falls back to the radar speed, or 8
         // when there is none. Zero or a negative value starts at 0.
-        var velocidadeSimulada = input.VelocidadeSimulada switch
+        var velocidadeSimulada = input.Parametros.VelocidadeSimulada switch
         {
             { } valor when valor > 0 => valor,
             null => input.Sensores.VelocidadeRadarH ?? 8.0f,
@@ -335,9 +334,10 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
         ModeloControlador = input;
 
-        CarregarProdutos(input.Identidade.TipoControlador);
-
+        // Sections come first: each product's section statuses are wired to these switches.
         CarregarSecoes();
+
+        CarregarProdutos(input.Identidade);
 
         // Verifica se existe ao menos uma seção sem rpm (calibrado) configurado. Quando houver, desabilita a
         // possibilidade de alterar valor de dose e velocidade "calculada" e atualiza a dose de aplicação das seções
@@ -348,43 +348,12 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                                                && x.RpmMinimo == null
                                                && x.RpmMaximo == null);
 
-        GrupoControladorRepository? repository = default;
-
         // Caso controlador "sem calibração", habilita o atualização de dose rápido.
         if (possuiSecaoSemCalibrar)
         {
-            try
-            {
-                repository = await GrupoControladorRepositoryHelpers.ObterAsync();
-
-                if (repository?.Content is not null)
-                {
-                    // This sums the section widths of every panel whose PainelId equals the
-                    // controller's group. Two sections of 1.5 and 2.0 give 3.5. Panels that do not
-                    // match leave the accumulator untouched. Largura!.Value throws if a matching
-                    // section has no width.
-                    var (somaLarguraPaineis, talhao) = ListExtension.Aggregate(repository!.Content.Paineis,
-                                                                               (0.0d,
-                                                                                string.Empty),
-                                                                               (acumulador, painel) =>
-                                                                               {
-                                                                                   var (larguraBarras, tal) = acumulador;
-                                                                                   if (painel.PainelId == input.Identidade.GrupoId)
-                                                                                   {
-                                                                                       return (larguraBarras + painel.Secoes.Sum(x => (double)x.Largura!.Value),
-                                                                                               painel.Talhao);
-                                                                                   }
-
-                                                                                   return acumulador;
-                                                                               });
-
-                    Largura = somaLarguraPaineis;
-                }
-            }
-            catch when (repository is not null)
-            {
-                FecharQuandoHouverSecaoSemCalibrar().Forget();
-            }
+            // This sums the widths of the controlled device's sections: two sections of 1.5 and 2.0
+            // give 3.5. A section without a width counts as 0.
+            Largura = input.DispositivoControlando.Secoes.Sum(x => x.Largura ?? 0);
         }
 
         // Editing dose and speed by value is allowed only when every section except the general
@@ -392,7 +361,8 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         DefinirValorHabilitado = !possuiSecaoSemCalibrar;
 
         // The timer is recreated because PararSecoes disposes it and sets it to null. The loop
-        // returns at once if it finds no timer.
+        // returns at once if it finds no timer. The timer built with the screen is disposed first.
+        timer?.Dispose();
         timer = new(TimeSpan.FromSeconds(1));
         // The loop token is linked to the dispose token, so finishing the run also stops the loop.
         cancellationTokenLoopAtualizacao = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenDispose.Token);
@@ -401,7 +371,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         // The speed is set after the products are loaded, so its change handler updates the
         // theoretical rpm of every section.
         VelocidadeSimulada = velocidadeSimulada;
-        SessaoDoDispositivo = new(input.Identidade, "-", "-", default);
+        SessaoDoDispositivo = input.SessaoDoDispositivo!;
     }
 
     protected override async Task OnRunFinishing()
@@ -416,6 +386,8 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         cancellationTokenValidacaoRpm?.Dispose();
         cancellationTokenDispose.Dispose();
         disposables.Dispose();
+
+        await base.OnRunFinishing();
     }
 
     /// <summary>
@@ -452,18 +424,18 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     {
         switch (identidade)
         {
-            case IdentidadeTipoControladorFertil.Fertilizante:
-            case IdentidadeTipoControladorFertil.Inseticida:
-            case IdentidadeTipoControladorFertil.Arla:
-            case IdentidadeTipoControladorFertil.Inoculante:
+            case IdentidadeTipoControladorFertil.Produto1Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia:
+            case IdentidadeTipoControladorFertil.Produto1Posicional:
+            case IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia:
                 {
                     CarregarProduto1();
                     Produtos = new([Produto1!]);
                 }
                 break;
 
-            case IdentidadeTipoControladorFertil.FertilizanteSolido:
-            case IdentidadeTipoControladorFertil.InseticidaSolido:
+            case IdentidadeTipoControladorFertil.Produto2Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto2Posicional:
                 {
                     CarregarProduto1();
                     CarregarProduto2();
@@ -471,8 +443,8 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                 }
                 break;
 
-            case IdentidadeTipoControladorFertil.FertilizanteSolidoLiquido:
-            case IdentidadeTipoControladorFertil.InseticidaSolidoLiquido:
+            case IdentidadeTipoControladorFertil.Produto3Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto3Posicional:
                 {
                     CarregarProduto1();
                     CarregarProduto2();
@@ -804,7 +776,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         var conteudoMensagem = StringsFertil.FalhaExecutarSecaoConteudo;
         var mensagem = string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                      conteudoMensagem,
-                                     statusSecao.NumeroSecao,
+                                     statusSecao.NumeroSecao + 1,
                                      Produtos[statusSecao.NumeroProduto - 1].Nome);
 
         MessageDialog.ShowAsync(mensagem,

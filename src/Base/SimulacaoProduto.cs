@@ -1,6 +1,5 @@
 using Solribex.Mathematics.Model.Dimensions.Speed;
 using System.ComponentModel;
-using Solribex.Maquina.Mensagens.ModuloControlador.Sensores.Dados;
 using System.Collections.ObjectModel;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;

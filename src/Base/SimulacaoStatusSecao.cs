@@ -5,7 +5,6 @@ using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using System.ComponentModel;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
 using Solribex.Mathematics.Model.Dimensions.Speed;
-using Solribex.Mathematics.Model.Dimensions.Rotations;
 using PropertyChanged;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base;
@@ -143,7 +142,7 @@ public partial class SimulacaoStatusSecao : IDisposable, INotifyPropertyChanged
             ? ((doseTeorica - DoseReal) / doseTeorica) * 100
             : 0f;
 
-        voltasAnterior = voltaAtual;
+        voltasAnterior = VoltasAtual;
         VoltasAtual = voltaAtual;
     }
 

@@ -30,7 +30,7 @@ using Solribex.Validation;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadastro;
 
-public abstract class ModeloControladorFertil : ModeloControladorGenerico<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil,
+public abstract partial class ModeloControladorFertil : ModeloControladorGenerico<MetasSensorFertil, MetasAlarmeFertil, MetasIndicadorFertil,
     MediaSensorFertil, MediaAlarmeFertil, MediaIndicadorFertil, ParametroTipoAplicacaoFertil, IndicadoresFertil, SensoresFertil>
 {
     static readonly Second BuscarUltimaSessao = new(604800);

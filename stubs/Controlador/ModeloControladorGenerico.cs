@@ -105,9 +105,19 @@ public sealed class StatusSensorPosicaoControlador
     public float? Velocidade { get; set; } = 0;
 }
 
-public sealed class StatusSecaoControlador
+/// <summary> Estado de uma secao; a troca de Status e notificada. </summary>
+public sealed class StatusSecaoControlador : ObservableObject
 {
-    public bool Status { get; set; }
+    private bool status;
+
+    public StatusSecaoControlador()
+    {
+    }
+
+    /// <summary> A secao e a sua posicao na lista de quem a cria; status e o estado inicial. </summary>
+    public StatusSecaoControlador(byte secao, bool status) => this.status = status;
+
+    public bool Status { get => status; set => SetProperty(ref status, value); }
     public PositionUtm2D PosicaoAbertura { get; set; }
 }
 

@@ -33,7 +33,7 @@ namespace Solribex.Threading
     public static class ContextSwitcher
     {
         /// <summary> Retoma no contexto dado (por Post); sem contexto, no pool de threads. </summary>
-        public static ContextAwaitable SwitchTo(SynchronizationContext? contexto) => new(contexto);
+        public static ContextAwaitable SwitchTo(this SynchronizationContext? contexto) => new(contexto);
     }
 
     public readonly struct ContextAwaitable(SynchronizationContext? contexto) : INotifyCompletion

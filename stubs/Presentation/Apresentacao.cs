@@ -91,7 +91,7 @@ namespace Solribex.Presentation.View
     }
 
     /// <summary> Abre (push) e fecha (pop) os modelos de apresentacao. </summary>
-    public class NavigationController
+    public partial class NavigationController
     {
         /// <summary> Abre o modelo com a sua entrada; termina quando o modelo acabou de arrancar. </summary>
         public Task PushAsync<TIn, TOut>(PresentationModelBase<TIn, TOut> model, TIn input) => model.Iniciar(input);
