@@ -6,7 +6,6 @@ using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
-using Solribex.Mathematics.Model;
 using Solribex.Presentation.View;
 using Solribex.Validation;
 
@@ -202,7 +201,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
     }
 
     /// <summary>
-    /// Leaving with unsaved measurements asks first. The Secondary answer cancels leaving.
+    /// Leaving with unsaved measurements asks first. The Negative answer cancels leaving.
     /// Otherwise, controller-specific data is restored before navigating back.
     /// </summary>
     protected override async Task TaskComandoVoltar()
@@ -214,7 +213,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
                 StringsFertil.AlteracoesNaoSalvasTitulo
             );
 
-            if (result == MessageDialogResult.Secondary)
+            if (result == MessageDialogResult.Negative)
                 return;
         }
 
@@ -253,16 +252,16 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
         // A missing product name falls back to a generic "Product N" label.
         string[] nomesProdutos = identidadeControlador switch
         {
-            IdentidadeTipoControladorFertil.Disco or IdentidadeTipoControladorFertil.Vacuo or IdentidadeTipoControladorFertil.Geral or IdentidadeTipoControladorFertil.Sucessao =>
+            IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia =>
             [
                 ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1,
             ],
-            IdentidadeTipoControladorFertil.Disco2Produtos or IdentidadeTipoControladorFertil.Vacuo2Produtos =>
+            IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto2Posicional =>
             [
                 ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1,
                 ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2,
             ],
-            IdentidadeTipoControladorFertil.Disco3Produtos or IdentidadeTipoControladorFertil.Vacuo3Produtos =>
+            IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto3Posicional =>
             [
                 ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1,
                 ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2,
@@ -571,9 +570,8 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
                 EventLevel.Important
             );
 
-            var opcaoTodas = produto.Secoes.FirstOrDefault(secao => secao.SecaoGlobal);
-
-            opcaoTodas?.RestaurarDados();
+            foreach (var opcao in produto.Secoes)
+                opcao.RestaurarDados();
 
             await RestaurarDadosControladorEspecifico();
             
@@ -607,6 +605,8 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
                 StringsFertil.FalhaExecutarSecaoTitulo,
                 EventLevel.Important
             );
+
+            secao.RestaurarDados();
 
             await RestaurarDadosControladorEspecifico();
 
@@ -742,7 +742,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
             {
                 MessageDialog.ShowAsync(
                     StringsFertil.FalhaExecutarTodasSecoesConteudo,
-                    StringsFertil.FalhaExecutarSecaoTitulo,
+                    StringsFertil.FalhaExecutarTodasSecoesTitulo,
                     EventLevel.Important
                 ).Forget();
                 
@@ -889,8 +889,10 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
             StringsFertil.CancelarTeste
         );
 
-        if (questionar == MessageDialogResult.Secondary)
+        if (questionar == MessageDialogResult.Negative)
             return;
+
+        await RestaurarDadosControladorEspecifico();
 
         await Limpar();
 

@@ -3,17 +3,9 @@ using System.Diagnostics;
 using System.Timers;
 using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Aplicacao.Messaging.Messages;
-using Solribex.Framework.Dominio.Models.Identity;
-using Solribex.Framework.Dominio.Saida;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.Mensagens.PlugIn.PontosMensuracao;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando.Comandos;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloSolido.TiposAplicacao;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloSolido.TiposControlador;
-using Solribex.Maquina.Controladores.Controles.Fertilizante.Utils;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.EnumsUtils;
+using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
@@ -21,12 +13,10 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Controla
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
-using Solribex.Maquina.Mensagens.EnumsUtils;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
 using Solribex.Presentation.View;
-using Solribex.Presentation.ViewModel;
 using Solribex.Threading;
 using Solribex.Validation;
 
@@ -357,14 +347,14 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         DisposableContainer newDisposable = new() { };
         // Positional and theoretical positional types report speed through
         // StatusControladorMotorPosicionalAlterado.
-        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilPosicionalTeorico)
+        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
         {
             newDisposable.Add(Bus.RegisterEventHandler<StatusControladorMotorPosicionalAlterado>(FuncaoEventoStatusControladorMotorPosicionalAlterado));
         }
 
         // Hydraulic and theoretical hydraulic types report speed through
         // StatusControladorMotorAlterado.
-        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoTeorico)
+        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia)
         {
             newDisposable.Add(Bus.RegisterEventHandler<StatusControladorMotorAlterado>(FuncaoEventoStatusControladorMotorHidraulicoAlterado));
         }
@@ -401,19 +391,19 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
 
         switch (IdentidadeTipoControlador)
         {
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnico:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnico:
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalTeorico:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoTeorico:
+            case IdentidadeTipoControladorFertil.Produto1Posicional:
+            case IdentidadeTipoControladorFertil.Produto1Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia:
+            case IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia:
                 Produtos.Add(ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1);
                 break;
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos:
+            case IdentidadeTipoControladorFertil.Produto2Posicional:
+            case IdentidadeTipoControladorFertil.Produto2Hidraulico:
                 Produtos.Add(ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1);
                 Produtos.Add(ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2);
                 break;
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos3Canais:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos3Canais:
+            case IdentidadeTipoControladorFertil.Produto3Posicional:
+            case IdentidadeTipoControladorFertil.Produto3Hidraulico:
                 Produtos.Add(ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1);
                 Produtos.Add(ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2);
                 Produtos.Add(ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
@@ -454,10 +444,10 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
 
         switch (IdentidadeTipoControlador)
         {
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnico:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnico:
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalTeorico:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoTeorico:
+            case IdentidadeTipoControladorFertil.Produto1Posicional:
+            case IdentidadeTipoControladorFertil.Produto1Hidraulico:
+            case IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia:
+            case IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia:
                 for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                 {
                     string secaoName = StringsFertil.Secao + " " + (i + 1);
@@ -505,8 +495,8 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 }
 
                 break;
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos:
+            case IdentidadeTipoControladorFertil.Produto2Posicional:
+            case IdentidadeTipoControladorFertil.Produto2Hidraulico:
                 for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                 {
                     string secaoName = StringsFertil.Secao + " " + (i + 1);
@@ -574,8 +564,8 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 }
 
                 break;
-            case IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos3Canais:
-            case IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos3Canais:
+            case IdentidadeTipoControladorFertil.Produto3Posicional:
+            case IdentidadeTipoControladorFertil.Produto3Hidraulico:
                 for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                 {
                     string secaoName = StringsFertil.Secao + " " + (i + 1);
@@ -709,6 +699,19 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
     }
 
     /// <summary>
+    /// Stored configuration of the product and section motor. A new one when the section has no
+    /// theoretical component or the registry holds none for it.
+    /// </summary>
+    private async Task<ConfiguracaoControladorMotorPosicional> ObterConfiguracaoSecaoProduto(int indexProduto, int indexSecao)
+    {
+        IdentidadeComponenteTeorico? identidade = ObterIdentidadeComponenteTeorico(indexProduto, indexSecao);
+        if (identidade is null)
+            return new();
+        var resultado = await Bus.Send(new ObterControladorMotorPosicionalTeorico(SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidade));
+        return resultado.TryGetValue(out var teorico, out _) ? teorico.Configuracao ?? new() : new();
+    }
+
+    /// <summary>
     /// Starts a test: it commands the selected motors at TempoCalibracao, then starts the one-shot
     /// timer and the stopwatch. A second start while running is ignored.
     /// </summary>
@@ -725,14 +728,14 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         RpmAtual = 0;
         foiSalvo = false;
 
-        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilPosicionalTeorico)
+        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
         {
             AvisosControladorMotorPosicional avisoPosicional =
                 await AlterarComandoControladorPosicional(TempoCalibracao).NoSync();
             await ContextSwitcher.SwitchTo(SynchronizationContext);
             // Any warning aborts the start before the timer runs, so no timeout will later stop
             // the motors.
-            if (avisoPosicional is not AvisosControladorMotorPosicional.SemAvisos)
+            if (avisoPosicional is not AvisosControladorMotorPosicional.Nenhum)
             {
                 await MessageDialog.ShowAsync(
                     StringsFertil.ErroAlterandoComandoMotor,
@@ -742,12 +745,12 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
             }
         }
 
-        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoTeorico)
+        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia)
         {
             AvisosControladorMotor avisoHidraulico =
                 await AlterarComandoControladorHidraulico(TempoCalibracao).NoSync();
             await ContextSwitcher.SwitchTo(SynchronizationContext);
-            if (avisoHidraulico is not AvisosControladorMotor.SemAvisos)
+            if (avisoHidraulico is not AvisosControladorMotor.Nenhum)
             {
                 await MessageDialog.ShowAsync(
                     StringsFertil.ErroAlterandoComandoMotor,
@@ -779,13 +782,13 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
             return;
         }
 
-        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilPosicionalTeorico)
+        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
         {
             // The zero command result is ignored here, unlike in the timeout path.
             await AlterarComandoControladorPosicional(0).NoSync();
         }
 
-        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoTeorico)
+        if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia)
         {
             await AlterarComandoControladorHidraulico(0).NoSync();
         }
@@ -816,12 +819,12 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 IsSaveEnabled = true;
             }, null);
 
-            if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilPosicionalFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilPosicionalTeorico)
+            if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
             {
                 // A zero command to the same motors that were started. Warnings are reported, but
                 // the test is still considered finished.
                 AvisosControladorMotorPosicional avisoPosicional = await AlterarComandoControladorPosicional(0).NoSync();
-                if (avisoPosicional is not AvisosControladorMotorPosicional.SemAvisos)
+                if (avisoPosicional is not AvisosControladorMotorPosicional.Nenhum)
                 {
                     await ContextSwitcher.SwitchTo(SynchronizationContext);
                     await MessageDialog.ShowAsync(
@@ -831,10 +834,10 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 }
             }
 
-            if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnico or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoFluxoGravitacionalEixoUnicoMultiprodutos3Canais or IdentidadeTipoControladorFertil.ControladorFertilHidraulicoTeorico)
+            if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Hidraulico or IdentidadeTipoControladorFertil.Produto2Hidraulico or IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia)
             {
                 AvisosControladorMotor avisoHidraulico = await AlterarComandoControladorHidraulico(0).NoSync();
-                if (avisoHidraulico is not AvisosControladorMotor.SemAvisos)
+                if (avisoHidraulico is not AvisosControladorMotor.Nenhum)
                 {
                     await ContextSwitcher.SwitchTo(SynchronizationContext);
                     await MessageDialog.ShowAsync(
@@ -923,9 +926,9 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 // Enumerable.Max over nullable floats skips nulls and returns null only when every
                 // section is null. Controller-level limits therefore become the highest section
                 // value, for example sections 800, 950 and null give 950.
-                ModeloControlador.Parametros.RpmMaximoP1 = ModeloControlador.ParametrosSecaoEditavel.Max(x => x.RpmMaximoP1);
-                ModeloControlador.Parametros.RpmMaximoP2 = ModeloControlador.ParametrosSecaoEditavel.Max(x => x.RpmMaximoP2);
-                ModeloControlador.Parametros.RpmMaximoP3 = ModeloControlador.ParametrosSecaoEditavel.Max(x => x.RpmMaximoP3);
+                ModeloControlador.ParametrosEditaveis.RpmMaximoP1 = ModeloControlador.ParametrosSecaoEditavel.Max(x => x.RpmMaximoP1);
+                ModeloControlador.ParametrosEditaveis.RpmMaximoP2 = ModeloControlador.ParametrosSecaoEditavel.Max(x => x.RpmMaximoP2);
+                ModeloControlador.ParametrosEditaveis.RpmMaximoP3 = ModeloControlador.ParametrosSecaoEditavel.Max(x => x.RpmMaximoP3);
                 // The controller is saved before any motor is reconfigured. A failed save stops
                 // here and leaves the motors untouched.
                 bool resposta = await ModeloControlador.SalvarConfiguracao().WithSync();
@@ -958,7 +961,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
 
                     // This result is overwritten at the next step, so only the positional send
                     // decides sucesso here.
-                    sucesso = avisosControladorSecaoPosicionalTeorica1.HasValue && avisosControladorSecaoPosicionalTeorica1 is AvisosControladorMotorPosicionalTeorico.SemAvisos;
+                    sucesso = avisosControladorSecaoPosicionalTeorica1.HasValue && avisosControladorSecaoPosicionalTeorica1 is AvisosControladorMotorPosicionalTeorico.Nenhum;
 
                     AvisosControladorMotorPosicional? avisosControladorSecaoPosicional1 = await
                         SalvarConfiguracaoMotor(
@@ -966,7 +969,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                             indexSecao
                         ).WithSync();
 
-                    sucesso = avisosControladorSecaoPosicional1.HasValue && avisosControladorSecaoPosicional1 is AvisosControladorMotorPosicional.SemAvisos;
+                    sucesso = avisosControladorSecaoPosicional1.HasValue && avisosControladorSecaoPosicional1 is AvisosControladorMotorPosicional.Nenhum;
                 }
                 else
                 {
@@ -982,7 +985,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                         // The "|| sucesso" keeps a success once seen, so a later failure does not
                         // clear it and does not break the loop. Only failures before the first
                         // success stop the loop.
-                        sucesso = (avisosControladorSecaoPosicionalTeorica.HasValue && avisosControladorSecaoPosicionalTeorica is AvisosControladorMotorPosicionalTeorico.SemAvisos) || sucesso;
+                        sucesso = (avisosControladorSecaoPosicionalTeorica.HasValue && avisosControladorSecaoPosicionalTeorica is AvisosControladorMotorPosicionalTeorico.Nenhum) || sucesso;
                         if (!sucesso) break;
 
 
@@ -992,7 +995,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                                 indexSecao
                             ).WithSync();
 
-                        sucesso = (avisosControladorSecaoPosicional.HasValue && avisosControladorSecaoPosicional is AvisosControladorMotorPosicional.SemAvisos) || sucesso;
+                        sucesso = (avisosControladorSecaoPosicional.HasValue && avisosControladorSecaoPosicional is AvisosControladorMotorPosicional.Nenhum) || sucesso;
                         if (!sucesso) break;
                     }
                 }
@@ -1091,14 +1094,14 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
     /// <summary>
     /// Commands the selected positional motors at rpm, where 0 means the empty command. Before each
     /// command, the motor's RpmSetPointMax is overwritten with TempoCalibracao and sent to it.
-    /// Returns the last warning, or ErroGenerico if no component was commanded.
+    /// Returns the last warning, or Generico if no component was commanded.
     /// </summary>
     private async Task<AvisosControladorMotorPosicional>
         AlterarComandoControladorPosicional(float rpm)
     {
         Requires.NotNull(ModeloControlador!.DispositivoControlando, "ModeloControlador!.DispositivoControlando");
-        AvisosControladorMotorPosicional aviso = AvisosControladorMotorPosicional.ErroGenerico;
-        // Without a session or sections, nothing is sent and ErroGenerico is returned, which
+        AvisosControladorMotorPosicional aviso = AvisosControladorMotorPosicional.Generico;
+        // Without a session or sections, nothing is sent and Generico is returned, which
         // IniciarTesteRpm reports as an error.
         if (SessaoDoDispositivo is null || Secoes.Count == 0)
         {
@@ -1177,7 +1180,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
     private async Task<AvisosControladorMotor>
         AlterarComandoControladorHidraulico(float rpm)
     {
-        AvisosControladorMotor aviso = AvisosControladorMotor.ErroGenerico;
+        AvisosControladorMotor aviso = AvisosControladorMotor.Generico;
         if (SessaoDoDispositivo is null || Secoes.Count == 0)
         {
             return aviso;

@@ -31,10 +31,10 @@ public class ModeloApresentacaoTesteRpmMaximoHidraulico : ModeloApresentacaoTest
     {
         // Only the four hydraulic controller types are accepted; any other type throws before the
         // base class starts the run.
-        if ((input != IdentidadeTipoControladorFertil.IIVariador
-            && input != IdentidadeTipoControladorFertil.VelocidadeVariador
-            && input != IdentidadeTipoControladorFertil.IIMotorElevado)
-            && input != IdentidadeTipoControladorFertil.CambioVariado)
+        if ((input != IdentidadeTipoControladorFertil.Produto1Hidraulico
+            && input != IdentidadeTipoControladorFertil.Produto2Hidraulico
+            && input != IdentidadeTipoControladorFertil.Produto3Hidraulico)
+            && input != IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia)
         {
             throw new InvalidOperationException("Informe um tipo de controlador hidraulico válido.");
         }
@@ -73,11 +73,11 @@ public class ModeloApresentacaoTesteRpmMaximoHidraulico : ModeloApresentacaoTest
 
         // Once a section is marked without communication it stays marked; a later clean reply does
         // not clear it, because the OR only ever sets the flag.
-        secao.SemComunicacao = secao.SemComunicacao || aviso != AvisosControladorMotor.SemAviso;
+        secao.SemComunicacao = secao.SemComunicacao || aviso != AvisosControladorMotor.Nenhum;
 
         // True only when the controller answered with no warning; any warning counts as a failed
         // command.
-        return aviso == AvisosControladorMotor.SemAviso;
+        return aviso == AvisosControladorMotor.Nenhum;
     }
 
     #endregion Implementação dos métodos abstratos
@@ -106,7 +106,7 @@ public class ModeloApresentacaoTesteRpmMaximoHidraulico : ModeloApresentacaoTest
 
     protected Task FuncaoEventoMotorDesconectado(ControladorMotorDescadastrado notification, CancellationToken cancellationToken)
     {
-        if (!TesteIniciado || SecaoSelecionada == null || ProdutoSelecionado == null || SecaoSelecionada.IdentidadeComponente == null)
+        if (!TesteIniciado || SecaoSelecionada == null || ProdutoSelecionado == null || (!SecaoSelecionada.SecaoGlobal && SecaoSelecionada.IdentidadeComponente == null))
             return Task.CompletedTask;
 
         // A global section covers every motor, so losing any motor stops the test; otherwise only

@@ -1,33 +1,17 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Solribex.Framework.Aplicacao.Handlers;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Dependency;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.RaizAgregacao.SetPointControle.ModuloFrequencia.ControladoresMotorPosicional.VisoesControlador;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.RaizAgregacao.SoftwareSensorEmpuxo.VisoesControlador;
-using Solribex.Maquina.Cadastro.ServicoAplicacao;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModulocFertil.Produto.Secao.ControladorFrequencia.ControladorMotorPosicional.Mensagens;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base;
-using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Validacao;
-using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Validacao.Base.Exceptions;
-using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Validacao.Modulos.Frequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
-using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
-using Solribex.Maquina.Mensagens.EventosSessao.Ciclo;
-using Solribex.Maquina.Mensagens.ModuloEmbarcado.Alarme.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
-using Solribex.Mapa.Mensagens.ConhecimentoDaMaquina.Redes.Dados;
-using Solribex.Mathematics.Infraestrutura.Devices.Operator;
-using Solribex.Mathematics.Infraestrutura.Devices.ReactorState;
 using Solribex.Presentation.View;
-using Solribex.Presentation.View.Progress.Base;
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 {
@@ -61,6 +45,11 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             public ConfiguracaoControladorMotorPosicional? ConfiguracaoMotorPosicional { get; }
             public DadosRpmMaximoSecao DadosRpmMaximoSecao { get; }
             public float RpmSetPointMaxAnterior { get; set; }
+            /// <summary>
+            /// The motor's set point differs from the one loaded (raised for the test, or set to the measured peak).
+            /// </summary>
+            public bool RpmSetPointMaxFoiAlterado =>
+                ConfiguracaoMotorPosicional is not null && ConfiguracaoMotorPosicional.RpmSetPointMax != RpmSetPointMaxAnterior;
             private static bool PossuiConfiguracaoDefault(ConfiguracaoControladorMotorPosicional config)
             {
                 var json = JsonSerializer.SerializeToUtf8Bytes(config, JsonOptions);
@@ -81,10 +70,10 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // Only the four positional controller types are accepted. Any other type throws before
             // the base setup runs.
             if (input is not
-                (IdentidadeTipoControladorFertil.ControladorPosicionalAutomatico or
-                 IdentidadeTipoControladorFertil.ControladorPosicionalManual or
-                 IdentidadeTipoControladorFertil.ControladorPosicionalODomo or
-                 IdentidadeTipoControladorFertil.ControladorPosicionalSemiAutomatico))
+                (IdentidadeTipoControladorFertil.Produto1Posicional or
+                 IdentidadeTipoControladorFertil.Produto2Posicional or
+                 IdentidadeTipoControladorFertil.Produto3Posicional or
+                 IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia))
             {
                 throw new InvalidOperationException("Informe um tipo de controlador posicional válido.");
             }
@@ -120,9 +109,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             var resultTeorico = await Bus.Send(
                 new ObterControladorMotorPosicionalTeorico(SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponenteTeorico),
                 CancellationToken.None);
-            if (resultTeorico.Sucesso)
+            if (resultTeorico.TryGetValue(out var controladorTeorico, out _))
             {
-                var configuracaoMotor = resultTeorico.Data.ConfiguracaoControladorMotorPosicional;
+                var configuracaoMotor = controladorTeorico.Configuracao;
                 if (configuracaoMotor is null)
                 {
                     return new DadosConfiguracaoMotorPorSecao(secao);
@@ -144,11 +133,10 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 // anything, so the base flow can go on to the next section.
                 return await Task.FromResult(true);
             }
-            configuracao.RpmSetPointMaxAnterior = rpmSetPointMax;
-            // Rounded to two decimals before storing, for example 1234.567 becomes 1234.57.
+            // Rounded to two decimals before sending, for example 1234.567 becomes 1234.57.
             // SalvarControladorEspecifico applies the same rounding.
-            configuracao.ConfiguracaoMotorPosicional.RpmSetPointMax = MathF.Round(secao.RpmMaximo, 2);
-            return true;
+            configuracao.ConfiguracaoMotorPosicional.RpmSetPointMax = MathF.Round(rpmSetPointMax, 2);
+            return await SalvarConfiguracaoMotor(secao, configuracao.ConfiguracaoMotorPosicional);
         }
         protected override async Task<bool> EnviarComandoControlador(DadosRpmMaximoSecao secao, float rpm)
         {
@@ -158,9 +146,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             var aviso = await Bus.Send(command).ConfigureAwait(false);
             // The flag only accumulates: once a command is not acknowledged, the section stays
             // marked without communication even if later commands succeed.
-            secao.SemComunicacao = secao.SemComunicacao || aviso != AvisosControladorMotorPosicional.AsComunicado;
-            // Only AsComunicado counts as success. Every other notice returns false.
-            return aviso == AvisosControladorMotorPosicional.AsComunicado;
+            secao.SemComunicacao = secao.SemComunicacao || aviso != AvisosControladorMotorPosicional.Nenhum;
+            // Only Nenhum counts as success. Every other notice returns false.
+            return aviso == AvisosControladorMotorPosicional.Nenhum;
         }
         protected Task FuncaoEventoStatusControladorMotorPosicionalAlterado(
             StatusControladorMotorPosicionalAlterado notification,
@@ -182,12 +170,12 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         }
         protected Task FuncaoEventoMotorDesconectado(ControladorMotorPosicionalDescadastrado notification, CancellationToken cancellationToken)
         {
-            // Disconnects outside a running test, or with no section, product or component
-            // selected, are ignored.
+            // Disconnects outside a running test, with no section or product selected, or with a
+            // single section that has no component, are ignored.
             if (!(TesteIniciado &&
                 SecaoSelecionada is not null &&
                 ProdutoSelecionado is not null &&
-                SecaoSelecionada.IdentidadeComponente is not null))
+                (SecaoSelecionada.SecaoGlobal || SecaoSelecionada.IdentidadeComponente is not null)))
             {
                 return Task.CompletedTask;
             }
@@ -242,7 +230,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                                                              identidadeComponenteTeorico,
                                                              configuracaoMotor);
             var avisosControladorSecaoPosicionalTeorica = await Bus.Send(command);
-            return avisosControladorSecaoPosicionalTeorica == AvisosControladorMotorPosicionalTeorico.AsConfigurado;
+            return avisosControladorSecaoPosicionalTeorica == AvisosControladorMotorPosicionalTeorico.Nenhum;
         }
         protected async Task<bool> SalvarConfiguracaoMotor(DadosRpmMaximoSecao secao, ConfiguracaoControladorMotorPosicional configuracaoMotor)
         {
@@ -256,7 +244,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                                                              secao.IdentidadeComponente,
                                                              configuracaoMotor);
             var avisosControladorSecaoPosicional = await Bus.Send(command);
-            return avisosControladorSecaoPosicional == AvisosControladorMotorPosicional.AsComunicado;
+            return avisosControladorSecaoPosicional == AvisosControladorMotorPosicional.Nenhum;
         }
         protected override Task RestaurarDadosControladorEspecifico()
         {

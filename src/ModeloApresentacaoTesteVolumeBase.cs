@@ -330,6 +330,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
             }
 
             field = value;
+            this.VoltasNoTesteMotorAtual = (int)value;
             this.OnPropertyChanged();
         }
     }
@@ -528,7 +529,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
     }
 
     /// <inheritdoc />
-    public override void OnPropertyChanged(string? propertyName)
+    public override void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
     {
         base.OnPropertyChanged(propertyName);
         // Changing the product, section or weight recalculates calibration, turns and time. This
@@ -629,15 +630,15 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
     {
         this.Produtos.Add(this.ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto1);
         if (this.IdentidadeTipoControlador
-            is IdentidadeTipoControladorFertil.ControladorDuploMotorPmedCsmApresentacao
-            or IdentidadeTipoControladorFertil.ControladorTripleMotorPmedCsmApresentacao
-            or IdentidadeTipoControladorFertil.ControladorDuploMotorPoeConteudo
-            or IdentidadeTipoControladorFertil.ControladorTripleMotorPoeConteudo)
+            is IdentidadeTipoControladorFertil.Produto2Hidraulico
+            or IdentidadeTipoControladorFertil.Produto3Hidraulico
+            or IdentidadeTipoControladorFertil.Produto2Posicional
+            or IdentidadeTipoControladorFertil.Produto3Posicional)
         {
             this.Produtos.Add(this.ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto2);
         }
 
-        if (this.IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorTripleMotorPmedCsmApresentacao or IdentidadeTipoControladorFertil.ControladorTripleMotorPoeConteudo)
+        if (this.IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto3Hidraulico or IdentidadeTipoControladorFertil.Produto3Posicional)
         {
             this.Produtos.Add(this.ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.ApresentacaoVelocidadeSimuladaProduto3);
         }
@@ -767,19 +768,19 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
         // loop ends after the first tick and reports success.
         while (await timer.WaitForNextTickAsync() && elapsedMs < maxElapsedMs)
         {
-            // A stop command or a failure clears TesteInicializado. The wait then ends without
-            // marking the test finished.
+            // A stop command, a failure or the finish clears TesteInicializado. The wait then ends
+            // without marking the test finished; the turns of a finished test stay shown.
             if (!this.TesteInicializado)
             {
-                this.VoltasAtualDoMotor = 0;
+                if (!this.TesteFinalizado) this.VoltasAtualDoMotor = 0;
                 return false;
             }
 
             elapsedMs += interval.TotalMilliseconds;
             var progressPercentage = Math.Min((elapsedMs / maxElapsedMs) * 100, teto);
 
-            // Sinaliza parada forçada quando motor demora pra responder
-            var forcarParada = progressPercentage > 10 && this.StatusPorMotor.Any(m => m.RpmReal <= 5);
+            // Sinaliza parada forçada quando motor ainda não finalizado demora pra responder
+            var forcarParada = progressPercentage > 10 && this.StatusPorMotor.Any(m => !m.Finalizado && m.RpmReal <= 5);
             if (forcarParada)
             {
                 await this.FalhaAoExecutarComando(true).WithSync();
@@ -950,9 +951,10 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
             _ => 0f,
         };
 
-        // Without valid calibration the previous motor list is left unchanged.
+        // Without valid calibration the section has no motor to test.
         if (!this.Validar())
         {
+            this.StatusPorMotor = [];
             return;
         }
 
@@ -982,7 +984,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
     private IdentidadeComponente ObterComponenteDaSecao(int indiceProduto, int indiceSecao)
     {
         // Single-motor controllers always use the same component, whatever section is chosen.
-        if (this.IdentidadeTipoControlador is IdentidadeTipoControladorFertil.ControladorUnicoMotorBalanceado or IdentidadeTipoControladorFertil.ControladorUnicoMotorVelocidadeSimulada)
+        if (this.IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
         {
             return this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
         }
@@ -1028,11 +1030,6 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
 
         this.CalibracaoAtual = calibracaoTotal;
 
-        if (!this.Validar())
-        {
-            return;
-        }
-
         // Every section gets the same turn count, taken from the summed calibration. For example,
         // sections at 0.2 and 0.3 sum to 0.5, so 10 gives 20 turns each. Together they deliver the
         // desired weight.
@@ -1060,8 +1057,8 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
             };
         }).ToList();
 
-        // Validation runs again after the motor list is built, so the per-section check sees the
-        // new calibrations.
+        // Validation runs after the motor list is built, so the per-section check sees the new
+        // calibrations.
         this.Validar();
     }
 

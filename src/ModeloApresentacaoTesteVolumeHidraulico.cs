@@ -1,5 +1,4 @@
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Eventos;
@@ -17,10 +16,10 @@ public class ModeloApresentacaoTesteVolumeHidraulico(Bus bus, MessageDialog mess
     protected override async Task OnRunStarting(IdentidadeTipoControladorFertil input)
     {
         // Only hydraulic controller types may use this view model.
-        if (input is not (IdentidadeTipoControladorFertil.Hydraulic
-                          or IdentidadeTipoControladorFertil.HydraulicCcm
-                          or IdentidadeTipoControladorFertil.HydraulicPwm
-                          or IdentidadeTipoControladorFertil.NewHydraulic))
+        if (input is not (IdentidadeTipoControladorFertil.Produto1Hidraulico
+                          or IdentidadeTipoControladorFertil.Produto2Hidraulico
+                          or IdentidadeTipoControladorFertil.Produto3Hidraulico
+                          or IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia))
         {
             throw new InvalidOperationException("Informe um tipo de controlador hidraulico válido.");
         }
@@ -87,7 +86,7 @@ public class ModeloApresentacaoTesteVolumeHidraulico(Bus bus, MessageDialog mess
 
         // Everything below updates bound properties and shared motor state, so it runs on the UI
         // synchronization context.
-        Context.Synchronization.Post(_ =>
+        SynchronizationContext.Post(_ =>
         {
             motor.RpmReal = status.RotacoesPorMinuto;
             motor.VoltasAtual = status.TotalDeVoltas - motor.GiroInicial;
@@ -111,8 +110,8 @@ public class ModeloApresentacaoTesteVolumeHidraulico(Bus bus, MessageDialog mess
             }
 
             // The test ends only when every motor is finished, so one motor that never reaches its
-            // target keeps it running.
-            if (StatusPorMotor.All(e => e.Finalizado))
+            // target keeps it running; a post queued after the finish does not end it again.
+            if (TesteInicializado && StatusPorMotor.All(e => e.Finalizado))
                 FinalizarTeste();
         }, null);
 

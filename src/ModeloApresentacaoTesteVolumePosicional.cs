@@ -1,5 +1,4 @@
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
 using Solribex.Presentation.View;
@@ -17,10 +16,10 @@ public class ModeloApresentacaoTesteVolumePosicional(Bus bus, MessageDialog mess
     protected override async Task OnRunStarting(IdentidadeTipoControladorFertil input)
     {
         // Only positional controller types may use this view model.
-        if (input is not (IdentidadeTipoControladorFertil.SingleComponent
-                          or IdentidadeTipoControladorFertil.Positional
-                          or IdentidadeTipoControladorFertil.PositionalCcm
-                          or IdentidadeTipoControladorFertil.Fase540))
+        if (input is not (IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia
+                          or IdentidadeTipoControladorFertil.Produto1Posicional
+                          or IdentidadeTipoControladorFertil.Produto2Posicional
+                          or IdentidadeTipoControladorFertil.Produto3Posicional))
         {
             throw new InvalidOperationException("Informe um tipo de controlador posicional válido.");
         }
@@ -83,7 +82,7 @@ public class ModeloApresentacaoTesteVolumePosicional(Bus bus, MessageDialog mess
         if (motor.GiroInicial == 0)
             motor.GiroInicial = status.TotalDeVoltas;
 
-        Context.Synchronization.Post(_ =>
+        SynchronizationContext.Post(_ =>
         {
             motor.RpmReal = status.RotacoesPorMinutoFiltrado;
             motor.VoltasAtual = status.TotalDeVoltas - motor.GiroInicial;
@@ -117,8 +116,8 @@ public class ModeloApresentacaoTesteVolumePosicional(Bus bus, MessageDialog mess
             }
 
             // The test ends only when every motor is finished, whether by reaching its target or
-            // by losing power.
-            if (StatusPorMotor.All(e => e.Finalizado))
+            // by losing power; a post queued after the finish does not end it again.
+            if (TesteInicializado && StatusPorMotor.All(e => e.Finalizado))
             {
                 FinalizarTeste();
             }

@@ -43,8 +43,10 @@ public class DadosRpmMaximoSecao : INotifyPropertyChanged
 
     /// <summary>
     ///     Obtém o RPM máximo detectado na seção do controlador de fertilizante.
+    ///     O setter já compara; sem a comparação do Fody à entrada, a primeira atribuição (mesmo 0) vira o anterior.
     /// </summary>
-    public required float RpmMaximo { get; set { if (!rpmMaximoAnteriorDefinido) { RpmMaximoAnterior = value; rpmMaximoAnteriorDefinido = true; } if (field == value) return; field = value; 
+    [PropertyChanged.DoNotCheckEquality]
+    public float RpmMaximo { get; set { if (!rpmMaximoAnteriorDefinido) { RpmMaximoAnterior = value; rpmMaximoAnteriorDefinido = true; } if (field == value) return; field = value; 
         OnPropertyChanged(new PropertyChangedEventArgs("PrecisaTestar")); OnPropertyChanged(new PropertyChangedEventArgs("PrecisaSalvar")); OnPropertyChanged(new PropertyChangedEventArgs(nameof(RpmMaximo))); } }
 
     /// <summary>
@@ -72,6 +74,16 @@ public class DadosRpmMaximoSecao : INotifyPropertyChanged
     /// </summary>
     public bool TesteConcluido { get; set { if (field == value) return; field = value; OnPropertyChanged(new PropertyChangedEventArgs("PrecisaTestar")); 
         OnPropertyChanged(new PropertyChangedEventArgs("PrecisaSalvar")); OnPropertyChanged(new PropertyChangedEventArgs(nameof(TesteConcluido))); } }
+
+    /// <summary>
+    ///     Obtém um indicador de que a seção precisa ser testada (ainda não testada, ou testada sem leitura) antes de salvar.
+    /// </summary>
+    public bool PrecisaTestar => !TesteConcluido || RpmMaximo <= 0;
+
+    /// <summary>
+    ///     Obtém um indicador de que o teste concluído mediu um RPM máximo diferente do armazenado.
+    /// </summary>
+    public bool PrecisaSalvar => TesteConcluido && RpmMaximo != RpmMaximoAnterior;
 
     /// <summary>
     ///     Restaura os dados da seção do controlador de fertilizante para seus valores originais.

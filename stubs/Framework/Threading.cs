@@ -69,6 +69,12 @@ namespace Solribex
                 itens.Add(item);
         }
 
+        public void AddRange(IEnumerable<IDisposable> novos)
+        {
+            lock (itens)
+                itens.AddRange(novos);
+        }
+
         public void Dispose()
         {
             IDisposable[] todos;

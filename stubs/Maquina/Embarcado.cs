@@ -38,7 +38,10 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 
     public sealed record ComandoControladorMotor(float Rotacao = 0, uint Voltas = 0);
 
-    public sealed record StatusControladorMotor(float RotacoesPorMinuto, uint TotalDeVoltas, StatusSaidaTransistor StatusSaidaTransistor);
+    public sealed record StatusControladorMotor(float RotacoesPorMinuto, uint TotalDeVoltas, StatusSaidaTransistor StatusSaidaTransistor)
+    {
+        public float RotacoesPorMinutoFiltrado { get; init; }
+    }
 
     public sealed class ConfiguracaoControladorMotor;
 

@@ -22,7 +22,11 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
     /// <summary> Rotacao lida e a filtrada, total de voltas (cumulativo) e potencia de saida (%). </summary>
     public sealed record StatusControladorMotorPosicional(float RotacoesPorMinuto, float RotacoesPorMinutoFiltrado, uint TotalDeVoltas, float OutputPower);
 
-    public sealed class ConfiguracaoControladorMotorPosicional;
+    public sealed class ConfiguracaoControladorMotorPosicional
+    {
+        /// <summary> Rotacao maxima do motor; 0: sem limite proprio. </summary>
+        public float RpmSetPointMax { get; set; }
+    }
 
     public sealed class ControladorMotorPosicional(IdentidadeComponente identidade)
     {

@@ -1,7 +1,8 @@
 // Plain stand-in: os motores posicionais da eletronica (ver Eletronica.cs). Um motor comandado roda a rotacao
-// comandada (ate ao seu maximo), conta voltas com rpm x tempo e publica o seu estado: a rotacao lida, a
-// filtrada (media das ultimas 4 leituras), o total de voltas e a potencia de saida (rpm / maximo, em %). Um
-// comando com voltas para ao fim delas. Motor desconhecido ou desligado: aviso de falha.
+// comandada (ate ao seu maximo e ao RpmSetPointMax > 0 da configuracao que lhe foi enviada), conta voltas com
+// rpm x tempo e publica o seu estado: a rotacao lida, a filtrada (media das ultimas 4 leituras), o total de
+// voltas e a potencia de saida (rpm / maximo, em %). Um comando com voltas para ao fim delas. Motor
+// desconhecido ou desligado: aviso de falha.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Solribex.Framework.Aplicacao.Messaging;
@@ -72,7 +73,7 @@ public sealed partial class Eletronica
             Avancar(motor);
             motor.Dados.Comando = m.Comando;
             motor.Fim = m.Comando.Voltas > 0 ? motor.Voltas + m.Comando.Voltas : double.MaxValue;
-            status = Ler(motor, Math.Min(m.Comando.Rotacao, motor.RpmMaximo));
+            status = Ler(motor, Math.Min(m.Comando.Rotacao, motor.Dados.Configuracao?.RpmSetPointMax is > 0 and var limite ? Math.Min(limite, motor.RpmMaximo) : motor.RpmMaximo));
         }
 
         await bus.Publish(new ComandoControladorMotorPosicionalAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);

@@ -2,8 +2,9 @@
 // responde aos pedidos e comandos dos controladores de motor hidraulico e dos sensores de posicao (os
 // motores posicionais e os componentes basicos estao em Eletronica.Posicional.cs e Eletronica.Basico.cs). Um motor
 // comandado roda a rotacao comandada (ate ao seu maximo), conta voltas com rpm x tempo e publica o seu
-// estado; um comando com voltas para ao fim delas. Componente desconhecido ou desligado: aviso de falha;
-// ao desligar ou religar um componente publica o seu evento de descadastrado ou cadastrado.
+// estado (sem filtro: a rotacao filtrada e a lida); um comando com voltas para ao fim delas. Componente
+// desconhecido ou desligado: aviso de falha; ao desligar ou religar um componente publica o seu evento de
+// descadastrado ou cadastrado.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Solribex.Framework.Aplicacao.Messaging;
@@ -120,7 +121,8 @@ public sealed partial class Eletronica : IDisposable
             Avancar(motor);
             motor.Dados.Comando = m.Comando;
             motor.Fim = m.Comando.Voltas > 0 ? motor.Voltas + m.Comando.Voltas : double.MaxValue;
-            status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = Math.Min(m.Comando.Rotacao, motor.RpmMaximo) };
+            float rpm = Math.Min(m.Comando.Rotacao, motor.RpmMaximo);
+            status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = rpm, RotacoesPorMinutoFiltrado = rpm };
         }
 
         await bus.Publish(new ComandoControladorMotorAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
@@ -135,7 +137,8 @@ public sealed partial class Eletronica : IDisposable
         float rpm = motor.Dados.Status.RotacoesPorMinuto;
         motor.Voltas = Math.Min(motor.Fim, motor.Voltas + (rpm / 60 * Stopwatch.GetElapsedTime(motor.Ultimo, agora).TotalSeconds));
         motor.Ultimo = agora;
-        motor.Dados.Status = new(motor.Voltas >= motor.Fim ? 0 : rpm, (uint)motor.Voltas, new StatusSaidaTransistor());
+        float lida = motor.Voltas >= motor.Fim ? 0 : rpm;
+        motor.Dados.Status = new(lida, (uint)motor.Voltas, new StatusSaidaTransistor()) { RotacoesPorMinutoFiltrado = lida };
     }
 
     private void Rodar()

@@ -1,6 +1,6 @@
 // Plain stand-in: o servidor de cadastro (ver ServidorCadastro.cs) guarda tambem as configuracoes teoricas
-// dos motores posicionais e das saidas transistor e devolve copias delas; a que nunca foi guardada responde
-// com aviso de falha.
+// dos motores posicionais (tambem as que lhe mandam configurar) e das saidas transistor e devolve copias delas;
+// a que nunca foi guardada responde com aviso de falha.
 using System.Collections.Concurrent;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloBasico.SaidasTransistor;
@@ -24,6 +24,11 @@ public sealed partial class ServidorCadastro
     [
         bus.RegisterHandler<ObterControladorMotorPosicionalTeorico, Result<ControladorMotorPosicionalTeorico, AvisosControladorMotorPosicionalTeorico>>((m, _) =>
             Task.FromResult(Teorico(teoricosPosicionais, m.Componente, AvisosControladorMotorPosicionalTeorico.NaoEncontrado))),
+        bus.RegisterHandler<ConfigurarControladorMotorPosicionalTeorico, AvisosControladorMotorPosicionalTeorico>((m, _) =>
+        {
+            GuardarTeorico(new ControladorMotorPosicionalTeorico { Identidade = m.Componente, Configuracao = m.Configuracao });
+            return Task.FromResult(AvisosControladorMotorPosicionalTeorico.Nenhum);
+        }),
         bus.RegisterHandler<ObterSaidaTransistorTeorica, Result<SaidaTransistorTeorica, AvisosSaidaTransistorTeorica>>((m, _) =>
             Task.FromResult(Teorico(saidasTeoricas, m.Componente, AvisosSaidaTransistorTeorica.NaoEncontrada))),
     ];
