@@ -144,5 +144,5 @@ namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequenc
 {
     /// <summary> Grava a configuracao no lugar do motor; EletronicaDesconectada: gravada, mas o motor do lugar nao responde. </summary>
     public sealed record ConfigurarControladorMotorPosicionalTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Componente,
-        ConfiguracaoControladorMotorPosicional Configuracao) : IMensagem<AvisosControladorMotorPosicionalTeorico>;
+        ConfiguracaoControladorMotorPosicional Configuracao, object? Extra = null) : IMensagem<AvisosControladorMotorPosicionalTeorico>;
 }
