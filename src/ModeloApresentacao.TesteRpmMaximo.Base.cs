@@ -181,7 +181,8 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
     protected override async Task OnRunStarting(IdentidadeTipoControladorFertil input)
     {
         await base.OnRunStarting(input);
-        
+        if (ModeloControlador is null) return;
+
         identidadeControlador = input;
 
         disposable.AddRange(RegistrarEventosMotor());

@@ -563,6 +563,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
     protected override async Task OnRunStarting(IdentidadeTipoControladorFertil input)
     {
         await base.OnRunStarting(input).WithSync();
+        if (this.ModeloControlador is null) return;
 
         this.IdentidadeTipoControlador = input;
         // Without sections, the screen leaves early. CarregaSecoes reads Secoes[0] and would have

@@ -166,3 +166,23 @@ public sealed class TesteVolumeVariosMotoresTeste
         Assert.Equal(1, popups[0]);
     }
 }
+
+public class TestesSemSessaoTeste
+{
+    [Fact]
+    public async Task SemSessaoDoDispositivo_AsTelasDeRpmEVolumeAvisamEVoltamSemFalhar()
+    {
+        var bus = new Framework.Aplicacao.Messaging.Bus();
+        using var cadastro = new StandIns.ServidorCadastro(bus);
+        var (dialogo, nav) = (new DialogoTeste(), new NavigationController());
+        ModeloApresentacaoControladorFertilIdentidade[] telas =
+            [new ModeloApresentacaoTesteRpmMaximoHidraulico(bus, dialogo, new(), nav), new ModeloApresentacaoTesteRpmMaximoPosicional(bus, dialogo, new(), nav),
+             new ModeloApresentacaoTesteVolumeHidraulico(bus, dialogo, new(), nav), new ModeloApresentacaoTesteVolumePosicional(bus, dialogo, new(), nav)];
+
+        foreach (var (tela, i) in telas.Select((t, i) => (t, i)))
+            await nav.PushAsync<IdentidadeTipoControladorFertil, Solribex.Void>(tela, i % 2 == 0 ? Produto1Hidraulico : Produto1Posicional);
+
+        Assert.All(telas, t => Assert.True(t.Completion.IsCompleted));
+        Assert.Equal(4, dialogo.Mensagens.Count(x => x.Mensagem == "Aviso: 'SessaoNaoIniciada'."));
+    }
+}
