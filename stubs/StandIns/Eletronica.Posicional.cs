@@ -4,7 +4,6 @@
 // voltas e a potencia de saida (rpm / maximo, em %). Um comando com voltas para ao fim delas. Motor
 // desconhecido ou desligado: aviso de falha.
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
@@ -23,8 +22,7 @@ public sealed partial class Eletronica
         public readonly float RpmMaximo = rpmMaximo;
         public readonly float[] Leituras = new float[4];
         public int Leitura;
-        public double Voltas, Fim = double.MaxValue;
-        public long Ultimo = Stopwatch.GetTimestamp();
+        public readonly Giro Giro = new();
     }
 
     public void AdicionarMotorPosicional(IdentidadeComponente identidade, float rpmMaximo) => posicionais[identidade] = new(identidade, rpmMaximo);
@@ -72,7 +70,7 @@ public sealed partial class Eletronica
         {
             Avancar(motor);
             motor.Dados.Comando = m.Comando;
-            motor.Fim = m.Comando.Voltas > 0 ? motor.Voltas + m.Comando.Voltas : double.MaxValue;
+            motor.Giro.Comandar(m.Comando.Voltas);
             status = Ler(motor, Math.Min(m.Comando.Rotacao, motor.Dados.Configuracao?.RpmSetPointMax is > 0 and var limite ? Math.Min(limite, motor.RpmMaximo) : motor.RpmMaximo));
         }
 
@@ -82,19 +80,12 @@ public sealed partial class Eletronica
     }
 
     /// <summary> Soma as voltas desde o ultimo passo e faz uma leitura; chegado ao fim do comando, o motor para. </summary>
-    private static void Avancar(MotorPosicional motor)
-    {
-        long agora = Stopwatch.GetTimestamp();
-        float rpm = motor.Dados.Status.RotacoesPorMinuto;
-        motor.Voltas = Math.Min(motor.Fim, motor.Voltas + (rpm / 60 * Stopwatch.GetElapsedTime(motor.Ultimo, agora).TotalSeconds));
-        motor.Ultimo = agora;
-        Ler(motor, motor.Voltas >= motor.Fim ? 0 : rpm);
-    }
+    private static void Avancar(MotorPosicional motor) => Ler(motor, motor.Giro.Avancar(motor.Dados.Status.RotacoesPorMinuto));
 
     private static StatusControladorMotorPosicional Ler(MotorPosicional motor, float rpm)
     {
         motor.Leituras[motor.Leitura++ % motor.Leituras.Length] = rpm;
-        return motor.Dados.Status = new(rpm, motor.Leituras.Average(), (uint)motor.Voltas, rpm / motor.RpmMaximo * 100);
+        return motor.Dados.Status = new(rpm, motor.Leituras.Average(), (uint)motor.Giro.Voltas, rpm / motor.RpmMaximo * 100);
     }
 
     /// <summary> Passo do relogio: publica o estado dos motores a rodar (ate a rotacao filtrada chegar a zero). </summary>

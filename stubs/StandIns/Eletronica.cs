@@ -37,8 +37,27 @@ public sealed partial class Eletronica : IDisposable
     {
         public readonly ControladorMotor Dados = new(identidade);
         public readonly float RpmMaximo = rpmMaximo;
-        public double Voltas, Fim = double.MaxValue;
-        public long Ultimo = Stopwatch.GetTimestamp();
+        public readonly Giro Giro = new();
+    }
+
+    /// <summary> Voltas de um motor, somadas com rpm x tempo; um comando com voltas fixa o fim, onde o motor para. </summary>
+    private sealed class Giro
+    {
+        private double fim = double.MaxValue;
+        private long ultimo = Stopwatch.GetTimestamp();
+
+        public double Voltas { get; private set; }
+
+        /// <summary> Soma as voltas desde o ultimo passo a esta rotacao; devolve a rotacao lida (0 chegado ao fim). </summary>
+        public float Avancar(float rpm)
+        {
+            long agora = Stopwatch.GetTimestamp();
+            Voltas = Math.Min(fim, Voltas + (rpm / 60 * Stopwatch.GetElapsedTime(ultimo, agora).TotalSeconds));
+            ultimo = agora;
+            return Voltas >= fim ? 0 : rpm;
+        }
+
+        public void Comandar(uint voltas) => fim = voltas > 0 ? Voltas + voltas : double.MaxValue;
     }
 
     public Eletronica(Bus bus, IdentidadeMicrocontrolador microcontrolador)
@@ -120,7 +139,7 @@ public sealed partial class Eletronica : IDisposable
         {
             Avancar(motor);
             motor.Dados.Comando = m.Comando;
-            motor.Fim = m.Comando.Voltas > 0 ? motor.Voltas + m.Comando.Voltas : double.MaxValue;
+            motor.Giro.Comandar(m.Comando.Voltas);
             float rpm = Math.Min(m.Comando.Rotacao, motor.RpmMaximo);
             status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = rpm, RotacoesPorMinutoFiltrado = rpm };
         }
@@ -133,12 +152,8 @@ public sealed partial class Eletronica : IDisposable
     /// <summary> Soma as voltas desde o ultimo passo; chegado ao fim do comando, o motor para. </summary>
     private static void Avancar(Motor motor)
     {
-        long agora = Stopwatch.GetTimestamp();
-        float rpm = motor.Dados.Status.RotacoesPorMinuto;
-        motor.Voltas = Math.Min(motor.Fim, motor.Voltas + (rpm / 60 * Stopwatch.GetElapsedTime(motor.Ultimo, agora).TotalSeconds));
-        motor.Ultimo = agora;
-        float lida = motor.Voltas >= motor.Fim ? 0 : rpm;
-        motor.Dados.Status = new(lida, (uint)motor.Voltas, new StatusSaidaTransistor()) { RotacoesPorMinutoFiltrado = lida };
+        float lida = motor.Giro.Avancar(motor.Dados.Status.RotacoesPorMinuto);
+        motor.Dados.Status = new(lida, (uint)motor.Giro.Voltas, new StatusSaidaTransistor()) { RotacoesPorMinutoFiltrado = lida };
     }
 
     private void Rodar()
