@@ -15,7 +15,7 @@ using Solribex.Mathematics.Model.Dimensions;
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados
 {
     /// <summary> Configuracao de um controlador de motor hidraulico; new() tem tudo a zero. </summary>
-    public sealed class ConfiguracaoControladorMotor : INotifyPropertyChanged
+    public sealed class ConfiguracaoControladorMotor : ConfiguracaoMotor<ConfiguracaoControladorMotor>
     {
         public ConfiguracaoControladorMotor()
         {
@@ -28,8 +28,6 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
             (PulsosPorVolta, PotenciaMinima, PotenciaMaxima, PotenciaInicial, IncrementoMaximo, ZonaMorta, Proporcional, Integral, Derivativa, DitherPotencia,
                 DitherHz, FilterF, FilterK, RpmMinimo) = (pulsosPorVolta, potenciaMinima, potenciaMaxima, potenciaInicial, incrementoMaximo, zonaMorta,
                 proporcional, integral, derivativa, ditherPotencia, ditherHz, filterF, filterK, rpmMinimo);
-
-        public event PropertyChangedEventHandler? PropertyChanged;
 
         public float PulsosPorVolta { get; set => Definir(ref field, value); }
         public Percent PotenciaMinima { get; set => Definir(ref field, value); }
@@ -46,25 +44,37 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
         public float FilterK { get; set => Definir(ref field, value); }
         public float RpmMinimo { get; set => Definir(ref field, value); }
 
-        private object Valores => (PulsosPorVolta, PotenciaMinima, PotenciaMaxima, PotenciaInicial, IncrementoMaximo, ZonaMorta, Proporcional, Integral,
-            Derivativa, DitherPotencia, DitherHz, FilterF, FilterK, RpmMinimo);
+        protected override object Valores => (PulsosPorVolta, PotenciaMinima, PotenciaMaxima, PotenciaInicial, IncrementoMaximo, ZonaMorta, Proporcional,
+            Integral, Derivativa, DitherPotencia, DitherHz, FilterF, FilterK, RpmMinimo);
+    }
 
-        public static bool operator ==(ConfiguracaoControladorMotor? a, ConfiguracaoControladorMotor? b) => Equals(a, b);
+    /// <summary>
+    /// Base das configuracoes de motor: igualdade pelos Valores, PropertyChanged so quando um valor muda de
+    /// facto (Definir) e Clone sem assinantes.
+    /// </summary>
+    public abstract class ConfiguracaoMotor<TConfiguracao> : INotifyPropertyChanged where TConfiguracao : ConfiguracaoMotor<TConfiguracao>
+    {
+        public event PropertyChangedEventHandler? PropertyChanged;
 
-        public static bool operator !=(ConfiguracaoControladorMotor? a, ConfiguracaoControladorMotor? b) => !Equals(a, b);
+        /// <summary> Todos os valores da configuracao, num tuplo. </summary>
+        protected abstract object Valores { get; }
 
-        public ConfiguracaoControladorMotor Clone()
+        public static bool operator ==(ConfiguracaoMotor<TConfiguracao>? a, ConfiguracaoMotor<TConfiguracao>? b) => Equals(a, b);
+
+        public static bool operator !=(ConfiguracaoMotor<TConfiguracao>? a, ConfiguracaoMotor<TConfiguracao>? b) => !Equals(a, b);
+
+        public TConfiguracao Clone()
         {
-            var copia = (ConfiguracaoControladorMotor)MemberwiseClone();
+            var copia = (ConfiguracaoMotor<TConfiguracao>)MemberwiseClone();
             copia.PropertyChanged = null;
-            return copia;
+            return (TConfiguracao)copia;
         }
 
-        public override bool Equals(object? obj) => obj is ConfiguracaoControladorMotor c && Valores.Equals(c.Valores);
+        public override bool Equals(object? obj) => obj is TConfiguracao c && Valores.Equals(c.Valores);
 
         public override int GetHashCode() => Valores.GetHashCode();
 
-        private void Definir<T>(ref T campo, T valor, [CallerMemberName] string? nome = null)
+        protected void Definir<T>(ref T campo, T valor, [CallerMemberName] string? nome = null)
         {
             if (EqualityComparer<T>.Default.Equals(campo, valor))
                 return;
@@ -77,10 +87,8 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados
 {
     /// <summary> Configuracao de um controlador de motor posicional; new() tem tudo a zero e false. </summary>
-    public sealed class ConfiguracaoControladorMotorPosicional : INotifyPropertyChanged
+    public sealed class ConfiguracaoControladorMotorPosicional : ConfiguracaoMotor<ConfiguracaoControladorMotorPosicional>
     {
-        public event PropertyChangedEventHandler? PropertyChanged;
-
         public float RpmSetPointMax { get; set => Definir(ref field, value); }
         public float RpmSetPointMin { get; set => Definir(ref field, value); }
         public int RpmSetPointMeanSamples { get; set => Definir(ref field, value); }
@@ -104,32 +112,9 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
         public float AddaDelta { get; set => Definir(ref field, value); }
         public float PulsosPorVolta { get; set => Definir(ref field, value); }
 
-        private object Valores => (RpmSetPointMax, RpmSetPointMin, RpmSetPointMeanSamples, DutyMax, DutyMin, DutyInit, DeltaDutyMax, Proporcional, IntegralR,
+        protected override object Valores => (RpmSetPointMax, RpmSetPointMin, RpmSetPointMeanSamples, DutyMax, DutyMin, DutyInit, DeltaDutyMax, Proporcional, IntegralR,
             IntegralF, DerivativaR, DerivativaF, EnableLpf1, EnableLpf2, CutOffFreq1, CutOffFreq2, SfsSamples, SfsRpmThreshold, AddaEnable, AddaSamples,
             AddaDelta, PulsosPorVolta);
-
-        public static bool operator ==(ConfiguracaoControladorMotorPosicional? a, ConfiguracaoControladorMotorPosicional? b) => Equals(a, b);
-
-        public static bool operator !=(ConfiguracaoControladorMotorPosicional? a, ConfiguracaoControladorMotorPosicional? b) => !Equals(a, b);
-
-        public ConfiguracaoControladorMotorPosicional Clone()
-        {
-            var copia = (ConfiguracaoControladorMotorPosicional)MemberwiseClone();
-            copia.PropertyChanged = null;
-            return copia;
-        }
-
-        public override bool Equals(object? obj) => obj is ConfiguracaoControladorMotorPosicional c && Valores.Equals(c.Valores);
-
-        public override int GetHashCode() => Valores.GetHashCode();
-
-        private void Definir<T>(ref T campo, T valor, [CallerMemberName] string? nome = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(campo, valor))
-                return;
-            campo = valor;
-            PropertyChanged?.Invoke(this, new(nome));
-        }
     }
 }
 
