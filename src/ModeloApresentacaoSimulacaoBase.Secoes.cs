@@ -21,7 +21,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase
             {
                 1 => (componentes.ComponenteTeorico0, parametros.CalibracaoP1, ModeloControlador.ParametrosEditaveis.CalibracaoP1),
                 2 => (componentes.ComponenteTeorico2, parametros.CalibracaoP2, ModeloControlador.ParametrosEditaveis.CalibracaoP2),
-                _ => (componentes.ComponenteTeorico4, parametros.CalibracaoP3, ModeloControlador.Parametros.CalibracaoP3),
+                _ => (componentes.ComponenteTeorico4, parametros.CalibracaoP3, ModeloControlador.ParametrosEditaveis.CalibracaoP3),
             };
             var id = lugar.IdentidadeComponente;
             var limites = ModeloControlador.Secoes.FirstOrDefault(x => x.Id.Componente == id);
