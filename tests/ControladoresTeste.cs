@@ -149,6 +149,34 @@ public sealed class ControladoresTeste
         Assert.Equal([maquina.Sensor, maquina.Motores[0], .. maquina.Saidas], lugares.Select(l => l.IdentidadeComponente));
     }
 
+    /// <summary>
+    /// Rpm teorico de cada secao aberta = dose * 7.2 / 3.6 * 60 * largura / (0.05 * 10000): 180 e 360, media 270. Motor
+    /// parado com dose 0 nao alarma; com a media acima do RpmMotorTrabalhando alarma, e os motores girando encerram.
+    /// </summary>
+    [Fact]
+    public async Task MotorParadoComRpmTeoricoAcimaDoDeTrabalhoRegistaEGirarEncerra()
+    {
+        using var maquina = new Maquina([5, 10]);
+        var controlador = await Carregar(maquina, Produto1Hidraulico);
+        foreach (var secao in controlador.ParametrosSecaoEditavel)
+            secao.CalibracaoP1 = 0.05f;
+        await controlador.Inicializar();
+        controlador.Parametros.RpmMotorTrabalhando = 50;
+        controlador.TrocarComando(0);
+        await controlador.AlterarStatus(true);
+        await maquina.Posicionar(-47, -22, 7.2f, 0);
+        IEnumerable<bool> Alarme() => maquina.Cadastro.Alarmes.Where(a => a.Apontamento.Identidade.IdentidadeAlarme == FabricaIdentidadeAlarmeFertil.MotorParado).Select(a => a.Aberto);
+        await Task.Delay(300);
+        Assert.Empty(Alarme());
+
+        controlador.TrocarComando(150);
+        await Maquina.Esperar(() => Math.Abs(controlador.SensoresEditavel.RpmTeoricoP1.Valor - 270) < 0.01 && Alarme().SequenceEqual([true]));
+
+        foreach (var motor in maquina.Motores)
+            await maquina.Comandar(motor, 270);
+        await Maquina.Esperar(() => Alarme().SequenceEqual([false]));
+    }
+
     /// <summary> faltando: -1 nenhum; 0 o sensor; 1 e 2 os botoes; 3 a ponte H e 4 o botao da segunda secao. </summary>
     [Theory]
     [InlineData(-1, true)]

@@ -263,18 +263,21 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                 SensoresMediaSecoes.DoseRealP1.Atualizar(SensoresSecaoEditavel[i].DoseRealP1!.Value);
                 SensoresMediaSecoes.ErroDaDoseP1.Atualizar(SensoresSecaoEditavel[i].ErroDaDoseP1!.Value);
                 SensoresMediaSecoes.RpmRealP1.Atualizar(SensoresSecaoEditavel[i].RpmRealP1!.Value);
+                SensoresMediaSecoes.RpmTeoricoP1.Atualizar(RpmTeoricoP1((byte)i));
                 SensoresMediaSecoes.SensorAduboP1.Atualizar(SensoresSecaoEditavel[i].SensorAduboP1!.Value);
 
                 SensoresMediaSecoes.DoseTeoricaP2.Atualizar(SensoresSecaoEditavel[i].DoseTeoricaP2!.Value);
                 SensoresMediaSecoes.DoseRealP2.Atualizar(SensoresSecaoEditavel[i].DoseRealP2!.Value);
                 SensoresMediaSecoes.ErroDaDoseP2.Atualizar(SensoresSecaoEditavel[i].ErroDaDoseP2!.Value);
                 SensoresMediaSecoes.RpmRealP2.Atualizar(SensoresSecaoEditavel[i].RpmRealP2!.Value);
+                SensoresMediaSecoes.RpmTeoricoP2.Atualizar(RpmTeoricoP2((byte)i));
                 SensoresMediaSecoes.SensorAduboP2.Atualizar(SensoresSecaoEditavel[i].SensorAduboP2!.Value);
 
                 SensoresMediaSecoes.DoseTeoricaP3.Atualizar(SensoresSecaoEditavel[i].DoseTeoricaP3!.Value);
                 SensoresMediaSecoes.DoseRealP3.Atualizar(SensoresSecaoEditavel[i].DoseRealP3!.Value);
                 SensoresMediaSecoes.ErroDaDoseP3.Atualizar(SensoresSecaoEditavel[i].ErroDaDoseP3!.Value);
                 SensoresMediaSecoes.RpmRealP3.Atualizar(SensoresSecaoEditavel[i].RpmRealP3!.Value);
+                SensoresMediaSecoes.RpmTeoricoP3.Atualizar(RpmTeoricoP3((byte)i));
                 SensoresMediaSecoes.SensorAduboP3.Atualizar(SensoresSecaoEditavel[i].SensorAduboP3!.Value);
 
                 SensoresMediaSecoes.SensorProfundidade.Atualizar(SensoresSecaoEditavel[i].SensorProfundidade!.Value);
@@ -287,18 +290,21 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
         SensoresEditavel.DoseRealP1.Atualizar(SensoresMediaSecoes.DoseRealP1.Media, StatusControladorEditavel.Status);
         SensoresEditavel.ErroDaDoseP1.Atualizar(SensoresMediaSecoes.ErroDaDoseP1.Media, StatusControladorEditavel.Status);
         SensoresEditavel.RpmRealP1.Atualizar(SensoresMediaSecoes.RpmRealP1.Media, StatusControladorEditavel.Status);
+        SensoresEditavel.RpmTeoricoP1.Atualizar(SensoresMediaSecoes.RpmTeoricoP1.Media, StatusControladorEditavel.Status);
         SensoresEditavel.SensorAduboP1.Atualizar(SensoresMediaSecoes.SensorAduboP1.Media, StatusControladorEditavel.Status);
 
         SensoresEditavel.DoseTeoricaP2.Atualizar(SensoresMediaSecoes.DoseTeoricaP2.Media, StatusControladorEditavel.Status);
         SensoresEditavel.DoseRealP2.Atualizar(SensoresMediaSecoes.DoseRealP2.Media, StatusControladorEditavel.Status);
         SensoresEditavel.ErroDaDoseP2.Atualizar(SensoresMediaSecoes.ErroDaDoseP2.Media, StatusControladorEditavel.Status);
         SensoresEditavel.RpmRealP2.Atualizar(SensoresMediaSecoes.RpmRealP2.Media, StatusControladorEditavel.Status);
+        SensoresEditavel.RpmTeoricoP2.Atualizar(SensoresMediaSecoes.RpmTeoricoP2.Media, StatusControladorEditavel.Status);
         SensoresEditavel.SensorAduboP2.Atualizar(SensoresMediaSecoes.SensorAduboP2.Media, StatusControladorEditavel.Status);
 
         SensoresEditavel.DoseTeoricaP3.Atualizar(SensoresMediaSecoes.DoseTeoricaP3.Media, StatusControladorEditavel.Status);
         SensoresEditavel.DoseRealP3.Atualizar(SensoresMediaSecoes.DoseRealP3.Media, StatusControladorEditavel.Status);
         SensoresEditavel.ErroDaDoseP3.Atualizar(SensoresMediaSecoes.ErroDaDoseP3.Media, StatusControladorEditavel.Status);
         SensoresEditavel.RpmRealP3.Atualizar(SensoresMediaSecoes.RpmRealP3.Media, StatusControladorEditavel.Status);
+        SensoresEditavel.RpmTeoricoP3.Atualizar(SensoresMediaSecoes.RpmTeoricoP3.Media, StatusControladorEditavel.Status);
         SensoresEditavel.SensorAduboP3.Atualizar(SensoresMediaSecoes.SensorAduboP3.Media, StatusControladorEditavel.Status);
 
         SensoresEditavel.SensorProfundidade.Atualizar(SensoresMediaSecoes.SensorProfundidade.Media, StatusControladorEditavel.Status);
