@@ -762,11 +762,11 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
     private async Task FuncaoExibirTabelaCalibracao()
     {
-        // A product that is not loaded is sent as dose 0.
+        // A product that is not loaded is sent as a null dose, so the table does not list it.
         var input = new EntradaTabelaCalibracao(ModeloControlador!.Identidade,
                                                 Produto1?.DoseTeorica ?? 0f,
-                                                Produto2?.DoseTeorica ?? 0f,
-                                                Produto3?.DoseTeorica ?? 0f);
+                                                Produto2?.DoseTeorica,
+                                                Produto3?.DoseTeorica);
 
         await navigationController.PushAsync<ModeloApresentacaoTabelaCalibracao, EntradaTabelaCalibracao>(fabricaTabela.Create(), input);
     }

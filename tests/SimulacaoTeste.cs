@@ -117,6 +117,37 @@ public sealed class SimulacaoTeste : IDisposable
         Assert.Equal(150, tabela.DoseTeoricaMin);
     }
 
+    [Theory]
+    [InlineData(Produto2Hidraulico, 2)]
+    [InlineData(Produto1Hidraulico, 1)]
+    public async Task TabelaDeCalibracao_ListaSoOsProdutosDoTipoComAsSuasDoses(IdentidadeTipoControladorFertil tipo, int produtos)
+    {
+        var tela = await Abrir(tipo, ajustar: c => c.TrocarComando(200, 150));
+
+        await Executar(tela.ComandoTabelaCalibracao);
+
+        Assert.Equal(new[] { "Produto 1", "Produto 2" }.Take(produtos), tabela!.Produtos);
+        Assert.Equal(200, tabela.DoseTeoricaMin);
+        tabela.ProdutoSelecionado = tabela.Produtos[^1];
+        Assert.Equal(produtos == 2 ? 150 : 200, tabela.DoseTeoricaMin);
+    }
+
+    [Fact]
+    public async Task SemMetas_ErroAte5PorCentoFicaVerdeEAte10Amarelo()
+    {
+        var tela = await Abrir(Produto1Hidraulico);
+        var produto = tela.Produto1!;
+        await Executar(tela.ComandoAlterarStatusTodasSecoes);
+        await Rodando(240, 240);
+
+        await maquina.Comandar(maquina.Motores[1], 220);
+        await Aplicado(produto, 191.67f);
+        Assert.Equal(CorStatus.Verde, produto.StatusDose);
+        await maquina.Comandar(maquina.Motores[1], 200);
+        await Aplicado(produto, 183.33f);
+        Assert.Equal(CorStatus.Amarelo, produto.StatusDose);
+    }
+
     [Fact]
     public async Task Voltar_ParaTodosOsMotores()
     {

@@ -157,12 +157,12 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFe
 
     public sealed class MetasSensorFertil
     {
-        public MetaSensor? DoseTeoricaP1 { get; set; } = new();
-        public MetaSensor? DoseTeoricaP2 { get; set; } = new();
-        public MetaSensor? DoseTeoricaP3 { get; set; } = new();
-        public MetaSensor? ErroDaDoseP1 { get; set; } = new();
-        public MetaSensor? ErroDaDoseP2 { get; set; } = new();
-        public MetaSensor? ErroDaDoseP3 { get; set; } = new();
+        public MetaSensor? DoseTeoricaP1 { get; set; }
+        public MetaSensor? DoseTeoricaP2 { get; set; }
+        public MetaSensor? DoseTeoricaP3 { get; set; }
+        public MetaSensor? ErroDaDoseP1 { get; set; }
+        public MetaSensor? ErroDaDoseP2 { get; set; }
+        public MetaSensor? ErroDaDoseP3 { get; set; }
         public MetaSensor RpmRealP1 { get; set; } = new();
         public MetaSensor RpmRealP2 { get; set; } = new();
         public MetaSensor RpmRealP3 { get; set; } = new();

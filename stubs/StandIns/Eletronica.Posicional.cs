@@ -23,6 +23,7 @@ public sealed partial class Eletronica
         public readonly float[] Leituras = new float[4];
         public int Leitura;
         public readonly Giro Giro = new();
+        public readonly SemaphoreSlim Ordem = new(1, 1);
     }
 
     public void AdicionarMotorPosicional(IdentidadeComponente identidade, float rpmMaximo) => posicionais[identidade] = new(identidade, rpmMaximo);
@@ -66,6 +67,7 @@ public sealed partial class Eletronica
         if (PosicionalLigado(m.Componente) is not { } motor)
             return AvisosControladorMotorPosicional.MotorPosicionalNaoConectado;
         StatusControladorMotorPosicional status;
+        await motor.Ordem.WaitAsync().ConfigureAwait(false);
         lock (motor)
         {
             Avancar(motor);
@@ -74,8 +76,15 @@ public sealed partial class Eletronica
             status = Ler(motor, Math.Min(m.Comando.Rotacao, motor.Dados.Configuracao?.RpmSetPointMax is > 0 and var limite ? Math.Min(limite, motor.RpmMaximo) : motor.RpmMaximo));
         }
 
-        await bus.Publish(new ComandoControladorMotorPosicionalAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
-        await bus.Publish(new StatusControladorMotorPosicionalAlterado(m.Componente, status), ct).ConfigureAwait(false);
+        try
+        {
+            await bus.Publish(new ComandoControladorMotorPosicionalAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
+            await bus.Publish(new StatusControladorMotorPosicionalAlterado(m.Componente, status), ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            motor.Ordem.Release();
+        }
         return AvisosControladorMotorPosicional.Nenhum;
     }
 
@@ -93,6 +102,9 @@ public sealed partial class Eletronica
     {
         foreach (var motor in posicionais.Values.Where(m => m.Dados.Status.RotacoesPorMinutoFiltrado > 0 && !desligados.ContainsKey(m.Dados.Identidade)))
         {
+            // Motor ocupado por um comando: o seu estado sai no proximo passo, depois do do comando.
+            if (!motor.Ordem.Wait(0))
+                continue;
             StatusControladorMotorPosicional status;
             lock (motor)
             {
@@ -100,7 +112,14 @@ public sealed partial class Eletronica
                 status = motor.Dados.Status;
             }
 
-            bus.Publish(new StatusControladorMotorPosicionalAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+            try
+            {
+                bus.Publish(new StatusControladorMotorPosicionalAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                motor.Ordem.Release();
+            }
         }
     }
 }

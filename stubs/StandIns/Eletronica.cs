@@ -38,6 +38,7 @@ public sealed partial class Eletronica : IDisposable
         public readonly ControladorMotor Dados = new(identidade);
         public readonly float RpmMaximo = rpmMaximo;
         public readonly Giro Giro = new();
+        public readonly SemaphoreSlim Ordem = new(1, 1);
     }
 
     /// <summary> Voltas de um motor, somadas com rpm x tempo; um comando com voltas fixa o fim, onde o motor para. </summary>
@@ -135,6 +136,7 @@ public sealed partial class Eletronica : IDisposable
         if (MotorLigado(m.Componente) is not { } motor)
             return AvisosControladorMotor.MotorHidraulicoNaoConectado;
         StatusControladorMotor status;
+        await motor.Ordem.WaitAsync().ConfigureAwait(false);
         lock (motor)
         {
             Avancar(motor);
@@ -144,8 +146,15 @@ public sealed partial class Eletronica : IDisposable
             status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = rpm, RotacoesPorMinutoFiltrado = rpm };
         }
 
-        await bus.Publish(new ComandoControladorMotorAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
-        await bus.Publish(new StatusControladorMotorAlterado(m.Componente, status), ct).ConfigureAwait(false);
+        try
+        {
+            await bus.Publish(new ComandoControladorMotorAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
+            await bus.Publish(new StatusControladorMotorAlterado(m.Componente, status), ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            motor.Ordem.Release();
+        }
         return AvisosControladorMotor.Nenhum;
     }
 
@@ -164,6 +173,9 @@ public sealed partial class Eletronica : IDisposable
         {
             foreach (var motor in motores.Values.Where(m => m.Dados.Status.RotacoesPorMinuto > 0 && !desligados.ContainsKey(m.Dados.Identidade)))
             {
+                // Motor ocupado por um comando: o seu estado sai no proximo passo, depois do do comando.
+                if (!motor.Ordem.Wait(0))
+                    continue;
                 StatusControladorMotor status;
                 lock (motor)
                 {
@@ -171,7 +183,14 @@ public sealed partial class Eletronica : IDisposable
                     status = motor.Dados.Status;
                 }
 
-                bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+                try
+                {
+                    bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+                }
+                finally
+                {
+                    motor.Ordem.Release();
+                }
             }
 
             RodarPosicionais();
