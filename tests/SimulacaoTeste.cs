@@ -104,29 +104,17 @@ public sealed class SimulacaoTeste : IDisposable
         await Rodando(223, 223);
     }
 
-    [Fact]
-    public async Task TabelaDeCalibracao_AbreComOTipoEAsDoses()
-    {
-        var tela = await Abrir(Produto2Hidraulico, ajustar: c => c.TrocarComando(200, 150));
-
-        await Executar(tela.ComandoTabelaCalibracao);
-
-        Assert.Equal(Produto2Hidraulico, tabela!.ModeloControlador!.Identidade);
-        Assert.Equal(200, tabela.DoseTeoricaMin);
-        tabela.ProdutoSelecionado = tabela.Produtos[1];
-        Assert.Equal(150, tabela.DoseTeoricaMin);
-    }
-
     [Theory]
     [InlineData(Produto2Hidraulico, 2)]
     [InlineData(Produto1Hidraulico, 1)]
-    public async Task TabelaDeCalibracao_ListaSoOsProdutosDoTipoComAsSuasDoses(IdentidadeTipoControladorFertil tipo, int produtos)
+    public async Task TabelaDeCalibracao_AbreComOTipoESoOsSeusProdutosEDoses(IdentidadeTipoControladorFertil tipo, int produtos)
     {
         var tela = await Abrir(tipo, ajustar: c => c.TrocarComando(200, 150));
 
         await Executar(tela.ComandoTabelaCalibracao);
 
         Assert.Equal(new[] { "Produto 1", "Produto 2" }.Take(produtos), tabela!.Produtos);
+        Assert.Equal(tipo, tabela.ModeloControlador!.Identidade);
         Assert.Equal(200, tabela.DoseTeoricaMin);
         tabela.ProdutoSelecionado = tabela.Produtos[^1];
         Assert.Equal(produtos == 2 ? 150 : 200, tabela.DoseTeoricaMin);
