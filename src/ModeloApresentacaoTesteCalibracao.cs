@@ -530,9 +530,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             if (secoes.Count > 1) ItensComboSecoes.Add(StringsFertil.TodasAsSecoes);
             foreach (string secao in secoes) ItensComboSecoes.Add(secao);
 
-            // Indexing [0] requires at least one section and one product. With no sections, or a
-            // controller type that maps to 0 products, both combos stay empty and these lines
-            // throw.
+            // With no sections, or a controller type that maps to 0 products, both combos stay
+            // empty and nothing is selected, so OnRunStarting reaches its unsupported-type branch.
+            if (ItensComboSecoes.Count == 0 || ItensComboProdutos.Count == 0) return;
             SecaoSelecionada = ItensComboSecoes[0];
             ProdutoSelecionado = ItensComboProdutos[0];
         }

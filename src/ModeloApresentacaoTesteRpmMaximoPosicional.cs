@@ -136,7 +136,11 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // Rounded to two decimals before sending, for example 1234.567 becomes 1234.57.
             // SalvarControladorEspecifico applies the same rounding.
             configuracao.ConfiguracaoMotorPosicional.RpmSetPointMax = MathF.Round(rpmSetPointMax, 2);
-            return await SalvarConfiguracaoMotor(secao, configuracao.ConfiguracaoMotorPosicional);
+            // A motor that does not take the configuration marks the section without communication,
+            // as the hydraulic screen does.
+            var configurou = await SalvarConfiguracaoMotor(secao, configuracao.ConfiguracaoMotorPosicional);
+            secao.SemComunicacao = secao.SemComunicacao || !configurou;
+            return configurou;
         }
         protected override async Task<bool> EnviarComandoControlador(DadosRpmMaximoSecao secao, float rpm)
         {
@@ -194,7 +198,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         }
         protected override async Task<bool> SalvarControladorEspecifico()
         {
-            foreach (var configuracao in this.configuracoesMotores.Where(c => c.RpmSetPointMaxFoiAlterado))
+            // A section whose test concluded is saved even when a restore put its set point back.
+            foreach (var configuracao in this.configuracoesMotores.Where(c => c.RpmSetPointMaxFoiAlterado || c.DadosRpmMaximoSecao.TesteConcluido))
             {
                 if (configuracao.ConfiguracaoMotorPosicional is null)
                 {

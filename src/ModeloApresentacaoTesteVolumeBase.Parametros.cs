@@ -12,7 +12,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
 
     /// <summary>
     ///     Guarda os índices do combobox, toma a rotação de calibração do produto como rotação do teste e monta os
-    ///     motores da opção selecionada.
+    ///     motores da opção selecionada (nenhum sem seleção).
     /// </summary>
     private void AtualizarParametrosDeTeste()
     {
@@ -27,7 +27,10 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
             _ => this.ModeloControlador!.Parametros.RpmCalibracaoP3 ?? 100f,
         };
 
-        if (this.TodasSecoesSelecionadas)
+        // Seleção limpa (o combobox a limpa quando a lista muda): nenhum motor a testar.
+        if (produto < 0 || secao < 0)
+            this.StatusPorMotor = [];
+        else if (this.TodasSecoesSelecionadas)
             this.AtualizarTodasSecoes(produto);
         else
             this.AtualizarSecaoAtual(produto, this.Secoes.Contains(StringsFertil.Todas) ? secao - 1 : secao);

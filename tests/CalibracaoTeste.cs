@@ -253,6 +253,14 @@ public sealed class CalibracaoTeste : IDisposable
     }
 
     [Fact]
+    public async Task TelaAntiga_IsobusAvisaTipoInvalidoEVolta()
+    {
+        var (_, _, tela, dialogo) = await Abrir(Isobus, Antiga);
+        Assert.Equal(StringsFertil.TipoDeControladorInvalidoParaTesteDeCalibracao, Assert.Single(dialogo.Mensagens).Mensagem);
+        Assert.True(tela.Completion.IsCompleted);
+    }
+
+    [Fact]
     public async Task TelaAntiga_TodasAsSecoesRateiaOPeso()
     {
         var (maquina, controlador, tela, _) = await Abrir(Produto1Posicional, Antiga);

@@ -131,6 +131,20 @@ public sealed class TesteVolumeTeste
         tela.SecaoSelecionada = tela.Secoes[2];
         Assert.Equal(0f, tela.TempoCalibracao);
     }
+
+    [Fact]
+    public async Task SelecaoDeSecaoLimpa_IniciarAvisaNenhumMotorSelecionado()
+    {
+        using var m = new Maquina([5, 5]);
+        await TelasVolume.Guardar(m, Produto1Hidraulico);
+        var dialogo = new DialogoTeste();
+        var tela = await TelasVolume.Abrir(m, dialogo, Produto1Hidraulico);
+        tela.SecaoSelecionada = null!;
+
+        await TelasMotor.Executar(tela.ComandoIniciarTesteVolume);
+        Assert.Equal((StringsFertil.NenhumMotorSelecionado, StringsFertil.Selecione, EventLevel.Error), Assert.Single(dialogo.Mensagens));
+        Assert.All(m.Motores, x => Assert.Equal((0f, 0u), m.Estado(x)));
+    }
 }
 
 public sealed class TesteVolumeVariosMotoresTeste
