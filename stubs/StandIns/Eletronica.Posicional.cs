@@ -66,18 +66,13 @@ public sealed partial class Eletronica
     {
         if (PosicionalLigado(m.Componente) is not { } motor)
             return AvisosControladorMotorPosicional.MotorPosicionalNaoConectado;
-        StatusControladorMotorPosicional status;
         await motor.Ordem.WaitAsync().ConfigureAwait(false);
-        lock (motor)
+        try
         {
             Avancar(motor);
             motor.Dados.Comando = m.Comando;
             motor.Giro.Comandar(m.Comando.Voltas);
-            status = Ler(motor, Math.Min(m.Comando.Rotacao, motor.Dados.Configuracao?.RpmSetPointMax is > 0 and var limite ? Math.Min(limite, motor.RpmMaximo) : motor.RpmMaximo));
-        }
-
-        try
-        {
+            var status = Ler(motor, Math.Min(m.Comando.Rotacao, motor.Dados.Configuracao?.RpmSetPointMax is > 0 and var limite ? Math.Min(limite, motor.RpmMaximo) : motor.RpmMaximo));
             await bus.Publish(new ComandoControladorMotorPosicionalAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
             await bus.Publish(new StatusControladorMotorPosicionalAlterado(m.Componente, status), ct).ConfigureAwait(false);
         }
@@ -105,16 +100,10 @@ public sealed partial class Eletronica
             // Motor ocupado por um comando: o seu estado sai no proximo passo, depois do do comando.
             if (!motor.Ordem.Wait(0))
                 continue;
-            StatusControladorMotorPosicional status;
-            lock (motor)
-            {
-                Avancar(motor);
-                status = motor.Dados.Status;
-            }
-
             try
             {
-                bus.Publish(new StatusControladorMotorPosicionalAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+                Avancar(motor);
+                bus.Publish(new StatusControladorMotorPosicionalAlterado(motor.Dados.Identidade, motor.Dados.Status)).GetAwaiter().GetResult();
             }
             finally
             {

@@ -135,19 +135,15 @@ public sealed partial class Eletronica : IDisposable
     {
         if (MotorLigado(m.Componente) is not { } motor)
             return AvisosControladorMotor.MotorHidraulicoNaoConectado;
-        StatusControladorMotor status;
+        // Ordem: um so comando ou passo do relogio de cada vez muda e publica o estado do motor.
         await motor.Ordem.WaitAsync().ConfigureAwait(false);
-        lock (motor)
+        try
         {
             Avancar(motor);
             motor.Dados.Comando = m.Comando;
             motor.Giro.Comandar(m.Comando.Voltas);
             float rpm = Math.Min(m.Comando.Rotacao, motor.RpmMaximo);
-            status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = rpm, RotacoesPorMinutoFiltrado = rpm };
-        }
-
-        try
-        {
+            var status = motor.Dados.Status = motor.Dados.Status with { RotacoesPorMinuto = rpm, RotacoesPorMinutoFiltrado = rpm };
             await bus.Publish(new ComandoControladorMotorAlterado(m.Componente, m.Comando), ct).ConfigureAwait(false);
             await bus.Publish(new StatusControladorMotorAlterado(m.Componente, status), ct).ConfigureAwait(false);
         }
@@ -176,16 +172,10 @@ public sealed partial class Eletronica : IDisposable
                 // Motor ocupado por um comando: o seu estado sai no proximo passo, depois do do comando.
                 if (!motor.Ordem.Wait(0))
                     continue;
-                StatusControladorMotor status;
-                lock (motor)
-                {
-                    Avancar(motor);
-                    status = motor.Dados.Status;
-                }
-
                 try
                 {
-                    bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, status)).GetAwaiter().GetResult();
+                    Avancar(motor);
+                    bus.Publish(new StatusControladorMotorAlterado(motor.Dados.Identidade, motor.Dados.Status)).GetAwaiter().GetResult();
                 }
                 finally
                 {
