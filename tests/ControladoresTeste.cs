@@ -1,12 +1,16 @@
 using System.Collections.Concurrent;
+using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.Alarmes;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Controladores;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Eventos;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Eventos;
+using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresMotorPosicional.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using static Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador.IdentidadeTipoControladorFertil;
 
@@ -113,6 +117,26 @@ public sealed class ControladoresTeste
         await Maquina.Esperar(() => controlador.Configurado && Alarme(false) && !Alarme(true));
     }
 
+    /// <summary>
+    /// O motor do produto 3 da secao 2 responde, mas a sua configuracao teorica nunca foi guardada: a eletronica nao
+    /// arranca e o controlador fica por configurar; guardada a configuracao, o motor cadastrado configura-o.
+    /// </summary>
+    [Fact]
+    public async Task EletronicaQueNaoArrancaFicaPorConfigurarEMotorCadastradoConfigura()
+    {
+        using var maquina = new Maquina([5, 5], tipo: Produto3Posicional);
+        var secoes = maquina.Dispositivo.SecoesComponente;
+        secoes[1] = new() { ComponenteTeorico0 = secoes[1].ComponenteTeorico0, ComponenteTeorico2 = secoes[1].ComponenteTeorico2, ComponenteTeorico4 = new(new(99), maquina.Motores[^1]) };
+        maquina.Cadastro.RegistarDispositivo(maquina.Dispositivo);
+        var controlador = await Carregar(maquina, Produto3Posicional);
+        await controlador.Inicializar();
+        Assert.False(controlador.Configurado);
+
+        maquina.Cadastro.GuardarTeorico(new ControladorMotorPosicionalTeorico { Identidade = new(99), Configuracao = new() });
+        await maquina.Eletronica.Ligar(maquina.Motores[^1], true);
+        await Maquina.Esperar(() => controlador.Configurado);
+    }
+
     [Theory]
     [InlineData(Produto1HidraulicoZalrevia)]
     [InlineData(Produto1PosicionalZalrevia)]
@@ -209,5 +233,20 @@ public sealed class ControladoresTeste
         Assert.True(await controlador.ConfigurarAutomaticamente());
         Assert.Equal(maquina.Sensor, controlador.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente);
         Assert.True(await controlador.ChecarConfiguracao());
+    }
+
+    /// <summary> Sem sensor no seu microcontrolador, o sensor preciso de outro microcontrolador (o 2) nao e atribuido. </summary>
+    [Fact]
+    public async Task IsobusConfigurarAutomaticamenteNaoAtribuiSensorDeOutroMicrocontrolador()
+    {
+        using var maquina = new Maquina([5, 5], tipo: Isobus);
+        await maquina.Eletronica.Ligar(maquina.Sensor, false);
+        using var outro = maquina.Bus.RegisterHandler<ObterTodosSensoresPosicaoPreciso, Result<SensorPosicaoPreciso[], AvisosSensorPosicaoPreciso>>((m, _) =>
+            Task.FromResult(Result<SensorPosicaoPreciso[], AvisosSensorPosicaoPreciso>.Ok(m.Microcontrolador is null or { Valor: 2 } ? [new(new(500))] : [])));
+        var controlador = await Carregar(maquina, Isobus);
+        controlador.DispositivoControlando!.ComponenteTeoricoSensorPosicao.IdentidadeComponente = null;
+
+        Assert.False(await controlador.ConfigurarAutomaticamente());
+        Assert.Null(controlador.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente);
     }
 }

@@ -107,9 +107,8 @@ public class ControladorFertilIsobus : Cadastro.ModeloControladorFertil, IDispos
 
         if (!cstSensoresPosicao.TryGetValue(out SensorPosicao[]? sensoresPosicao, out AvisosSensorPosicao? _) || sensoresPosicao.Length == 0)
         {
-            // The precise-sensor fallback passes null, so its search is not limited to that
-            // microcontroller.
-            var cstSensoresPosicaoPreciso = await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, null), cancellationToken);
+            // The precise-sensor fallback is limited to the same microcontroller.
+            var cstSensoresPosicaoPreciso = await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, identidadeMicrocontrolador), cancellationToken);
             // A failed lookup and an empty list both end with false, and the identity is left
             // unchanged.
             if (!cstSensoresPosicaoPreciso.TryGetValue(out SensorPosicaoPreciso[]? sensoresPosicaoPreciso, out AvisosSensorPosicaoPreciso? _) || sensoresPosicaoPreciso.Length == 0)

@@ -110,7 +110,7 @@ public class ControladorFertilProduto3Posicional : ModeloControladorFertil
 
         if (configurado)
         {
-            if (!await InicializarEletronica(cancellationToken).WithSync()) configurado = false;
+            if (!await InicializarEletronica(cancellationToken).WithSync()) Configurado = configurado = false;
         }
 
         // A successful start must have filled all three arrays. Otherwise the operation fails with
