@@ -88,7 +88,7 @@ public static class FertilExtensions
         UtmZoneRelative utmZoneRelative = new(edge[0]);
         var utmEdge = edge.ToUtm(utmZoneRelative);
         var segmentOf = utmEdge.SegmentOf();
-        var pointAtUtm = segmentOf.GetPoint((utmEdge.StartDistance + utmEdge.EndDistance / 2).Value);
+        var pointAtUtm = segmentOf.GetPoint(((utmEdge.StartDistance + utmEdge.EndDistance) / 2).Value);
         PositionUtm2D positionUtm = PositionUtm2D.FromMetrePoint(pointAtUtm);
         return positionUtm.ToGcs(utmZoneRelative);
     }

@@ -114,9 +114,14 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
         RpmAtual = 0;
         DoseReal = 0;
         ErroDaDose = 0;
+        AvisoRpmMaximo = false;
+        AvisoRpmMinimo = false;
 
-        foreach (var secao in Secoes)
-            secao.Limpar();
+        lock (sync)
+        {
+            foreach (var secao in Secoes)
+                secao.Limpar();
+        }
     }
 
     /// <summary>

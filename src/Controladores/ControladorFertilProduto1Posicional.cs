@@ -228,13 +228,13 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
                 if (DispositivoControlando.SecoesComponente[i].ComponenteTeorico0.IdentidadeComponente == notification.IdentidadeComponente)
                 {
                     SensoresSecaoEditavel[i].RpmRealP1 = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
-                    // The turns since the last status are the difference between cumulative
-                    // counters. For example, 1250 total minus 1200 stored gives 50 new turns. Read
-                    // the stored value before it is overwritten on the next line.
-                    var novasVoltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - controladorMotors[i].Status.TotalDeVoltas;
-                    controladorMotors[i].Status = notification.StatusControladorMotorPosicional;
                     lock (sync)
                     {
+                        // The turns since the last status are the difference between cumulative
+                        // counters. For example, 1250 total minus 1200 stored gives 50 new turns. Read
+                        // the stored value before it is overwritten on the next line.
+                        var novasVoltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - controladorMotors[i].Status.TotalDeVoltas;
+                        controladorMotors[i].Status = notification.StatusControladorMotorPosicional;
                         // Nothing is added while paused or when the turn count did not grow, which
                         // is the case when a counter resets or goes backwards. A single step that
                         // would add at least the whole tank (TanqueP1) is treated as implausible
