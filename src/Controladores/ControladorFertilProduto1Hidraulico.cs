@@ -158,18 +158,18 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
                     AmperP1 = notification.StatusControladorMotor.StatusSaidaTransistor.Ampere;
 
                     SensoresSecaoEditavel[i].RpmRealP1 = notification.StatusControladorMotor.RotacoesPorMinuto;
-                    // Unsigned subtraction: if the motor's lap counter went back (for example
-                    // after a reset), the difference wraps to a very large value, which the tank
-                    // check below then stops from being added to the consumed amount.
-                    uint deltaVoltas = (notification.StatusControladorMotor.TotalDeVoltas - controladorMotors[i].Status.TotalDeVoltas);
-                    // The stored status is replaced only after the delta is taken, so the next
-                    // event measures from this lap total.
-                    controladorMotors[i].Status = notification.StatusControladorMotor;
 
                     // Status events for different sections can arrive at the same time, so the sum
                     // into ConsumidoP1 is guarded by a shared lock.
                     lock (sync)
                     {
+                        // Unsigned subtraction: if the motor's lap counter went back (for example
+                        // after a reset), the difference wraps to a very large value, which the tank
+                        // check below then stops from being added to the consumed amount.
+                        uint deltaVoltas = (notification.StatusControladorMotor.TotalDeVoltas - controladorMotors[i].Status.TotalDeVoltas);
+                        // The stored status is replaced only after the delta is taken, so the next
+                        // event measures from this lap total.
+                        controladorMotors[i].Status = notification.StatusControladorMotor;
                         // Consumption grows only when not paused, when the motor actually turned,
                         // and when one step's amount stays below the tank capacity. For example,
                         // 40 new laps at a calibration of 0.5 add 20 to ConsumidoP1 if TanqueP1 is

@@ -197,17 +197,16 @@ public class ControladorFertilProduto2Hidraulico : ModeloControladorFertil
                 AmperP1 = notification.StatusControladorMotor.StatusSaidaTransistor.Ampere;
                 SensoresSecaoEditavel[i].RpmRealP1 = notification.StatusControladorMotor.RotacoesPorMinuto;
 
-                // Turns since the previous status are the difference of the cumulative counters.
-                // The stored status must be read before it is overwritten on the next line, or the
-                // delta would always be zero.
-                var voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP1[i].Status!.TotalDeVoltas;
-
-                controladorMotorsP1[i].Status = notification.StatusControladorMotor;
-
                 // The consumed total is updated under a per-product lock, so the two products
                 // never block each other.
                 lock (syncP1)
                 {
+                    // Turns since the previous status are the difference of the cumulative counters.
+                    // The stored status must be read before it is overwritten on the next line, or the
+                    // delta would always be zero.
+                    var voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP1[i].Status!.TotalDeVoltas;
+
+                    controladorMotorsP1[i].Status = notification.StatusControladorMotor;
                     // Only a positive delta is counted, and only while not paused. A delta whose
                     // mass reaches the tank size is skipped. For example, with 5 turns and a
                     // calibration of 0.2, the delta is 1.0, which is added only if 1.0 < TanqueP1.
@@ -223,12 +222,11 @@ public class ControladorFertilProduto2Hidraulico : ModeloControladorFertil
                 AmperP2 = notification.StatusControladorMotor.StatusSaidaTransistor.Ampere;
                 SensoresSecaoEditavel[i].RpmRealP2 = notification.StatusControladorMotor.RotacoesPorMinuto;
 
-                var voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP2[i].Status!.TotalDeVoltas;
-
-                controladorMotorsP2[i].Status = notification.StatusControladorMotor;
-
                 lock (syncP2)
                 {
+                    var voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP2[i].Status!.TotalDeVoltas;
+
+                    controladorMotorsP2[i].Status = notification.StatusControladorMotor;
                     if (!Pausado && voltas > 0 && (voltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value) < Parametros.TanqueP2)
                     {
                         ConsumidoP2 += voltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value;

@@ -197,33 +197,37 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
                 if (DispositivoControlando.SecoesComponente[i].ComponenteTeorico0.IdentidadeComponente == notification.IdentidadeComponente)
                 {
                     SensoresSecaoEditavel[i].RpmRealP1 = notification.StatusControladorMotorPosicional.RotacoesPorMinuto;
-                    // TotalDeVoltas is a running counter, so the turns since the last status are
-                    // the new total minus the stored one. This is uint arithmetic, so if the new
-                    // total is lower than the stored one the result wraps to a very large value
-                    // instead of going negative. The tank check below then stops that value from
-                    // being added.
-                    uint voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - controladorMotorsP1[i].Status.TotalDeVoltas;
-                    // The new status is stored before the quantity is added, so the next
-                    // notification takes its delta from this total.
-                    controladorMotorsP1[i].Status = notification.StatusControladorMotorPosicional;
                     // A delta is added only when the applicator is not paused and the delta is
                     // positive. Its quantity, voltas times CalibracaoP1, must also be below
                     // TanqueP1. For example, 3 turns at a calibration of 0.5 adds 1.5 to
                     // ConsumidoP1 when TanqueP1 is above 1.5. A delta that is skipped is still
                     // lost, because Status has already been moved forward.
                     lock (syncP1)
+                    {
+                        // TotalDeVoltas is a running counter, so the turns since the last status are
+                        // the new total minus the stored one. This is uint arithmetic, so if the new
+                        // total is lower than the stored one the result wraps to a very large value
+                        // instead of going negative. The tank check below then stops that value from
+                        // being added.
+                        uint voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - controladorMotorsP1[i].Status.TotalDeVoltas;
+                        // The new status is stored before the quantity is added, so the next
+                        // notification takes its delta from this total.
+                        controladorMotorsP1[i].Status = notification.StatusControladorMotorPosicional;
                         if (!Pausado && voltas > 0 && (voltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value) < Parametros.TanqueP1)
                             ConsumidoP1 += voltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value;
+                    }
                 }
 
                 if (DispositivoControlando.SecoesComponente[i].ComponenteTeorico2.IdentidadeComponente == notification.IdentidadeComponente)
                 {
                     SensoresSecaoEditavel[i].RpmRealP2 = notification.StatusControladorMotorPosicional.RotacoesPorMinuto;
-                    uint voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - controladorMotorsP2[i].Status.TotalDeVoltas;
-                    controladorMotorsP2[i].Status = notification.StatusControladorMotorPosicional;
                     lock (syncP2)
+                    {
+                        uint voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - controladorMotorsP2[i].Status.TotalDeVoltas;
+                        controladorMotorsP2[i].Status = notification.StatusControladorMotorPosicional;
                         if (!Pausado && voltas > 0 && (voltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value) < Parametros.TanqueP2)
                             ConsumidoP2 += voltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value;
+                    }
                 }
             }
 

@@ -176,16 +176,16 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
                 // The current is one value per product, so the last section to report sets it.
                 AmperP1 = notification.StatusControladorMotor.StatusSaidaTransistor.Ampere;
                 SensoresSecaoEditavel[i].RpmRealP1 = notification.StatusControladorMotor.RotacoesPorMinuto;
-                // The counter is cumulative, so the turns since the last report are the difference
-                // from the stored status. The subtraction is unsigned: a counter that drops, as
-                // after a motor reset, wraps to a very large value, and the tank check below then
-                // keeps that jump out of the consumed total.
-                uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP1[i].Status.TotalDeVoltas;
-                // The stored status must be replaced after the difference is taken, or the next
-                // report would be measured from the wrong base.
-                controladorMotorsP1[i].Status = notification.StatusControladorMotor;
                 lock (syncP1)
                 {
+                    // The counter is cumulative, so the turns since the last report are the difference
+                    // from the stored status. The subtraction is unsigned: a counter that drops, as
+                    // after a motor reset, wraps to a very large value, and the tank check below then
+                    // keeps that jump out of the consumed total.
+                    uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP1[i].Status.TotalDeVoltas;
+                    // The stored status must be replaced after the difference is taken, or the next
+                    // report would be measured from the wrong base.
+                    controladorMotorsP1[i].Status = notification.StatusControladorMotor;
                     // Product is counted only while running and only when the step is below the
                     // full tank amount. Example: 10 turns at calibration 0.5 add 5 to ConsumidoP1,
                     // unless TanqueP1 is 5 or less.
@@ -199,10 +199,10 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
             {
                 AmperP2 = notification.StatusControladorMotor.StatusSaidaTransistor.Ampere;
                 SensoresSecaoEditavel[i].RpmRealP2 = notification.StatusControladorMotor.RotacoesPorMinuto;
-                uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP2[i].Status.TotalDeVoltas;
-                controladorMotorsP2[i].Status = notification.StatusControladorMotor;
                 lock (syncP2)
                 {
+                    uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP2[i].Status.TotalDeVoltas;
+                    controladorMotorsP2[i].Status = notification.StatusControladorMotor;
                     if (!Pausado && totalDeVoltas > 0 && totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value < Parametros.TanqueP2)
                     {
                         ConsumidoP2 += totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value;
@@ -213,10 +213,10 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
             {
                 AmperP3 = notification.StatusControladorMotor.StatusSaidaTransistor.Ampere;
                 SensoresSecaoEditavel[i].RpmRealP3 = notification.StatusControladorMotor.RotacoesPorMinuto;
-                uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP3[i].Status.TotalDeVoltas;
-                controladorMotorsP3[i].Status = notification.StatusControladorMotor;
                 lock (syncP3)
                 {
+                    uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP3[i].Status.TotalDeVoltas;
+                    controladorMotorsP3[i].Status = notification.StatusControladorMotor;
                     if (!Pausado && totalDeVoltas > 0 && totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP3!.Value < Parametros.TanqueP3)
                     {
                         ConsumidoP3 += totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP3!.Value;

@@ -208,13 +208,12 @@ public class ControladorFertilProduto3Posicional : ModeloControladorFertil
             {
                 SensoresSecaoEditavel[i].RpmRealP1 = notification.StatusControladorMotorPosicional.RotacoesPorMinuto;
 
-                // The turn delta must be taken before the stored status is overwritten, or it
-                // would always be zero. For example, 125 − 120 = 5 turns.
-                var voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - this.controladorMotorsP1[i].Status.TotalDeVoltas;
-                this.controladorMotorsP1[i].Status = notification.StatusControladorMotorPosicional;
-
                 lock (syncP1)
                 {
+                    // The turn delta must be taken before the stored status is overwritten, or it
+                    // would always be zero. For example, 125 − 120 = 5 turns.
+                    var voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - this.controladorMotorsP1[i].Status.TotalDeVoltas;
+                    this.controladorMotorsP1[i].Status = notification.StatusControladorMotorPosicional;
                     // Consumption is added only when not paused, the delta is positive, and the
                     // increment is below the tank size. With 5 turns and a calibration of 0.2, 1.0
                     // is added if the tank is larger than 1.0. A zero or negative delta, such as a
@@ -227,11 +226,10 @@ public class ControladorFertilProduto3Posicional : ModeloControladorFertil
             {
                 SensoresSecaoEditavel[i].RpmRealP2 = notification.StatusControladorMotorPosicional.RotacoesPorMinuto;
 
-                var voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - this.controladorMotorsP2[i].Status.TotalDeVoltas;
-                this.controladorMotorsP2[i].Status = notification.StatusControladorMotorPosicional;
-
                 lock (syncP2)
                 {
+                    var voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - this.controladorMotorsP2[i].Status.TotalDeVoltas;
+                    this.controladorMotorsP2[i].Status = notification.StatusControladorMotorPosicional;
                     if (!Pausado && voltas > 0 && (voltas * ParametrosSecaoEditavel[i].CalibracaoP2.Value) < Parametros.TanqueP2) ConsumidoP2 += voltas * ParametrosSecaoEditavel[i].CalibracaoP2.Value;
                 }
             }
@@ -240,11 +238,10 @@ public class ControladorFertilProduto3Posicional : ModeloControladorFertil
             {
                 SensoresSecaoEditavel[i].RpmRealP3 = notification.StatusControladorMotorPosicional.RotacoesPorMinuto;
 
-                var voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - this.controladorMotorsP3[i].Status.TotalDeVoltas;
-                this.controladorMotorsP3[i].Status = notification.StatusControladorMotorPosicional;
-
                 lock (syncP3)
                 {
+                    var voltas = notification.StatusControladorMotorPosicional.TotalDeVoltas - this.controladorMotorsP3[i].Status.TotalDeVoltas;
+                    this.controladorMotorsP3[i].Status = notification.StatusControladorMotorPosicional;
                     if (!Pausado && voltas > 0 && (voltas * ParametrosSecaoEditavel[i].CalibracaoP3.Value) < Parametros.TanqueP3) ConsumidoP3 += voltas * ParametrosSecaoEditavel[i].CalibracaoP3.Value;
                 }
             }
