@@ -30,11 +30,12 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
     public ObservableCollection<string> Produtos { get; } = [];
 
     /// <summary>
-    /// One slot per product, indexed like Produtos; slots for products not listed stay at 0 or
-    /// null.
+    /// One slot per product (0 is product 1); slots for products not listed stay at 0 or null.
+    /// numerosProdutos holds, for each entry of Produtos, the slot of its product.
     /// </summary>
     private float[] dosesProdutosMin= new float[3];
     private float?[] dosesProdutosMax= new float?[3];
+    private readonly List<int> numerosProdutos = [];
 
     public ModeloApresentacaoTabelaCalibracao(Bus bus, NavigationController navigationController, SynchronizationContext synchronizatonContext, MessageDialog messageDialog) : 
         base(bus, messageDialog, synchronizatonContext, navigationController)
@@ -169,7 +170,7 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
     } = string.Empty;
 
     private int SecaoIndex => Secoes.IndexOf(SecaoSelecionada);
-    private int ProductIndex => Produtos.IndexOf(ProdutoSelecionado);
+    private int ProductIndex => Produtos.IndexOf(ProdutoSelecionado) is var indice and >= 0 ? numerosProdutos[indice] : -1;
 
     protected override async Task OnRunStarting(EntradaTabelaCalibracao input)
     {
@@ -199,15 +200,18 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
         // present, while their maximum doses are copied regardless.
         dosesProdutosMin[0] = input.DoseTeoricaP1Min;
         Produtos.Add(ModeloControlador.Parametros.NomeProdutoP1 ?? StringsFertil.Produto1);
+        numerosProdutos.Add(0);
         if (input.DoseTeoricaP2Min != null)
         {
             dosesProdutosMin[1] = input.DoseTeoricaP2Min.Value;
             Produtos.Add(ModeloControlador.Parametros.NomeProdutoP2 ?? StringsFertil.Produto2);
+            numerosProdutos.Add(1);
         }
         if (input.DoseTeoricaP3Min != null)
         {
             dosesProdutosMin[2] = input.DoseTeoricaP3Min.Value;
             Produtos.Add(ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.Produto3);
+            numerosProdutos.Add(2);
         }
 
         dosesProdutosMax[0] = input.DoseTeoricaP1Max;
@@ -245,9 +249,9 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
         
         var secaoIndex = SecaoIndex;
         
-        // ProductIndex matches the order products were added, so 0 is always product 1; index 1 or
-        // 2 exists only when that product's minimum dose was supplied. An unknown name gives -1,
-        // no case runs and the previous values stay.
+        // ProductIndex is the product's slot, so 0 is always product 1; slot 1 or 2 is listed only
+        // when that product's minimum dose was supplied. An unknown name gives -1, no case runs
+        // and the previous values stay.
         switch (ProductIndex)
         {
             case 0:

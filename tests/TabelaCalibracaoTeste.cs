@@ -50,6 +50,25 @@ public class TabelaCalibracaoTeste
         Confere(20, 2.5f);
     }
 
+    /// <summary> Sem dose minima do produto 2, o produto 3 e o segundo da lista e mostra os seus proprios valores. </summary>
+    [Fact]
+    public async Task SemProduto2_OProduto3MostraOsSeusValores()
+    {
+        using var m = new Maquina([5, 2.5f], tipo: Tipo.Produto3Hidraulico);
+        var controlador = await m.Carregar((b, s) => new FabricaControladorFertil(b, s).Criar(Tipo.Produto3Hidraulico));
+        (controlador.ParametrosEditaveis.VoltasCalibracaoP2, controlador.ParametrosEditaveis.VoltasCalibracaoP3) = (50, 80);
+        foreach (var secao in controlador.ParametrosSecaoEditavel)
+            (secao.RpmMaximoP2, secao.CalibracaoP2, secao.RpmMaximoP3, secao.CalibracaoP3) = (60, 0.02f, 90, 0.1f);
+        Assert.True(await controlador.SalvarConfiguracao());
+        var tela = new ModeloApresentacaoTabelaCalibracao(m.Bus, nav, new SynchronizationContext(), dialogo);
+
+        await nav.PushAsync(tela, new EntradaTabelaCalibracao(Tipo.Produto3Hidraulico, 100, doseTeoricaP3Min: 300, doseTeoricaP2Max: 200, doseTeoricaP3Max: 400));
+        tela.ProdutoSelecionado = tela.Produtos[1];
+
+        Assert.Equal([StringsFertil.Produto1, StringsFertil.Produto3], tela.Produtos);
+        Assert.Equal((90, 8f, 80f, 300f, 400f), (tela.RpmMaximo, tela.PesoCalibracaoAtualKg, tela.NumVoltasCalibracao, tela.DoseTeoricaMin, tela.DoseTeoricaMax));
+    }
+
     [Fact]
     public async Task DispositivoSemSecoes_MostraAMensagemEVolta()
     {
