@@ -796,8 +796,10 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
             ItensComboSecoes.Add(secao);
         }
 
-        // Reading index 0 assumes at least one calibration exists. When there are several
-        // sections, "all sections" is selected by default.
+        // With no sections, or a controller type that maps to 0 products, both combos stay empty
+        // and nothing is selected. When there are several sections, "all sections" is selected
+        // by default.
+        if (ItensComboSecoes.Count == 0 || ItensComboProdutos.Count == 0) return;
         SecaoSelecionada = ItensComboSecoes[0];
         ProdutoSelecionado = ItensComboProdutos[0];
     }

@@ -29,9 +29,9 @@ public sealed class CalibracaoTeste : IDisposable
     private sealed record Bancada<T>(Maquina Maquina, ModeloControladorFertil Controlador, T Tela, DialogoTeste Dialogo);
 
     private async Task<Bancada<T>> Abrir<T>(IdentidadeTipoControladorFertil tipo, Func<Bus, NavigationController, MessageDialog, SynchronizationContext, T> criar,
-        float rpmMaximo = 6000, int? motores = null, int? voltas = null) where T : ModeloApresentacaoBase<ModeloControladorFertil>
+        float rpmMaximo = 6000, int? motores = null, int? voltas = null, float[]? larguras = null) where T : ModeloApresentacaoBase<ModeloControladorFertil>
     {
-        var maquina = new Maquina([5, 5], rpmMaximo, motores, tipo);
+        var maquina = new Maquina(larguras ?? [5, 5], rpmMaximo, motores, tipo);
         descartar.Add(maquina);
         var controlador = await maquina.Carregar((b, s) => new FabricaControladorFertil(b, s).Criar(tipo));
         descartar.Add(controlador);
@@ -185,6 +185,17 @@ public sealed class CalibracaoTeste : IDisposable
                 Assert.Equal(produtos, (await Abrir(tipo, criar)).Tela.ItensComboProdutos.Count);
             }
         }
+    }
+
+    /// <summary> Um dispositivo sem secoes abre a tela com as listas vazias; iniciar avisa a falha. </summary>
+    [Fact]
+    public async Task SemSecoes_AbreComAsListasVazias()
+    {
+        var (_, _, tela, dialogo) = await Abrir(Produto1Hidraulico, Hid, larguras: []);
+        Assert.Equal((0, 0, false), (tela.ItensComboSecoes.Count, tela.ItensComboProdutos.Count, tela.Completion.IsCompleted));
+
+        await Executar(tela.ComandoIniciarCalibracao);
+        Assert.Equal((StringsFertil.FalhaExecutarSecaoConteudo, false), (Assert.Single(dialogo.Mensagens).Mensagem, tela.TesteEmAndamento));
     }
 
     [Fact]
