@@ -164,7 +164,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
         SynchronizationContext synchronizationContext)
         : base(bus, messageDialog, synchronizationContext, navigationController)
     {
-        timerCheckpoint = new Timer(VerificarCheckpointDeEventoDoMotor);
+        timerCheckpoint = new Timer(_ => SynchronizationContext.Send(VerificarCheckpointDeEventoDoMotor, null));
 
         ComandoIniciarCalibracao = new SynchronizedCommand(FuncaoComandoIniciarColeta);
         ComandoPararTesteFertilPeso = new SynchronizedCommand(FuncaoComandoInterromperColeta);
@@ -968,10 +968,10 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
     }
 
     /// <summary>
-    /// Timer callback, run every tempoLimiteMotorParado on a thread-pool thread. It works as a
-    /// two-tick watchdog: each tick marks running motors as waiting, and a status above 10 rpm
-    /// clears the mark. A motor still marked on the next tick is treated as failed, and the whole
-    /// run is interrupted.
+    /// Timer callback, sent every tempoLimiteMotorParado from a thread-pool thread to the UI
+    /// context. It works as a two-tick watchdog: each tick marks running motors as waiting, and a
+    /// status above 10 rpm clears the mark. A motor still marked on the next tick is treated as
+    /// failed, and the whole run is interrupted.
     /// </summary>
     private void VerificarCheckpointDeEventoDoMotor(object? state)
     {
@@ -981,16 +981,16 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
         {
             // The returned task is not awaited, so the interruption goes on while the dialog is
             // shown.
-            FuncaoComandoInterromperColeta();
+            FuncaoComandoInterromperColeta().Forget();
 
-            _ = MessageDialog.ShowAsync(
+            MessageDialog.ShowAsync(
                 string.Format(
                     CultureInfo.CurrentCulture,
                     CompositeFormat.Parse(StringsFertil.FalhaExecutarSecaoConteudo),
                     calibracao?.NomeSecao ?? string.Empty,
                     calibracao?.NomeProduto ?? string.Empty),
                 StringsFertil.FalhaExecutarSecaoTitulo,
-                eventLevel: EventLevel.Alert);
+                eventLevel: EventLevel.Alert).Forget();
             return;
         }
 
@@ -1313,7 +1313,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
 
             PermitidoAlterarProdutoSelecionado = false;
             PermitidoAlterarSecaoSelecionada = !TesteEmAndamento;
-            PermitidoIniciarTesteCalibracao = !todasAsSecoes;
+            PermitidoIniciarTesteCalibracao = !todasAsSecoes && !TesteEmAndamento;
             PermitidoAdicionarPesoColetado = !todasAsSecoes && !TesteEmAndamento && PesoColetado > 0f;
             PermitidoEscreverPesoColetado = !todasAsSecoes && !TesteEmAndamento;
         }

@@ -49,7 +49,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             this.messageDialog = messageDialog;
             this.synchronizationContext = synchronizationContext;
 
-		    timerMotorParado = new Timer(VerificarSeMotorEstaParado);
+		    timerMotorParado = new Timer(_ => synchronizationContext.Send(VerificarSeMotorEstaParado, null));
 
             ComandoIniciarTesteFertilPeso = new SynchronizedCommand(FuncaoComandoIniciarTesteCalibracao);
             ComandoPararTesteFertilPeso = new SynchronizedCommand(FuncaoComandoInterromperTesteCalibracao);
@@ -745,19 +745,19 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         private Timer timerMotorParado;
 		private void VerificarSeMotorEstaParado(object? state)
         {
-            // Runs on a timer thread. Only the first calibration still waiting for rotation is
-            // named in the message.
+            // Sent from the timer thread to the UI context, like the motor status updates. Only
+            // the first calibration still waiting for rotation is named in the message.
             Calibracao? calibracao = calibracoes.FirstOrDefault(c => c.AguardandoInicioEfetivo);
             if (calibracao != null)
             {
-                FuncaoComandoInterromperTesteCalibracao();
+                FuncaoComandoInterromperTesteCalibracao().Forget();
                 
                 string nomeSecao = calibracao?.NomeSecao ?? string.Empty;
                 string nomeProduto = calibracao?.NomeProduto ?? string.Empty;
                 CompositeFormat compositMensagemUmaSecao = CompositeFormat.Parse(StringsFertil.FalhaExecutarSecaoConteudo);
                 string mensagem = string.Format(CultureInfo.CurrentCulture, compositMensagemUmaSecao, [nomeSecao, nomeProduto]);
 
-                messageDialog.ShowAsync(mensagem, StringsFertil.FalhaExecutarSecaoTitulo, EventLevel.Error);
+                messageDialog.ShowAsync(mensagem, StringsFertil.FalhaExecutarSecaoTitulo, EventLevel.Error).Forget();
             }
         }
 
@@ -906,7 +906,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 			// The calibration event is logged only when a work session exists, and only after the
 			// save has succeeded.
 			if (ModeloControlador.SessaoDeTrabalho is not null) await ApontarAlarmeSistemaCalibrado();
-			await messageDialog.ShowAsync(StringsFertil.CalibracaoSalva, StringsFertil.Sucesso, EventLevel.Error);
+			await messageDialog.ShowAsync(StringsFertil.CalibracaoSalva, StringsFertil.Sucesso, EventLevel.Notification);
 			// Resets the screen, which rebuilds every calibration from the freshly saved
 			// parameters.
 			FuncaoComandoLimparTudo();
@@ -1010,7 +1010,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 bool todasAsSecoes = SecaoSelecionada.Equals(StringsFertil.TodasAsSecoes, StringComparison.CurrentCultureIgnoreCase);
                 PermitidoAlterarProdutoSelecionado = false;
                 PermitidoAlterarSecaoSelecionada = !TesteEmAndamento;
-                PermitidoIniciarTesteCalibracao = !todasAsSecoes;
+                PermitidoIniciarTesteCalibracao = !todasAsSecoes && !TesteEmAndamento;
                 PermitidoAdicionarPesoColetado = !todasAsSecoes && !TesteEmAndamento;
             }
         }
