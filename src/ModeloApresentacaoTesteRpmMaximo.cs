@@ -279,6 +279,12 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
 
     private bool alterouRpmMaximo;
 
+    /// <summary>
+    /// Product, section and section index the running test was started on. The stop goes to these
+    /// motors, even when the selection changed meanwhile.
+    /// </summary>
+    private (string Produto, string Secao, int Indice) selecaoTeste;
+
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private ICommand? showPopUpTesteFinalizado;
 
@@ -341,7 +347,8 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         }
 
         IdentidadeTipoControlador = input;
-        // This handler is attached again on every run start.
+        // Detached first, so a repeated run start leaves the handler attached once.
+        timerTestRpm.Elapsed -= TimerTestRpmElapsed;
         timerTestRpm.Elapsed += TimerTestRpmElapsed;
 
         DisposableContainer newDisposable = new() { };
@@ -727,6 +734,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         RpmMaximo = 0;
         RpmAtual = 0;
         foiSalvo = false;
+        selecaoTeste = (ProdutoSelecionado, SecaoSelecionada, IndiceSecaoSelecionada);
 
         if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
         {
@@ -766,14 +774,14 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         SynchronizationContext.Post(_ => { TesteInicializado = true; }, null);
 
         EventoTesteInicializado?.Invoke(this, EventArgs.Empty);
-        // Started last, so the one-second guard in the status handlers counts from after the
+        // Restarted last, so the one-second guard in the status handlers counts from after the
         // motors were commanded.
-        timeElapsed.Start();
+        timeElapsed.Restart();
     }
 
     /// <summary>
-    /// Manual stop: a zero command to the selected motors, then the timer and stopwatch are
-    /// stopped. It does nothing when no test is marked as running.
+    /// Manual stop: a zero command to the motors the test started, then the timer and stopwatch
+    /// are stopped. It does nothing when no test is marked as running.
     /// </summary>
     private async Task PararTesteRpm()
     {
@@ -781,6 +789,10 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         {
             return;
         }
+
+        // The stop goes to the motors the test started, so a selection changed meanwhile is put
+        // back first.
+        (ProdutoSelecionado, SecaoSelecionada, IndiceSecaoSelecionada) = selecaoTeste;
 
         if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
         {
@@ -812,6 +824,10 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
             timeElapsed.Stop();
 
             timerTestRpm.Stop();
+            // The stop goes to the motors the test started, so a selection changed meanwhile is
+            // put back first, on the UI context.
+            await ContextSwitcher.SwitchTo(SynchronizationContext);
+            (ProdutoSelecionado, SecaoSelecionada, IndiceSecaoSelecionada) = selecaoTeste;
             // Ends the test and allows saving, both on the UI context.
             SynchronizationContext.Post(_ =>
             {
@@ -887,8 +903,9 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                     for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                     {
                         string secaoName = GetStringNomeSecao(Produtos[1], ObterSecaoPeloIndice(i));
-                        // With "Todas" first, this is the section index shifted down by one.
-                        int indexSecao = (Secoes.First() == StringsFertil.Todas ? i + -1 : i);
+                        // The selected section's device index: with "Todas" first, the selected
+                        // index shifted down by one.
+                        int indexSecao = (Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada + -1 : IndiceSecaoSelecionada);
                         if (rpmsMaximosDictionary.TryGetValue(secaoName, out float rpmsMaximo))
                         {
                             ModeloControlador.ParametrosSecaoEditavel[i].RpmMaximoP2 = rpmsMaximo;
@@ -908,7 +925,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                     for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                     {
                         string secaoName = GetStringNomeSecao(Produtos[2], ObterSecaoPeloIndice(i));
-                        int indexSecao = Secoes.First() == StringsFertil.Todas ? i + -1 : i;
+                        int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada + -1 : IndiceSecaoSelecionada;
                         if (rpmsMaximosDictionary.TryGetValue(secaoName, out float rpmsMaximo))
                         {
                             ModeloControlador.ParametrosSecaoEditavel[i].RpmMaximoP3 = rpmsMaximo;
@@ -982,10 +999,9 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                             indexSecao
                         ).WithSync();
 
-                        // The "|| sucesso" keeps a success once seen, so a later failure does not
-                        // clear it and does not break the loop. Only failures before the first
-                        // success stop the loop.
-                        sucesso = (avisosControladorSecaoPosicionalTeorica.HasValue && avisosControladorSecaoPosicionalTeorica is AvisosControladorMotorPosicionalTeorico.Nenhum) || sucesso;
+                        // Any failure clears sucesso and stops the loop, so the set-point line is
+                        // shown only when every section was configured.
+                        sucesso = avisosControladorSecaoPosicionalTeorica.HasValue && avisosControladorSecaoPosicionalTeorica is AvisosControladorMotorPosicionalTeorico.Nenhum;
                         if (!sucesso) break;
 
 
@@ -995,7 +1011,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                                 indexSecao
                             ).WithSync();
 
-                        sucesso = (avisosControladorSecaoPosicional.HasValue && avisosControladorSecaoPosicional is AvisosControladorMotorPosicional.Nenhum) || sucesso;
+                        sucesso = avisosControladorSecaoPosicional.HasValue && avisosControladorSecaoPosicional is AvisosControladorMotorPosicional.Nenhum;
                         if (!sucesso) break;
                     }
                 }
@@ -1246,7 +1262,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
     /// the overall peak only after the first second, and the per-key peak only while a test is
     /// running.
     /// </summary>
-    private Task FuncaoEventoStatusControladorMotorPosicionalAlterado(
+    private async Task FuncaoEventoStatusControladorMotorPosicionalAlterado(
         StatusControladorMotorPosicionalAlterado notification,
         CancellationToken cancellationToken
     )
@@ -1256,10 +1272,10 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 out string? secaoName
             ))
         {
-            return Task.CompletedTask;
+            return;
         }
 
-        ContextSwitcher.SwitchTo(SynchronizationContext);
+        await ContextSwitcher.SwitchTo(SynchronizationContext);
         // The first second after start is ignored so that start-up readings do not set RpmMaximo.
         if (RpmMaximo < notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado && timeElapsed.Elapsed.TotalSeconds > 1)
         {
@@ -1276,7 +1292,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         // Keys that were never seeded are not given a peak here.
         if (!rpmsMaximosDictionary.TryGetValue(secaoName, out float oldValue))
         {
-            return Task.CompletedTask;
+            return;
         }
 
         // Peaks rise only while TesteInicializado is true. Because that flag is set through a
@@ -1288,8 +1304,6 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                     .StatusControladorMotorPosicional
                     .RotacoesPorMinutoFiltrado;
         }
-
-        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -1302,17 +1316,17 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
     /// Hydraulic counterpart of the positional status handler, with the same one-second, 10-rpm and
     /// running-test rules.
     /// </summary>
-    private Task FuncaoEventoStatusControladorMotorHidraulicoAlterado(StatusControladorMotorAlterado notification, CancellationToken cancellationToken)
+    private async Task FuncaoEventoStatusControladorMotorHidraulicoAlterado(StatusControladorMotorAlterado notification, CancellationToken cancellationToken)
     {
         if (!stringIdentidadeComponenteDictionary.TryGetValue(
                 notification.IdentidadeComponente,
                 out string? secaoName
             ))
         {
-            return Task.CompletedTask;
+            return;
         }
 
-        ContextSwitcher.SwitchTo(SynchronizationContext);
+        await ContextSwitcher.SwitchTo(SynchronizationContext);
         if (RpmMaximo < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && timeElapsed.Elapsed.TotalSeconds > 1)
         {
             RpmMaximo = notification.StatusControladorMotor.RotacoesPorMinutoFiltrado;
@@ -1325,7 +1339,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         RpmAtual = maiorRpmTemporaria >= 10 ? maiorRpmTemporaria : 0;
         if (!rpmsMaximosDictionary.TryGetValue(secaoName, out float oldValue))
         {
-            return Task.CompletedTask;
+            return;
         }
 
         if (oldValue < notification.StatusControladorMotor.RotacoesPorMinutoFiltrado && TesteInicializado)
@@ -1335,7 +1349,5 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                     .StatusControladorMotor
                     .RotacoesPorMinutoFiltrado;
         }
-
-        return Task.CompletedTask;
     }
 }
