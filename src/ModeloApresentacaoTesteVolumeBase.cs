@@ -1102,9 +1102,9 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
         public float Calibracao { get; init; }
 
         /// <summary>
-        ///     Voltas do motor no início do teste.
+        ///     Voltas do motor no início do teste (nulo até o primeiro status do teste).
         /// </summary>
-        public uint GiroInicial { get; set; }
+        public uint? GiroInicial { get; set; }
 
         /// <summary>
         ///     Voltas que o motor deve girar para atingir o peso desejado.
@@ -1150,7 +1150,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
         /// </summary>
         public void Limpar()
         {
-            this.GiroInicial = 0;
+            this.GiroInicial = null;
             this.VoltasAtual = 0;
             this.RpmReal = 0;
             this.Finalizado = false;

@@ -79,17 +79,16 @@ public class ModeloApresentacaoTesteVolumeHidraulico(Bus bus, MessageDialog mess
 
         var status = notification.StatusControladorMotor;
 
-        // A zero start count is taken as unset, so the first status received becomes the baseline
-        // and turns are counted from it.
-        if(motor.GiroInicial == 0)
-            motor.GiroInicial = status.TotalDeVoltas;
+        // The first status received becomes the baseline, even at zero, and turns are counted
+        // from it.
+        motor.GiroInicial ??= status.TotalDeVoltas;
 
         // Everything below updates bound properties and shared motor state, so it runs on the UI
         // synchronization context.
         SynchronizationContext.Post(_ =>
         {
             motor.RpmReal = status.RotacoesPorMinuto;
-            motor.VoltasAtual = status.TotalDeVoltas - motor.GiroInicial;
+            motor.VoltasAtual = status.TotalDeVoltas - motor.GiroInicial.Value;
 
             // Only the unfinished motor with the most turns to do feeds the headline speed and
             // turns, since it is the last one to finish.

@@ -77,15 +77,14 @@ public class ModeloApresentacaoTesteVolumePosicional(Bus bus, MessageDialog mess
 
         var status = notification.StatusControladorMotorPosicional;
 
-        // A zero start count is taken as unset, so the first status received becomes the baseline
-        // and turns are counted from it.
-        if (motor.GiroInicial == 0)
-            motor.GiroInicial = status.TotalDeVoltas;
+        // The first status received becomes the baseline, even at zero, and turns are counted
+        // from it.
+        motor.GiroInicial ??= status.TotalDeVoltas;
 
         SynchronizationContext.Post(_ =>
         {
             motor.RpmReal = status.RotacoesPorMinutoFiltrado;
-            motor.VoltasAtual = status.TotalDeVoltas - motor.GiroInicial;
+            motor.VoltasAtual = status.TotalDeVoltas - motor.GiroInicial.Value;
 
             // Only the unfinished motor with the most turns to do feeds the headline speed and
             // turns, since it is the last one to finish.
