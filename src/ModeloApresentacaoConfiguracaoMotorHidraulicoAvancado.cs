@@ -449,16 +449,17 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
         Requires.NotNull(ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
         var componenteTeorico = ObterComponenteTeorico(indexProduto, indexSecao);
 
-        var resultado = await bus.Send(
+        // A section with no component for this product is not queried and fails like a failed query.
+        var resultado = componenteTeorico is null ? null : await bus.Send(
             new ObterControladorMotor(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
             componenteTeorico.IdentidadeComponente, true, true));
 
-        if (!resultado.TryGetValue(out ControladorMotor controlador, out AvisosControladorMotor aviso))
+        if (resultado is null || !resultado.TryGetValue(out ControladorMotor controlador, out AvisosControladorMotor aviso))
         {
             var mensagem = StringsFertil.FalhaObterConteudo;
 
             await MessageDialog.ShowAsync(
-                string.Format(System.Globalization.CultureInfo.CurrentCulture, mensagem, $" {StringsFertil.Secao} {indexSecao} | {NomesProdutos.ElementAt(indexProduto)}"),
+                string.Format(System.Globalization.CultureInfo.CurrentCulture, mensagem, $" {StringsFertil.Secao} {indexSecao + 1} | {NomesProdutos.ElementAt(indexProduto)}"),
                 StringsFertil.FalhaObterTitulo,
                 EventLevel.Error);
             return false;
@@ -517,8 +518,9 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
         Requires.NotNull(ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
         var componenteTeorico = ObterComponenteTeorico(indexProduto, indexSecao);
 
-        // The configuration sent is always the edited one, whatever section index is passed.
-        AvisosControladorMotor aviso = await Bus.Send(
+        // The configuration sent is always the edited one, whatever section index is passed. A
+        // section with no component for this product is not sent and counts as a failed send.
+        AvisosControladorMotor aviso = componenteTeorico is null ? AvisosControladorMotor.Generico : await Bus.Send(
             new ConfigurarControladorMotor(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
             componenteTeorico.IdentidadeComponente, ConfiguracaoAtual));
 

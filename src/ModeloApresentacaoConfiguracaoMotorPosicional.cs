@@ -328,7 +328,9 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
         Requires.NotNull(ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo,
             "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
         var componenteTeorico = ObterComponenteTeorico(indexProduto, indexSecao);
-        var aviso = await Bus.Send(new ConfigurarControladorMotorPosicional(
+        // A section with no theoretical component for this product is not sent, as loading and
+        // saving skip it, and is reported as a failed send.
+        var aviso = componenteTeorico == null ? AvisosControladorMotorPosicional.Generico : await Bus.Send(new ConfigurarControladorMotorPosicional(
             ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
             componenteTeorico.IdentidadeComponente, ConfiguracaoControladorMotorPosicionalAtual!));
         if (aviso != AvisosControladorMotorPosicional.Nenhum)

@@ -421,13 +421,15 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         {
             Requires.NotNull(this.ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo, "ModeloControlador?.SessaoDoDispositivo?.Identidade?.IdentidadeDispositivo");
 
-            var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao)!;
+            var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao);
 
-            var resultado = await this.bus.Send(
+            // A section with no component for this product is not queried and fails like a failed
+            // query.
+            var resultado = componenteTeorico == null ? null : await this.bus.Send(
                 new ObterControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente!, true, true)
             );
 
-            if (!resultado.TryGetValue(out var controlador, out _))
+            if (resultado == null || !resultado.TryGetValue(out var controlador, out _))
             {
                 var mensagem = StringsFertil.FalhaObterConteudo;
 
@@ -502,8 +504,10 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
             var componenteTeorico = this.ObterComponenteTeorico(indexProduto, indexSecao);
 
-            var aviso = await this.Bus.Send(
-                new ConfigurarControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico!.IdentidadeComponente, this.ConfiguracaoAtual)
+            // A section with no component for this product is not sent and counts as a failed
+            // send.
+            var aviso = componenteTeorico == null ? AvisosControladorMotorPosicional.Generico : await this.Bus.Send(
+                new ConfigurarControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente, this.ConfiguracaoAtual)
             );
 
             // With salvando set, a device warning is neither shown nor reported as failure, so a

@@ -1,3 +1,4 @@
+using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Base;
 using Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Controladores;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
@@ -48,6 +49,15 @@ public class ConfiguracaoMotorTeste
     private static async Task<(ConfiguracaoControladorMotorPosicional? Motor, ConfiguracaoControladorMotorPosicional? Cadastro)> Posicional(Maquina m, int i) =>
         ((await m.Bus.Send(new ObterControladorMotorPosicional(Dev(m), m.Motores[i], true, true))).Value.Configuracao,
          (await m.Bus.Send(new ObterControladorMotorPosicionalTeorico(Dev(m), new(m.Motores[i].Valor)))).Value.Configuracao);
+
+    /// <summary> Regista de novo a maquina, agora sem componente do produto 1 na secao 2. </summary>
+    private static void SemComponenteNaSecao2(Maquina m) => m.Cadastro.RegistarDispositivo(new()
+    {
+        Identidade = m.Dispositivo.Identidade,
+        Secoes = m.Dispositivo.Secoes,
+        SecoesComponente = [m.Dispositivo.SecoesComponente[0], new() { ComponenteTeorico0 = null! }],
+        ComponenteTeoricoSensorPosicao = m.Dispositivo.ComponenteTeoricoSensorPosicao,
+    });
 
     private ModeloApresentacaoConfiguracaoMotorHidraulico H(Maquina m) => new(m.Bus, dialogo, contexto, nav);
     private ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado HA(Maquina m) => new(m.Bus, dialogo, contexto, nav);
@@ -182,6 +192,20 @@ public class ConfiguracaoMotorTeste
         var (motor, cadastro) = await Posicional(m, 1);
         Assert.Equal(tela.ConfiguracaoControladorMotorPosicionalAtual, motor);
         Assert.Equal(new ConfiguracaoControladorMotorPosicional(), cadastro);
+    }
+
+    [Fact]
+    public async Task PosicionalSimples_EnviarTodasComSecaoSemComponente_AvisaAFalhaEEnviaAOutra()
+    {
+        using var m = new Maquina([5, 5], tipo: Tipo.Produto1Posicional);
+        SemComponenteNaSecao2(m);
+        var tela = await Abrir(P(m), Tipo.Produto1Posicional);
+
+        tela.ConfiguracaoControladorMotorPosicionalAtual!.DutyInit = 9;
+        await Executar(tela.ComandoEnviar);
+
+        Assert.Equal("Falha ao enviar configuração para eletrônica: Retorno Generico", dialogo.Mensagens[^1].Mensagem);
+        Assert.Equal(tela.ConfiguracaoControladorMotorPosicionalAtual, (await Posicional(m, 0)).Motor);
     }
 
     // ---- avancado hidraulico ----
@@ -391,6 +415,29 @@ public class ConfiguracaoMotorTeste
     }
 
     // ---- regras comuns ----
+
+    [Fact]
+    public async Task Avancadas_SecaoSemComponente_ObterTestarESalvarAvisamAFalha()
+    {
+        using var mh = new Maquina([5, 5]);
+        using var mp = new Maquina([5, 5], tipo: Tipo.Produto1Posicional);
+        SemComponenteNaSecao2(mh);
+        SemComponenteNaSecao2(mp);
+        var ha = await Abrir(HA(mh), Tipo.Produto1Hidraulico);
+        var pa = await Abrir(PA(mp), Tipo.Produto1Posicional);
+        ha.SecaoSelecionada = ha.NomesSecao[2];
+        pa.SecaoSelecionada = pa.NomesSecao[2];
+
+        foreach (var (obter, testar, salvar) in new[] { (ha.ComandoObter, ha.ComandoTestar, ha.ComandoSalvar), (pa.ComandoObter, pa.ComandoTestar, pa.ComandoSalvar) })
+        {
+            await Executar(obter);
+            Assert.Equal(StringsFertil.FalhaObterTitulo, dialogo.Mensagens[^1].Titulo);
+            await Executar(testar);
+            Assert.Equal(StringsFertil.FalhaEnvioTitulo, dialogo.Mensagens[^1].Titulo);
+            await Executar(salvar);
+            Assert.Equal(StringsFertil.ErroSalvarConfiguracoesMotorConteudo, dialogo.Mensagens[^1].Mensagem);
+        }
+    }
 
     [Fact]
     public async Task EdicaoPorSalvar_NaoFicaNoGuardadoDaSecao()
