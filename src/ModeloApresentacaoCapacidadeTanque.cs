@@ -161,14 +161,15 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
             ModeloControlador.DispositivoAplicando.ColecaoParametros = ServicoTipoAplicacaoFertil.ObterColecao(fertil);
 
-            // The returned warning is not checked, and the base save runs regardless of it.
+            // Any warning (anything but the default Nenhum) fails the save before the base save
+            // runs, so the two stores are not left holding different names.
             var aviso = await
                 ServicoDispositivoAplicando
                     .Alterar(
                         Bus, ModeloControlador.DispositivoAplicando.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoAplicando)
                     .WithSync();
 
-            var ret = await base.TaskComandoSalvar().WithSync();
+            var ret = aviso == default && await base.TaskComandoSalvar().WithSync();
 
             // Save is disabled again whatever the outcome, so a failed save needs a fresh edit
             // before it can be retried.

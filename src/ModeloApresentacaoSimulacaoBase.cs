@@ -535,9 +535,11 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                 if (!rpmPendentes.IsEmpty)
                 {
                     // A snapshot is taken so the dictionary can go on receiving motor events while
-                    // the readings are applied.
+                    // the readings are applied. Each entry is removed only if no newer reading has
+                    // replaced it since.
                     var pendentes = rpmPendentes.ToArray();
-                    rpmPendentes.Clear();
+                    foreach (var pendente in pendentes)
+                        rpmPendentes.TryRemove(pendente);
 
                     // Work continues on the synchronization context before product dosing is
                     // updated, because that state is bound to the screen.
@@ -559,15 +561,16 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         catch (OperationCanceledException) { }
     }
 
-    private void FuncaoAlterarStatusTodasSecoes()
+    private async Task FuncaoAlterarStatusTodasSecoes()
     {
-        // The flag is toggled first, so the stop or start below follows the new value.
+        // The flag is toggled first, so the stop or start below follows the new value. Both are
+        // awaited, so the next toggle finds the loop fully stopped or started.
         Status = !Status;
 
         if (!Status)
-            PararSecoes();
+            await PararSecoes();
         else
-            IniciarSecoes();
+            await IniciarSecoes();
 
         // Each toggle restarts the rpm validation with the new status.
         ValidarRpmAposComando(Status).Forget();
@@ -750,14 +753,16 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
     private void OnNovaDoseTeoricaChanged()
     {
-        // Any non-negative dose enables setting the value. A null dose disables it.
-        DefinirValorHabilitado = NovaDoseTeorica is >= 0;
+        // Any non-negative dose enables setting the value. A null dose disables it, and so does a
+        // section without rpm limits.
+        DefinirValorHabilitado = !possuiSecaoSemCalibrar && NovaDoseTeorica is >= 0;
     }
 
     private void OnNovaVelocidadeSimuladaChanged()
     {
-        // The new speed must lie within the same 0 to 99.9 range the speed is clamped to.
-        DefinirValorHabilitado = NovaVelocidadeSimulada is >= 0 and <= 99.9f;
+        // The new speed must lie within the same 0 to 99.9 range the speed is clamped to, and
+        // every section must have rpm limits.
+        DefinirValorHabilitado = !possuiSecaoSemCalibrar && NovaVelocidadeSimulada is >= 0 and <= 99.9f;
     }
 
     private async Task FuncaoExibirTabelaCalibracao()

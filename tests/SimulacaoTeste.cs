@@ -196,6 +196,17 @@ public sealed class SimulacaoTeste : IDisposable
     }
 
     [Fact]
+    public async Task SecaoSemCalibrar_NovaDoseOuVelocidadeNaoHabilitamDefinirValor()
+    {
+        var tela = await Abrir(Produto1Hidraulico);
+
+        tela.NovaDoseTeorica = 150;
+        Assert.False(tela.DefinirValorHabilitado);
+        tela.NovaVelocidadeSimulada = 9;
+        Assert.False(tela.DefinirValorHabilitado);
+    }
+
+    [Fact]
     public async Task MotorQueNaoResponde_MostraAFalhaDaSecao()
     {
         var tela = await Abrir(Produto1Hidraulico, motoresNaEletronica: 1);
