@@ -164,13 +164,13 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
             sensor.IdentidadeComponente is { } id && ((await bus.Send(new ObterSensorPosicao(solicitante, id, true, true), cancellationToken).ConfigureAwait(false)).Success
                 || (await bus.Send(new ObterSensorPosicaoPreciso(solicitante, id, true, true), cancellationToken).ConfigureAwait(false)).Success);
 
-        /// <summary> Atribui ao lugar o primeiro sensor do microcontrolador ou, sem nenhum, o primeiro sensor preciso. </summary>
+        /// <summary> Atribui ao lugar o primeiro sensor do microcontrolador ou, sem nenhum, o primeiro sensor preciso do mesmo microcontrolador. </summary>
         public static async Task<bool> ConfigurarTeoricoComPreciso(Bus bus, IdentidadeDispositivo solicitante, IdentidadeMicrocontrolador microcontrolador,
             ComponenteTeorico sensor, CancellationToken cancellationToken = default)
         {
             var todos = await bus.Send(new ObterTodosSensoresPosicao(solicitante, microcontrolador), cancellationToken).ConfigureAwait(false);
             var precisos = todos.Success && todos.Value.Length > 0 ? null
-                : await bus.Send(new ObterTodosSensoresPosicaoPreciso(solicitante, null), cancellationToken).ConfigureAwait(false);
+                : await bus.Send(new ObterTodosSensoresPosicaoPreciso(solicitante, microcontrolador), cancellationToken).ConfigureAwait(false);
             if (precisos is not null && (!precisos.Success || precisos.Value.Length == 0))
                 return false;
             sensor.IdentidadeComponente = precisos is null ? todos.Value[0].Identidade : precisos.Value[0].Identidade;
