@@ -152,7 +152,7 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
     public SynchronizationContext SynchronizationContext { get; }
     public bool Mock { get; init; }
     public bool Pausado { get; set; }
-    public IdentidadeTipoControlador IdentidadeTipoControlador { get; protected set; } = new((object?)null);
+    public IdentidadeTipoControlador IdentidadeTipoControlador { get; protected set; } = new(null);
     public ConfiguracaoControlador Configuracao { get; protected set; } = null!;
     public IdentidadeDispositivo Solicitante => SessaoDoDispositivo?.Identidade.IdentidadeDispositivo ?? new();
     public SessaoDoDispositivo? SessaoDoDispositivo { get; private set; }
