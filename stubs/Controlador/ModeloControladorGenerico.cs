@@ -142,7 +142,7 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
     private readonly SemaphoreSlim vez = new(1, 1);
     private CancellationTokenSource? parar;
     private Task? laco;
-    private IDisposable? posicao;
+    private IDisposable? assinaturaPosicao;
     private bool configurado, trabalhou;
 
     protected ModeloControladorGenerico(Bus bus, SynchronizationContext? synchronizationContext) =>
@@ -239,7 +239,7 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
         SessaoDeTrabalho = await Bus.Send(new CriarSessaoDeTrabalho(Solicitante), cancellationToken).ConfigureAwait(false);
         Configurado = await ChecarConfiguracao(cancellationToken).ConfigureAwait(false);
         await Executar(() => ControladorInicializado(cancellationToken)).ConfigureAwait(false);
-        posicao = Bus.RegisterEventHandler<StatusSensorPosicaoAlterado>(NovaPosicao);
+        assinaturaPosicao = Bus.RegisterEventHandler<StatusSensorPosicaoAlterado>(NovaPosicao);
         parar = new();
         laco = Laco(TimeSpan.FromMilliseconds(Configuracao.IntervaloControle.Value), parar.Token);
     }
@@ -320,7 +320,7 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
     private void Parar()
     {
         parar?.Cancel();
-        posicao?.Dispose();
+        assinaturaPosicao?.Dispose();
     }
 
     private async Task Executar(Func<Task> gancho)
