@@ -65,9 +65,9 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 
         public TConfiguracao Clone()
         {
-            var copia = (ConfiguracaoMotor<TConfiguracao>)MemberwiseClone();
+            var copia = (TConfiguracao)MemberwiseClone();
             copia.PropertyChanged = null;
-            return (TConfiguracao)copia;
+            return copia;
         }
 
         public override bool Equals(object? obj) => obj is TConfiguracao c && Valores.Equals(c.Valores);
