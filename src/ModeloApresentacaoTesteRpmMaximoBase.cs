@@ -283,9 +283,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
 
             Produtos.Add(produto);
 
-            var secoes = ObterSecoes(produto.IndiceProduto);
-
-            produto.Secoes.AddRange(secoes);
+            produto.Secoes.AddRange(ObterSecoes(produto.IndiceProduto));
         }
     }
 
@@ -460,9 +458,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
 
     private Task CarregarConfiguracoesSecoes()
     {
-        var secoes = Produtos.SelectMany(s => s.SecoesReais);
-
-        return CarregarConfiguracoesSecoesEspecifico(secoes);
+        return CarregarConfiguracoesSecoesEspecifico(Produtos.SelectMany(s => s.SecoesReais));
     }
     
     /// <summary>
@@ -493,29 +489,27 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
             s.ResetarTeste();
         }
 
-        var primeiroTesteRealizado = secao.SecaoGlobal
+        var configurado = secao.SecaoGlobal
             ? await ConfigurarTodasSecoes(produto)
             : await ConfigurarSecao(produto, secao);
 
-        if (primeiroTesteRealizado == false)
+        if (configurado == false)
         {
             Carregando = false;
             return;
         }
 
-        bool testeIniciado = secao.SecaoGlobal
+        TesteIniciado = secao.SecaoGlobal
             ? await EnviarComandoTodasSecoes(produto, secao, RpmTeste)
             : await EnviarComandoSecao(produto, secao, RpmTeste);
-
-        TesteIniciado = testeIniciado;
         Carregando = false;
 
         if (!TesteIniciado)
             return;
 
-        bool podeAguardar = await AguardarProgresso(secao, produto);
+        bool concluido = await AguardarProgresso(secao, produto);
 
-        if (podeAguardar)
+        if (concluido)
             AoConcluirTeste(produto, secao);
     }
 
@@ -587,9 +581,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
         DadosRpmMaximoSecao secao
     )
     {
-        var resultado = await ConfigurarSecaoEspecifico(secao, RpmTeste);
-
-        var houveFalha = !resultado;
+        var houveFalha = !await ConfigurarSecaoEspecifico(secao, RpmTeste);
 
         if (houveFalha)
         {
@@ -804,9 +796,9 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
         if (ProdutoSelecionado == null || SecaoSelecionada == null)
             return;
 
-        bool temPendencia = await ExisteSecaoSemTeste();
+        bool todasTestadas = await TodasSecoesTestadas();
 
-        if (temPendencia == false)
+        if (todasTestadas == false)
             return;
 
         Carregando = true;
@@ -852,7 +844,7 @@ public abstract class ModeloApresentacaoTesteRpmMaximoBase
         Carregando = false;
     }
 
-    private async Task<bool> ExisteSecaoSemTeste()
+    private async Task<bool> TodasSecoesTestadas()
     {
         var secaoSemTeste = ProdutoSelecionado.SecoesReais.FirstOrDefault(s => s.PrecisaTestar);
 
