@@ -40,7 +40,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
     private DisposableContainer disposable = new();
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private ICommand? big;
+    private ICommand? showPopUpTesteFinalizado;
 
     /// <summary>
     ///     Lista de produtos disponíveis para o teste de volume.
@@ -101,15 +101,15 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
     /// </summary>
     public ICommand ShowPopUpTesteFinalizado
     {
-        get => this.big!;
+        get => this.showPopUpTesteFinalizado!;
         set
         {
-            if (Equals(this.big, value))
+            if (Equals(this.showPopUpTesteFinalizado, value))
             {
                 return;
             }
 
-            this.big = value;
+            this.showPopUpTesteFinalizado = value;
             this.OnPropertyChanged();
         }
     }
@@ -658,14 +658,12 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
         // Opção "Todas" só faz sentido quando existe mais de uma seção conectada
         if (this.ModeloControlador.DispositivoControlando.Secoes.Count > 1)
         {
-            var todas = StringsFertil.Todas;
-            this.Secoes.Add(todas);
+            this.Secoes.Add(StringsFertil.Todas);
         }
 
         for (var i = 0; i < this.ModeloControlador.DispositivoControlando.Secoes.Count; i++)
         {
-            var secao = $"{StringsFertil.Secao} {i + 1}";
-            this.Secoes.Add(secao);
+            this.Secoes.Add($"{StringsFertil.Secao} {i + 1}");
         }
 
         // Selecionar sempre a primeira seção ao carregar, para garantir valor válido no binding.
