@@ -681,7 +681,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
 
         // Period -1 (Infinite) stops the checkpoint timer, so it cannot flag a failure after the
         // run ends.
-        timerCheckpoint.Change(-1, -1);
+        timerCheckpoint.Change(Timeout.Infinite, Timeout.Infinite);
 
         RpmReal = 0;
         // The progress shows the full target even if the motor stopped early on the stop
@@ -1009,7 +1009,7 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
     private async Task FuncaoComandoInterromperColeta()
     {
         var parouTudo = true;
-        timerCheckpoint.Change(-1, -1);
+        timerCheckpoint.Change(Timeout.Infinite, Timeout.Infinite);
 
         foreach (var calibracao in calibracoes)
         {

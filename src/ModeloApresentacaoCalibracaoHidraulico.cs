@@ -24,7 +24,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             Bus bus,
             NavigationController navigationController,
             MessageDialog messageDialog,
-            System.Threading.SynchronizationContext synchronizationContext) :
+            SynchronizationContext synchronizationContext) :
                 base(bus,navigationController,messageDialog,synchronizationContext)
         {
         }
@@ -97,12 +97,11 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             SynchronizationContext.Send(_ =>
             {
                 var rotacoesPorMinuto = notification.StatusControladorMotor.RotacoesPorMinuto;
-                // Despite the local name, this holds the motor's cumulative TotalDeVoltas.
-                var voltasPorSegundo = notification.StatusControladorMotor.TotalDeVoltas;
+                var totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas;
                 var potencia = notification.StatusControladorMotor.StatusSaidaTransistor.Potencia;
                 AtualizarStatusDoMotor(
                     rotacoesPorMinuto,
-                    voltasPorSegundo,
+                    totalDeVoltas,
                     notification.IdentidadeComponente,
                     potencia).WithSync();
             }, null);

@@ -22,7 +22,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             Bus bus,
             NavigationController navigationController,
             MessageDialog messageDialog,
-            System.Threading.SynchronizationContext synchronizationContext)
+            SynchronizationContext synchronizationContext)
             :
             base(
                 bus,
@@ -93,11 +93,11 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 // The positional status supplies a filtered RPM and OutputPower, where the
                 // hydraulic status supplies raw RPM and transistor power.
                 var rotacoesPorMinuto = notification.StatusControladorMotorPosicional.RotacoesPorMinutoFiltrado;
-                var voltasPorSegundo = notification.StatusControladorMotorPosicional.TotalDeVoltas;
+                var totalDeVoltas = notification.StatusControladorMotorPosicional.TotalDeVoltas;
                 var potencia = notification.StatusControladorMotorPosicional.OutputPower;
                 AtualizarStatusDoMotor(
                     rotacoesPorMinuto,
-                    voltasPorSegundo,
+                    totalDeVoltas,
                     notification.IdentidadeComponente,
                     potencia).WithSync();
             }, null);

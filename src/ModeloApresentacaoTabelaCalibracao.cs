@@ -392,7 +392,7 @@ public class ModeloApresentacaoTabelaCalibracao : ModeloApresentacaoControladorF
             // Each row is replaced rather than mutated so the observable collection raises a
             // change for it. Weight per turn comes from dividing the rounded theoretical weight by
             // the turn count, e.g. 2.5 kg over 100 turns gives 0.025 kg per turn.
-            TabelaDeCalibracao[i] = new LinhaTabelaCalibracao(velocidadeAtual, (float)RpmMinimo, (float)RpmMaximo, (PesoCalibracaoTeoricaKg / NumVoltasCalibracao),
+            TabelaDeCalibracao[i] = new LinhaTabelaCalibracao(velocidadeAtual, RpmMinimo, RpmMaximo, (PesoCalibracaoTeoricaKg / NumVoltasCalibracao),
                                                              LarguraDaAplicacao, DoseTeoricaMin, DoseTeoricaMax);
         }
     }
