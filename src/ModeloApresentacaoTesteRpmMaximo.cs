@@ -905,7 +905,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                         string secaoName = GetStringNomeSecao(Produtos[1], ObterSecaoPeloIndice(i));
                         // The selected section's device index: with "Todas" first, the selected
                         // index shifted down by one.
-                        int indexSecao = (Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada + -1 : IndiceSecaoSelecionada);
+                        int indexSecao = (Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada - 1 : IndiceSecaoSelecionada);
                         if (rpmsMaximosDictionary.TryGetValue(secaoName, out float rpmsMaximo))
                         {
                             ModeloControlador.ParametrosSecaoEditavel[i].RpmMaximoP2 = rpmsMaximo;
@@ -925,7 +925,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                     for (int i = 0; i < dispositivoControlando.Secoes.Count; i++)
                     {
                         string secaoName = GetStringNomeSecao(Produtos[2], ObterSecaoPeloIndice(i));
-                        int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada + -1 : IndiceSecaoSelecionada;
+                        int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada - 1 : IndiceSecaoSelecionada;
                         if (rpmsMaximosDictionary.TryGetValue(secaoName, out float rpmsMaximo))
                         {
                             ModeloControlador.ParametrosSecaoEditavel[i].RpmMaximoP3 = rpmsMaximo;
@@ -970,7 +970,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 {
                     // IndiceSecaoSelecionada counts "Todas", so it is shifted down by one to get
                     // the device index.
-                    int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada + -1 : IndiceSecaoSelecionada;
+                    int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada - 1 : IndiceSecaoSelecionada;
                     AvisosControladorMotorPosicionalTeorico? avisosControladorSecaoPosicionalTeorica1 = await SalvarConfiguracaoMotorTeorico(
                         Produtos.IndexOf(ProdutoSelecionado),
                         indexSecao
@@ -1067,13 +1067,12 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
             identidadeComponenteTeorico is not null &&
             identidadeComponenteTeorico != new IdentidadeComponenteTeorico())
         {
-            AvisosControladorMotorPosicionalTeorico avisosControladorSecaoPosicionalTeorica = await Bus.Send(new ConfigurarControladorMotorPosicionalTeorico(
+            return await Bus.Send(new ConfigurarControladorMotorPosicionalTeorico(
                 SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
                 identidadeComponenteTeorico,
                 configuracaoProdutoSecao[indexProduto][indexSecao],
                 null
             )).NoSync();
-            return avisosControladorSecaoPosicionalTeorica;
         }
 
         return null;
@@ -1095,14 +1094,13 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
                 identidadeComponente is not null &&
                 identidadeComponente != new IdentidadeComponente())
         {
-            AvisosControladorMotorPosicional avisosControladorSecaoPosicional = await
+            return await
             Bus.Send(new ConfigurarControladorMotorPosicional(
                 SessaoDoDispositivo.Identidade.IdentidadeDispositivo,
                 identidadeComponente,
                 configuracaoProdutoSecao[indexProduto][indexSecao]
             ))
             .NoSync();
-            return avisosControladorSecaoPosicional;
         }
         return null;
     }
@@ -1161,7 +1159,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
             string secaoName = GetStringNomeSecao(ProdutoSelecionado, SecaoSelecionada);
             // IndiceSecaoSelecionada counts "Todas", so it is shifted down by one to get the
             // device section index.
-            int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada + -1 : IndiceSecaoSelecionada;
+            int indexSecao = Secoes.First() == StringsFertil.Todas ? IndiceSecaoSelecionada - 1 : IndiceSecaoSelecionada;
             IdentidadeComponente? componente = ObterIdentidadeComponente(
                 indexProduto,
                 indexSecao
@@ -1232,7 +1230,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         {
             string secaoName = GetStringNomeSecao(ProdutoSelecionado, SecaoSelecionada);
             int indexSecao = Secoes.First() == StringsFertil.Todas
-                ? IndiceSecaoSelecionada + -1
+                ? IndiceSecaoSelecionada - 1
                 : IndiceSecaoSelecionada;
             IdentidadeComponente? componente = ObterIdentidadeComponente(
                 Produtos.IndexOf(ProdutoSelecionado),

@@ -131,7 +131,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             {
                 // A section without a usable motor configuration reports success without changing
                 // anything, so the base flow can go on to the next section.
-                return await Task.FromResult(true);
+                return true;
             }
             // Rounded to two decimals before sending, for example 1234.567 becomes 1234.57.
             // SalvarControladorEspecifico applies the same rounding.
