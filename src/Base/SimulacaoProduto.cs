@@ -15,7 +15,7 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
     /// </summary>
     private readonly object sync = new();
     
-    private Solribex.Mathematics.Model.Dimensions.Speed.KilometrePerHour velocidade;
+    private KilometrePerHour velocidade;
 
     #region Propriedades
 
@@ -65,7 +65,7 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
     /// Stores the speed so a later DoseTeorica change can recompute rpm without a new speed
     /// reading.
     /// </summary>
-    public void AtualizarRpmTeorico(Solribex.Mathematics.Model.Dimensions.Speed.KilometrePerHour velocidade)
+    public void AtualizarRpmTeorico(KilometrePerHour velocidade)
     {
         lock (sync)
         {

@@ -34,7 +34,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
         public ControladorFertilProduto1Hidraulico(Bus bus, SynchronizationContext synchronizationContext)
             : base(bus, synchronizationContext)
         {
-            IdentidadeTipoControlador = Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador.ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto1Hidraulico);
+            IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto1Hidraulico);
         }
         #endregion
 

@@ -25,7 +25,7 @@ public class ControladorFertilProduto1PosicionalZalrevia : Cadastro.ModeloContro
     private SaidaTransistor[] transistores;
     private DisposableContainer disposable;
 
-    public ControladorFertilProduto1PosicionalZalrevia(Framework.Aplicacao.Messaging.Bus bus, SynchronizationContext synchronizationContext) : base(bus, synchronizationContext)
+    public ControladorFertilProduto1PosicionalZalrevia(Bus bus, SynchronizationContext synchronizationContext) : base(bus, synchronizationContext)
     {
         IdentidadeTipoControlador = ServicoTipoControladorFertil.TipoControlador(IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia);
     }
