@@ -149,8 +149,8 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
 
         foreach (var secao in secoesAtivas)
         {
-            somaPonderada += (secao.DoseReal * (float) secao.Largura.Value);
-            larguraTotal += (float) secao.Largura.Value;                
+            somaPonderada += (secao.DoseReal * secao.Largura.Value);
+            larguraTotal += secao.Largura.Value;                
         }
 
         return larguraTotal > 0 ? (somaPonderada / larguraTotal) : 0f;
@@ -165,8 +165,8 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
 
         foreach (var secao in secoesAtivas)
         {
-            somaPonderada += (secao.ErroDaDose * (float)secao.Largura.Value);
-            larguraTotal += (float)secao.Largura.Value;
+            somaPonderada += (secao.ErroDaDose * secao.Largura.Value);
+            larguraTotal += secao.Largura.Value;
         }
 
         return larguraTotal > 0 ? (somaPonderada / larguraTotal) : 0f;

@@ -95,7 +95,7 @@ public partial class SimulacaoStatusSecao : IDisposable, INotifyPropertyChanged
 
         // Area covered per minute in hectares: 2 m width at 300 m/min gives 600 m², which is 0.06
         // ha.
-        var anguloPorSegundo = (float) (Largura.Value * ultimaVelocidadePorMinuto) / 10000f;
+        var anguloPorSegundo = Largura.Value * ultimaVelocidadePorMinuto / 10000f;
         // Dose per minute; 200 per ha over 0.06 ha gives 12.
         var doseProporcional = doseTeorica * anguloPorSegundo;
 
@@ -134,7 +134,7 @@ public partial class SimulacaoStatusSecao : IDisposable, INotifyPropertyChanged
         // Inverse of the theoretical formula: 24 rpm × 0.5 × 10000 / (300 × 2) gives 200. Zero
         // when stopped or no speed has been set yet.
         DoseReal = rpmAtual > 0 && ultimaVelocidadePorMinuto > 0 
-            ? (float) ((RpmAtual * PesoCalibracao * 10000) / (ultimaVelocidadePorMinuto * Largura.Value))
+            ? (RpmAtual * PesoCalibracao * 10000) / (ultimaVelocidadePorMinuto * Largura.Value)
             : 0f;
 
         // Percentage error, positive when under-applying: target 200, real 180 gives 10%.

@@ -346,7 +346,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                 if (Sensores.SolucaoGps.Value.Solucao != (int)Sensores.SolucaoGps.Value.SolucaoReferencia && Sensores.SolucaoGps.Value.Solucao != 5)
                 {
                     if (alarmeMudaSolucaoGps == null) alarmeMudaSolucaoGps = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.MudouSolucaoGps);
-                    if (alarmeMudaSolucaoGps != null) alarmeMudaSolucaoGps.Texto = Enum.GetName(typeof(TipoSolucaoGps), (int)Sensores.SolucaoGps.Value.Solucao);
+                    if (alarmeMudaSolucaoGps != null) alarmeMudaSolucaoGps.Texto = Enum.GetName(typeof(TipoSolucaoGps), Sensores.SolucaoGps.Value.Solucao);
                 }
                 else
                 {

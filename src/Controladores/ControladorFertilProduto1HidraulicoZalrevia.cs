@@ -59,9 +59,7 @@ public class ControladorFertilProduto1HidraulicoZalrevia :
     {
         Solribex.Validation.Requires.NotNull(DispositivoControlando, nameof(DispositivoControlando));
 
-        // The cast is needed to reach IdentidadeEletronica on the message data type. It throws
-        // InvalidCastException if DispositivoControlando is any other implementation.
-        var identidadeMicrocontrolador = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus, Solicitante, ((Mensagens.ModuloControlador.DispositivosControlando.Dados.DispositivoControlando)DispositivoControlando).IdentidadeEletronica, cancellationToken);
+        var identidadeMicrocontrolador = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus, Solicitante, DispositivoControlando.IdentidadeEletronica, cancellationToken);
 
         if (!await ServicoComponenteSensorPosicao.ConfigurarTeoricoComPreciso(Bus, Solicitante, identidadeMicrocontrolador, DispositivoControlando.ComponenteTeoricoSensorPosicao, cancellationToken)) return false;
         if (!await ServicoComponenteControladorMotor.ConfigurarTeorico(Bus, Solicitante, identidadeMicrocontrolador, [DispositivoControlando.ComponenteTeorico1], [DispositivoControlando.ComponenteTeorico2], cancellationToken)) return false;

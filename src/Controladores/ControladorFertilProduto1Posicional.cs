@@ -241,8 +241,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
                         // and dropped. For example, 50 turns at a calibration of 0.2 adds 10, but
                         // only if 10 is below TanqueP1. CalibracaoP1 must be set for every
                         // section, otherwise .Value throws.
-                        if (!Pausado && (novasVoltas > 0) && ((float)novasVoltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value < Parametros.TanqueP1))
-                            ConsumidoP1 += (float)novasVoltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value;
+                        if (!Pausado && (novasVoltas > 0) && (novasVoltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value < Parametros.TanqueP1))
+                            ConsumidoP1 += novasVoltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value;
 
                     }
 
