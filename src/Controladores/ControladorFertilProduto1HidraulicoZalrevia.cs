@@ -128,15 +128,15 @@ public class ControladorFertilProduto1HidraulicoZalrevia :
 
         ComponenteTeorico[] transistoresList = DispositivoControlando.SecoesComponente.Select(x => x.ComponenteTeorico0).ToArray();
 
-        var trasistorTeorico = await ServicoComponenteSaidaTransistor.ObterTeorico(Bus, Solicitante, transistoresList, cancellationToken);
+        var transistorTeorico = await ServicoComponenteSaidaTransistor.ObterTeorico(Bus, Solicitante, transistoresList, cancellationToken);
         // Uses the same section-ordered list as ObterTeorico, so theoretical and physical outputs
         // are requested for the same sections.
         transistores = await ServicoComponenteSaidaTransistor.Obter(Bus, Solicitante, transistoresList, cancellationToken);
 
-        Solribex.Validation.Verify.Operation(trasistorTeorico is not null, StringsFertil.ComponenteTeoricoNaoEncontrado);
+        Solribex.Validation.Verify.Operation(transistorTeorico is not null, StringsFertil.ComponenteTeoricoNaoEncontrado);
         Solribex.Validation.Verify.Operation(transistores is not null, StringsFertil.ComponenteNaoEncontrado);
 
-        if (!await ServicoComponenteSaidaTransistor.Configurar(Bus, Solicitante, trasistorTeorico, transistores, cancellationToken)) return false;
+        if (!await ServicoComponenteSaidaTransistor.Configurar(Bus, Solicitante, transistorTeorico, transistores, cancellationToken)) return false;
 
         return true;
     }

@@ -153,13 +153,13 @@ public class ControladorFertilProduto1PosicionalZalrevia : Cadastro.ModeloContro
         // order; the theoretical and physical arrays are built from the same list so their
         // positions line up.
         ComponenteTeorico[] transistoresList = DispositivoControlando.SecoesComponente.Select(x => x.ComponenteTeorico0).ToArray();
-        SaidaTransistorTeorica[] trasistorTeorico = await ServicoComponenteSaidaTransistor.ObterTeorico(Bus, Solicitante, transistoresList, cancellationToken);
+        SaidaTransistorTeorica[] transistorTeorico = await ServicoComponenteSaidaTransistor.ObterTeorico(Bus, Solicitante, transistoresList, cancellationToken);
         transistores = await ServicoComponenteSaidaTransistor.Obter(Bus, Solicitante, transistoresList, cancellationToken);
 
-        Validation.Verify.Operation(trasistorTeorico is not null, StringsFertil.ComponenteTeoricoNaoEncontrado);
+        Validation.Verify.Operation(transistorTeorico is not null, StringsFertil.ComponenteTeoricoNaoEncontrado);
         Validation.Verify.Operation(transistores is not null, StringsFertil.ComponenteNaoEncontrado);
 
-        if (!await ServicoComponenteSaidaTransistor.Configurar(Bus, Solicitante, trasistorTeorico, transistores, cancellationToken)) return false;
+        if (!await ServicoComponenteSaidaTransistor.Configurar(Bus, Solicitante, transistorTeorico, transistores, cancellationToken)) return false;
 
         return true;
     }
