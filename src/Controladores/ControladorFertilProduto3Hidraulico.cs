@@ -182,16 +182,16 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
                     // from the stored status. The subtraction is unsigned: a counter that drops, as
                     // after a motor reset, wraps to a very large value, and the tank check below then
                     // keeps that jump out of the consumed total.
-                    uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP1[i].Status.TotalDeVoltas;
+                    uint voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP1[i].Status.TotalDeVoltas;
                     // The stored status must be replaced after the difference is taken, or the next
                     // report would be measured from the wrong base.
                     controladorMotorsP1[i].Status = notification.StatusControladorMotor;
                     // Product is counted only while running and only when the step is below the
                     // full tank amount. Example: 10 turns at calibration 0.5 add 5 to ConsumidoP1,
                     // unless TanqueP1 is 5 or less.
-                    if (!Pausado && totalDeVoltas > 0 && totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value < Parametros.TanqueP1)
+                    if (!Pausado && voltas > 0 && voltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value < Parametros.TanqueP1)
                     {
-                        ConsumidoP1 += totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value;
+                        ConsumidoP1 += voltas * ParametrosSecaoEditavel[i].CalibracaoP1!.Value;
                     }
                 }
             }
@@ -201,11 +201,11 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
                 SensoresSecaoEditavel[i].RpmRealP2 = notification.StatusControladorMotor.RotacoesPorMinuto;
                 lock (syncP2)
                 {
-                    uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP2[i].Status.TotalDeVoltas;
+                    uint voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP2[i].Status.TotalDeVoltas;
                     controladorMotorsP2[i].Status = notification.StatusControladorMotor;
-                    if (!Pausado && totalDeVoltas > 0 && totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value < Parametros.TanqueP2)
+                    if (!Pausado && voltas > 0 && voltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value < Parametros.TanqueP2)
                     {
-                        ConsumidoP2 += totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value;
+                        ConsumidoP2 += voltas * ParametrosSecaoEditavel[i].CalibracaoP2!.Value;
                     }
                 }
             }
@@ -215,11 +215,11 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
                 SensoresSecaoEditavel[i].RpmRealP3 = notification.StatusControladorMotor.RotacoesPorMinuto;
                 lock (syncP3)
                 {
-                    uint totalDeVoltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP3[i].Status.TotalDeVoltas;
+                    uint voltas = notification.StatusControladorMotor.TotalDeVoltas - controladorMotorsP3[i].Status.TotalDeVoltas;
                     controladorMotorsP3[i].Status = notification.StatusControladorMotor;
-                    if (!Pausado && totalDeVoltas > 0 && totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP3!.Value < Parametros.TanqueP3)
+                    if (!Pausado && voltas > 0 && voltas * ParametrosSecaoEditavel[i].CalibracaoP3!.Value < Parametros.TanqueP3)
                     {
-                        ConsumidoP3 += totalDeVoltas * ParametrosSecaoEditavel[i].CalibracaoP3!.Value;
+                        ConsumidoP3 += voltas * ParametrosSecaoEditavel[i].CalibracaoP3!.Value;
                     }
                 }
             }
