@@ -103,15 +103,15 @@ public class ControladorFertilIsobus : Cadastro.ModeloControladorFertil, IDispos
         var identidadeMicrocontrolador = await Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho.ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus, Solicitante, DispositivoControlando.IdentidadeEletronica, cancellationToken);
 
         // Plain sensors are looked up only on the device's own microcontroller.
-        var cstSensoresPosicao = await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, identidadeMicrocontrolador), cancellationToken);
+        var resultadoSensoresPosicao = await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, identidadeMicrocontrolador), cancellationToken);
 
-        if (!cstSensoresPosicao.TryGetValue(out SensorPosicao[]? sensoresPosicao, out AvisosSensorPosicao? _) || sensoresPosicao.Length == 0)
+        if (!resultadoSensoresPosicao.TryGetValue(out SensorPosicao[]? sensoresPosicao, out AvisosSensorPosicao? _) || sensoresPosicao.Length == 0)
         {
             // The precise-sensor fallback is limited to the same microcontroller.
-            var cstSensoresPosicaoPreciso = await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, identidadeMicrocontrolador), cancellationToken);
+            var resultadoSensoresPosicaoPreciso = await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, identidadeMicrocontrolador), cancellationToken);
             // A failed lookup and an empty list both end with false, and the identity is left
             // unchanged.
-            if (!cstSensoresPosicaoPreciso.TryGetValue(out SensorPosicaoPreciso[]? sensoresPosicaoPreciso, out AvisosSensorPosicaoPreciso? _) || sensoresPosicaoPreciso.Length == 0)
+            if (!resultadoSensoresPosicaoPreciso.TryGetValue(out SensorPosicaoPreciso[]? sensoresPosicaoPreciso, out AvisosSensorPosicaoPreciso? _) || sensoresPosicaoPreciso.Length == 0)
                 return false;
 
             // The first element is taken, so when several sensors exist the choice depends on the
