@@ -95,9 +95,9 @@ public partial class SimulacaoStatusSecao : IDisposable, INotifyPropertyChanged
 
         // Area covered per minute in hectares: 2 m width at 300 m/min gives 600 m², which is 0.06
         // ha.
-        var anguloPorSegundo = Largura.Value * ultimaVelocidadePorMinuto / 10000f;
+        var areaPorMinuto = Largura.Value * ultimaVelocidadePorMinuto / 10000f;
         // Dose per minute; 200 per ha over 0.06 ha gives 12.
-        var doseProporcional = doseTeorica * anguloPorSegundo;
+        var doseProporcional = doseTeorica * areaPorMinuto;
 
         // Zero limits are replaced with defaults before RpmTeorico is set, so the limit flags
         // never compare against 0.
