@@ -66,7 +66,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Ba
             // so it has to run while Descricao is still unset. For identities other than the three
             // it handles, Descricao stays null here rather than empty.
             Descricao = CarregarDescricaoTipoAlarme(identidade);
-            TipoAlarme = CarregarCulture(traducoesNome);
+            TipoAlarme = CarregarNomeTraduzido(traducoesNome);
             DataOcorrencia = dataHora;
             Critico = critico;
             Data = DataOcorrencia.Day.ToString() + " / " + DataOcorrencia.Month.ToString() + " / " + DataOcorrencia.Year.Value.ToString();
@@ -173,7 +173,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Ba
         /// <summary>
         /// Seleciona o nome traduzido conforme a cultura atual da aplicação.
         /// </summary>
-        private string CarregarCulture(TraducoesNome traducoesNome)
+        private string CarregarNomeTraduzido(TraducoesNome traducoesNome)
         {
             // Matches the exact culture name, case-sensitively. Any other culture, including
             // neutral ones such as "es", falls back to the Portuguese name.
