@@ -39,18 +39,18 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
     private LegendWithPaint? legendaP1Natural3;
     private LegendWithPaint? legendaP1Natural6;
     private LegendWithPaint? legendaP1Quantil;
-    private LegendWithPaint? legendaP1SameRange;
-    private LegendWithPaint? legendaP1StandardDeviation;
+    private LegendWithPaint? legendaP1MesmoIntervalo;
+    private LegendWithPaint? legendaP1DesvioPadrao;
     private LegendWithPaint? legendaP2Natural3;
     private LegendWithPaint? legendaP2Natural6;
     private LegendWithPaint? legendaP2Quantil;
-    private LegendWithPaint? legendaP2SameRange;
-    private LegendWithPaint? legendaP2StandardDeviation;
+    private LegendWithPaint? legendaP2MesmoIntervalo;
+    private LegendWithPaint? legendaP2DesvioPadrao;
     private LegendWithPaint? legendaP3Natural3;
     private LegendWithPaint? legendaP3Natural6;
     private LegendWithPaint? legendaP3Quantil;
-    private LegendWithPaint? legendaP3SameRange;
-    private LegendWithPaint? legendaP3StandardDeviation;
+    private LegendWithPaint? legendaP3MesmoIntervalo;
+    private LegendWithPaint? legendaP3DesvioPadrao;
     private bool taxaVariadaDesligar;
     private float[] rpmTeoricoP1, rpmTeoricoP2, rpmTeoricoP3;
     private long atualizando;
@@ -799,7 +799,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                 (Sensores.DoseTeoricaP3 ?? 0) == 0))
             {
                 var item = await CriarItemShapeP1(shapepoligono.Value, cancellationToken).WithSync();
-                LegendWithPaint legenda = LegendP1();
+                LegendWithPaint legenda = LegendaP1();
                 layer = await Bus.Send(new CriarGeometriaLayerMutavelGeoData(mapaIdentidade,
                     ZonaUtm(),
                     "P1",
@@ -849,7 +849,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                 (Sensores.DoseTeoricaP3 ?? 0) == 0))
             {
                 var item = await CriarItemShapeP2(shapepoligonoP2.Value, cancellationToken).WithSync();
-                LegendWithPaint legenda = LegendP2();
+                LegendWithPaint legenda = LegendaP2();
                 layer = await Bus.Send(new CriarGeometriaLayerMutavelGeoData(mapaIdentidade,
                     ZonaUtm(),
                     "P2",
@@ -891,7 +891,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                 (Sensores.DoseTeoricaP3 ?? 0) == 0))
             {
                 var item = await CriarItemShapeP3(shapepoligonoP3.Value, cancellationToken).WithSync();
-                LegendWithPaint legenda = LegendP3();
+                LegendWithPaint legenda = LegendaP3();
                 layer = await Bus.Send(new CriarGeometriaLayerMutavelGeoData(mapaIdentidade,
                     ZonaUtm(),
                     "P3",
@@ -934,30 +934,30 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
     private Task<ItemGeometria> CriarItemShapeP1(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
     {
         var item = CriarItemShape(informacao, out var l);
-        (legendaP1Natural3, legendaP1Natural6, legendaP1Quantil, legendaP1SameRange, legendaP1StandardDeviation) = (l[0], l[1], l[2], l[3], l[4]);
+        (legendaP1Natural3, legendaP1Natural6, legendaP1Quantil, legendaP1MesmoIntervalo, legendaP1DesvioPadrao) = (l[0], l[1], l[2], l[3], l[4]);
         return item;
     }, cancellationToken);
 
     private Task<ItemGeometria> CriarItemShapeP2(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
     {
         var item = CriarItemShape(informacao, out var l);
-        (legendaP2Natural3, legendaP2Natural6, legendaP2Quantil, legendaP2SameRange, legendaP2StandardDeviation) = (l[0], l[1], l[2], l[3], l[4]);
+        (legendaP2Natural3, legendaP2Natural6, legendaP2Quantil, legendaP2MesmoIntervalo, legendaP2DesvioPadrao) = (l[0], l[1], l[2], l[3], l[4]);
         return item;
     }, cancellationToken);
 
     private Task<ItemGeometria> CriarItemShapeP3(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
     {
         var item = CriarItemShape(informacao, out var l);
-        (legendaP3Natural3, legendaP3Natural6, legendaP3Quantil, legendaP3SameRange, legendaP3StandardDeviation) = (l[0], l[1], l[2], l[3], l[4]);
+        (legendaP3Natural3, legendaP3Natural6, legendaP3Quantil, legendaP3MesmoIntervalo, legendaP3DesvioPadrao) = (l[0], l[1], l[2], l[3], l[4]);
         return item;
     }, cancellationToken);
 
     // The layer is drawn with the quantile legend; the other cached legends are alternatives for the view.
-    private LegendWithPaint LegendP1() => legendaP1Quantil!;
+    private LegendWithPaint LegendaP1() => legendaP1Quantil!;
 
-    private LegendWithPaint LegendP2() => legendaP2Quantil!;
+    private LegendWithPaint LegendaP2() => legendaP2Quantil!;
 
-    private LegendWithPaint LegendP3() => legendaP3Quantil!;
+    private LegendWithPaint LegendaP3() => legendaP3Quantil!;
 
     /// <summary>
     /// The polygons are keyed by their centroid; the callers keep only a candidate whose polygon
