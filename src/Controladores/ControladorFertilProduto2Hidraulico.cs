@@ -164,7 +164,7 @@ public class ControladorFertilProduto2Hidraulico : ModeloControladorFertil
 
         // Holding the status signal keeps this initialisation from running alongside the
         // deregistration handler, which takes the same signal.
-        using var c = await semaphoreStatus.GetSignalAsync(cancellationToken).NoSync();
+        using var sinal = await semaphoreStatus.GetSignalAsync(cancellationToken).NoSync();
 
         var controladorMotors = await ServicoComponenteControladorMotor.Obter(Bus, Solicitante, motoresList, cancellationToken).WithSync();
 
@@ -274,7 +274,7 @@ public class ControladorFertilProduto2Hidraulico : ModeloControladorFertil
 
     private async Task EventoEletronica(ControladorMotorDescadastrado notification, CancellationToken cancellationToken)
     {
-        using var c = await semaphoreStatus.GetSignalAsync(cancellationToken).NoSync();
+        using var sinal = await semaphoreStatus.GetSignalAsync(cancellationToken).NoSync();
 
         if (Configurado &&
             controladorMotorsP1 is not null &&
