@@ -933,22 +933,22 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
     private Task<ItemGeometria> CriarItemShapeP1(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
     {
-        var item = CriarItemShape(informacao, out var l);
-        (legendaP1Natural3, legendaP1Natural6, legendaP1Quantil, legendaP1MesmoIntervalo, legendaP1DesvioPadrao) = (l[0], l[1], l[2], l[3], l[4]);
+        var item = CriarItemShape(informacao, out var legendas);
+        (legendaP1Natural3, legendaP1Natural6, legendaP1Quantil, legendaP1MesmoIntervalo, legendaP1DesvioPadrao) = (legendas[0], legendas[1], legendas[2], legendas[3], legendas[4]);
         return item;
     }, cancellationToken);
 
     private Task<ItemGeometria> CriarItemShapeP2(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
     {
-        var item = CriarItemShape(informacao, out var l);
-        (legendaP2Natural3, legendaP2Natural6, legendaP2Quantil, legendaP2MesmoIntervalo, legendaP2DesvioPadrao) = (l[0], l[1], l[2], l[3], l[4]);
+        var item = CriarItemShape(informacao, out var legendas);
+        (legendaP2Natural3, legendaP2Natural6, legendaP2Quantil, legendaP2MesmoIntervalo, legendaP2DesvioPadrao) = (legendas[0], legendas[1], legendas[2], legendas[3], legendas[4]);
         return item;
     }, cancellationToken);
 
     private Task<ItemGeometria> CriarItemShapeP3(InformacaoTaxaVariada informacao, CancellationToken cancellationToken) => Task.Run(() =>
     {
-        var item = CriarItemShape(informacao, out var l);
-        (legendaP3Natural3, legendaP3Natural6, legendaP3Quantil, legendaP3MesmoIntervalo, legendaP3DesvioPadrao) = (l[0], l[1], l[2], l[3], l[4]);
+        var item = CriarItemShape(informacao, out var legendas);
+        (legendaP3Natural3, legendaP3Natural6, legendaP3Quantil, legendaP3MesmoIntervalo, legendaP3DesvioPadrao) = (legendas[0], legendas[1], legendas[2], legendas[3], legendas[4]);
         return item;
     }, cancellationToken);
 
