@@ -15,7 +15,7 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
     /// </summary>
     private readonly object sync = new();
     
-    private Solribex.Mathematics.Model.Dimensions.Speed.KilometrePerHour velocidade;
+    private KilometrePerHour velocidade;
 
     #region Propriedades
 
@@ -65,7 +65,7 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
     /// Stores the speed so a later DoseTeorica change can recompute rpm without a new speed
     /// reading.
     /// </summary>
-    public void AtualizarRpmTeorico(Solribex.Mathematics.Model.Dimensions.Speed.KilometrePerHour velocidade)
+    public void AtualizarRpmTeorico(KilometrePerHour velocidade)
     {
         lock (sync)
         {
@@ -149,8 +149,8 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
 
         foreach (var secao in secoesAtivas)
         {
-            somaPonderada += (secao.DoseReal * (float) secao.Largura.Value);
-            larguraTotal += (float) secao.Largura.Value;                
+            somaPonderada += (secao.DoseReal * secao.Largura.Value);
+            larguraTotal += secao.Largura.Value;                
         }
 
         return larguraTotal > 0 ? (somaPonderada / larguraTotal) : 0f;
@@ -165,8 +165,8 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
 
         foreach (var secao in secoesAtivas)
         {
-            somaPonderada += (secao.ErroDaDose * (float)secao.Largura.Value);
-            larguraTotal += (float)secao.Largura.Value;
+            somaPonderada += (secao.ErroDaDose * secao.Largura.Value);
+            larguraTotal += secao.Largura.Value;
         }
 
         return larguraTotal > 0 ? (somaPonderada / larguraTotal) : 0f;
