@@ -813,7 +813,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                 // Loading P1 also clears the P2 and P3 trees, so a product whose own map then
                 // fails to load falls back to its fixed dose. If P1 itself fails, older P2 and P3
                 // trees stay in place.
-                KdTreeP1 = ConstruirKdtreeShape(shapepoligono.Value.ListaPoligonos.SelectMany(x => x.Poligonos.Where(y => true)));
+                KdTreeP1 = ConstruirKdtreeShape(shapepoligono.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
                 KdTreeP2 = null;
                 KdTreeP3 = null;
 
@@ -860,7 +860,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     item,
                     legenda), cancellationToken).WithSync();
 
-                KdTreeP2 = ConstruirKdtreeShape(shapepoligonoP2.Value.ListaPoligonos.SelectMany(x => x.Poligonos.Where(y => true)));
+                KdTreeP2 = ConstruirKdtreeShape(shapepoligonoP2.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
 
                 if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
                 {
@@ -902,7 +902,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     item,
                     legenda), cancellationToken).WithSync();
 
-                KdTreeP3 = ConstruirKdtreeShape(shapepoligonoP3.Value.ListaPoligonos.SelectMany(x => x.Poligonos.Where(y => true)));
+                KdTreeP3 = ConstruirKdtreeShape(shapepoligonoP3.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
 
                 if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
                 {
