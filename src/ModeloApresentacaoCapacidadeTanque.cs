@@ -40,28 +40,28 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ICommand rq;
+        private ICommand showPopupSalvar;
         public ICommand ShowPopupSalvar
         {
-            get => rq;
+            get => showPopupSalvar;
             set
             {
-                if (Equals(rq, value)) return;
-                rq = value;
+                if (Equals(showPopupSalvar, value)) return;
+                showPopupSalvar = value;
                 OnPropertyChanged(nameof(ShowPopupSalvar));
             }
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool rr;
+        private bool isSalvarEnabled;
 
         public bool IsSalvarEnabled
         {
-            get => rr;
+            get => isSalvarEnabled;
             set
             {
-                if (rr == value) return;
-                rr = value;
+                if (isSalvarEnabled == value) return;
+                isSalvarEnabled = value;
                 OnPropertyChanged(nameof(IsSalvarEnabled));
             }
         }
@@ -130,10 +130,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // written.
             if(DadosCapacidadeCollection.Any(c => !c.Valido))
             {
-                string mensagem = StringsFertil.CampoNaoPodeSerMaiorQue;
-
-                await MessageDialog.ShowAsync(string.Format(System.Globalization.CultureInfo.CurrentCulture, mensagem, StringsFertil.AlarmesTanque, StringsFertil.CapacidadeTanque), StringsFertil.Atencao,
-                        Solribex.Presentation.View.EventLevel.LOW, MessageDialogResult.Ok).WithSync();
+                await MessageDialog.ShowAsync(string.Format(System.Globalization.CultureInfo.CurrentCulture, StringsFertil.CampoNaoPodeSerMaiorQue, StringsFertil.AlarmesTanque, StringsFertil.CapacidadeTanque), StringsFertil.Atencao,
+                        EventLevel.LOW, MessageDialogResult.Ok).WithSync();
                 return false;
             }
 
