@@ -199,8 +199,7 @@ public class ModeloApresentacaoAbastecerTanque : PresentationModelBase<EntradaAb
         var produtoExcedido = ProdutosTanque.FirstOrDefault(p => p.Selecionado && p.Abastecer > p.Capacidade);
         if (produtoExcedido is not null)
         {
-            var mensagem = StringsFertil.AbastecerMaiorQueCapacidade;
-            await messageDialog.ShowAsync(string.Format(CultureInfo.CurrentCulture, mensagem, produtoExcedido.Nome), StringsFertil.Atencao, EventLevel.Warning).WithSync();
+            await messageDialog.ShowAsync(string.Format(CultureInfo.CurrentCulture, StringsFertil.AbastecerMaiorQueCapacidade, produtoExcedido.Nome), StringsFertil.Atencao, EventLevel.Warning).WithSync();
             return false;
         }
 

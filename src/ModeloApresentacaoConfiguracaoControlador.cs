@@ -72,11 +72,9 @@ public partial class ModeloApresentacaoConfiguracaoControlador
         LarguraDoTrabalho = ModeloControlador!.DispositivoControlando!.Secoes
             .Sum(x => x.Largura!.Value);
 
-        string nomeTipoControlador = input.ToString();
-
         // The resource key is the enum name. When the key is missing, an empty string is shown
         // instead of null.
-        TipoControlador = StringsFertil.ResourceManager.GetString(nomeTipoControlador, StringsFertil.Culture) ?? string.Empty;
+        TipoControlador = StringsFertil.ResourceManager.GetString(input.ToString(), StringsFertil.Culture) ?? string.Empty;
 
         // Loading assigns VelocidadeSimulada and the products, which can enable saving. This reset
         // comes last, so a freshly opened screen counts as having no unsaved changes.
