@@ -53,7 +53,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
         1e+06f,
         0f,
         0f,
-        (ushort)0,
+        0,
         0.8f,
         0.2f,
         10f,

@@ -456,10 +456,8 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
 
         if (resultado is null || !resultado.TryGetValue(out ControladorMotor controlador, out AvisosControladorMotor aviso))
         {
-            var mensagem = StringsFertil.FalhaObterConteudo;
-
             await MessageDialog.ShowAsync(
-                string.Format(System.Globalization.CultureInfo.CurrentCulture, mensagem, $" {StringsFertil.Secao} {indexSecao + 1} | {NomesProdutos.ElementAt(indexProduto)}"),
+                string.Format(System.Globalization.CultureInfo.CurrentCulture, StringsFertil.FalhaObterConteudo, $" {StringsFertil.Secao} {indexSecao + 1} | {NomesProdutos.ElementAt(indexProduto)}"),
                 StringsFertil.FalhaObterTitulo,
                 EventLevel.Error);
             return false;
@@ -526,11 +524,9 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
 
 
         // A nonzero warning means failure, unless the call is part of a save.
-        if (aviso != 0 && !salvando)
+        if (aviso != AvisosControladorMotor.Nenhum && !salvando)
         {
-            var mensagem = StringsFertil.FalhaEnvioConteudo;
-
-            await messageDialog.ShowAsync(string.Format(System.Globalization.CultureInfo.CurrentCulture, mensagem, aviso),
+            await messageDialog.ShowAsync(string.Format(System.Globalization.CultureInfo.CurrentCulture, StringsFertil.FalhaEnvioConteudo, aviso),
             StringsFertil.FalhaEnvioTitulo,
             EventLevel.Error);
             return false;
@@ -681,7 +677,7 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulicoAvancado : ModeloApres
 
     #endregion
     #region Eventos
-    private void OnConfiguracaoPropiedadeAlterada(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnConfiguracaoPropiedadeAlterada(object sender, PropertyChangedEventArgs e)
     {
         // The truncation is posted to the synchronization context rather than run inside the
         // change notification. Writing the properties back raises PropertyChanged again on this
