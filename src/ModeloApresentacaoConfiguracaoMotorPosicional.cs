@@ -50,7 +50,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
         get;
         set
         {
-            if (Equals(field, value) ==  true) return;
+            if (Equals(field, value)) return;
             field = value;
             OnPropertyChanged();
         }
@@ -60,7 +60,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
         get;
         set
         {
-            if (Equals(field, value) ==  true) return;
+            if (Equals(field, value)) return;
             field = value;
             OnPropertyChanged();
         }
@@ -70,7 +70,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
         get;
         set
         {
-            if (Equals(field, value) == true) return;
+            if (Equals(field, value)) return;
             field = value;
             OnPropertyChanged();
         }
@@ -81,7 +81,7 @@ public class ModeloApresentacaoConfiguracaoMotorPosicional : ModeloApresentacaoC
         get;
         set
         {
-            if (Equals(field, value) == true) return;
+            if (Equals(field, value)) return;
             field = value;
             OnPropertyChanged();
         }

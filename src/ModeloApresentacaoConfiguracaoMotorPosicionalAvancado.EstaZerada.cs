@@ -2,9 +2,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Controla
 
 namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao;
 
-/// <summary>
-/// The missing part of the partial class: the twin of the hydraulic screen's EstaZerada.
-/// </summary>
 public partial class ModeloApresentacaoConfiguracaoMotorPosicionalAvancado
 {
     /// <summary>

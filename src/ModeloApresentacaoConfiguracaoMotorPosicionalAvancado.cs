@@ -104,12 +104,12 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
         public ICommand ShowPopupSalvar
         {
-            get { return this.showPopupConfigMotorP; }
+            get { return this.showPopupSalvar; }
             set
             {
-                if (Equals(this.showPopupConfigMotorP, value)) return;
+                if (Equals(this.showPopupSalvar, value)) return;
 
-                this.showPopupConfigMotorP = value;
+                this.showPopupSalvar = value;
                 this.OnPropertyChanged(nameof(this.ShowPopupSalvar));
             }
         }
@@ -431,10 +431,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
 
             if (resultado == null || !resultado.TryGetValue(out var controlador, out _))
             {
-                var mensagem = StringsFertil.FalhaObterConteudo;
-
                 await this.MessageDialog.ShowAsync(
-                    String.Format(CultureInfo.CurrentCulture, mensagem, $" {StringsFertil.Secao} {indexSecao + 1} | {this.NomesProdutos.ElementAt(indexProduto)}"),
+                    String.Format(CultureInfo.CurrentCulture, StringsFertil.FalhaObterConteudo, $" {StringsFertil.Secao} {indexSecao + 1} | {this.NomesProdutos.ElementAt(indexProduto)}"),
                     StringsFertil.FalhaObterTitulo,
                     EventLevel.Warning,
                     MessageDialogResult.Affirmative);
@@ -514,9 +512,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // save still succeeds when only the live device rejects or misses the configuration.
             if (aviso != AvisosControladorMotorPosicional.Nenhum && !salvando)
             {
-                var mensagem = StringsFertil.FalhaEnvioConteudo;
                 await this.messageDialog.ShowAsync(
-                    String.Format(CultureInfo.CurrentCulture, mensagem, aviso),
+                    String.Format(CultureInfo.CurrentCulture, StringsFertil.FalhaEnvioConteudo, aviso),
                     StringsFertil.FalhaEnvioTitulo,
                     EventLevel.Warning,
                     MessageDialogResult.Affirmative);
@@ -954,7 +951,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
         private ICommand? comandoTestar;
         private ICommand? comandoObter;
         private ICommand? comandoRestaurar;
-        private ICommand? showPopupConfigMotorP;
+        private ICommand? showPopupSalvar;
         private String secaoSelecionada = String.Empty;
         private String produtoSelecionado = String.Empty;
         private Boolean salvarHabilitado = false;
