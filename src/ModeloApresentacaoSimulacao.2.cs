@@ -23,7 +23,7 @@ public class ModeloApresentacaoSimulacao : ModeloApresentacaoBase<ModeloControla
 {
     public ModeloApresentacaoSimulacao(Bus bus, MessageDialog messageDialog, SynchronizationContext synchronizatonContext,
                                        NavigationController navigationController,
-                                       Factory<PresenterBase<ModeloApresentacaoTabelaCalibracao, Base.EntradaTabelaCalibracao, Void>>
+                                       Factory<PresenterBase<ModeloApresentacaoTabelaCalibracao, EntradaTabelaCalibracao, Void>>
                                            fabricaTabela) :
         base(bus, messageDialog, synchronizatonContext, navigationController)
     {
@@ -272,7 +272,7 @@ public class ModeloApresentacaoSimulacao : ModeloApresentacaoBase<ModeloControla
         
     }
 
-    private readonly Factory<PresenterBase<ModeloApresentacaoTabelaCalibracao, Base.EntradaTabelaCalibracao, Void>> fabricaTabela;
+    private readonly Factory<PresenterBase<ModeloApresentacaoTabelaCalibracao, EntradaTabelaCalibracao, Void>> fabricaTabela;
     private IdentidadeTipoControladorFertil identidadeTipoControladorFertil;
     void IDisposable.Dispose() => Dispose();
 }

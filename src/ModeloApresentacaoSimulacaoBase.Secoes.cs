@@ -17,13 +17,13 @@ public abstract partial class ModeloApresentacaoSimulacaoBase
         {
             var componentes = ModeloControlador.DispositivoControlando!.SecoesComponente[i];
             var parametros = ModeloControlador.ParametrosSecaoEditavel[i];
-            var (lugar, calibracaoSecao, calibracaoProduto) = numeroProduto switch
+            var (componenteTeorico, calibracaoSecao, calibracaoProduto) = numeroProduto switch
             {
                 1 => (componentes.ComponenteTeorico0, parametros.CalibracaoP1, ModeloControlador.ParametrosEditaveis.CalibracaoP1),
                 2 => (componentes.ComponenteTeorico2, parametros.CalibracaoP2, ModeloControlador.ParametrosEditaveis.CalibracaoP2),
                 _ => (componentes.ComponenteTeorico4, parametros.CalibracaoP3, ModeloControlador.ParametrosEditaveis.CalibracaoP3),
             };
-            var id = lugar.IdentidadeComponente;
+            var id = componenteTeorico.IdentidadeComponente;
             var limites = ModeloControlador.Secoes.FirstOrDefault(x => x.Id.Componente == id);
             var largura = (float)(ModeloControlador.DispositivoControlando.Secoes[i].Largura ?? 0);
             var statusSecao = new SimulacaoStatusSecao

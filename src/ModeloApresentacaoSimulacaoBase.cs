@@ -320,8 +320,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
     protected override async Task OnRunStarting(ModeloControladorFertil input)
     {
-        var eventoSubscrito = RegistrarEventoMotor();
-        disposables.Add(eventoSubscrito);
+        disposables.Add(RegistrarEventoMotor());
 
         // A positive stored speed is used as is. A null speed falls back to the radar speed, or 8
         // when there is none. Zero or a negative value starts at 0.
@@ -457,7 +456,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
     private void CarregarProduto1()
     {
-        var produto1 = new SimulacaoProduto
+        Produto1 = new SimulacaoProduto
         {
             NumeroProduto = 1,
             Nome = ModeloControlador.ParametrosEditaveis.NomeProdutoP1 ?? StringsFertil.Produto1,
@@ -468,13 +467,11 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                            ?? new(0, 5, -10, 10),
             Secoes = CarregarStatusSecoes(1)
         };
-
-        Produto1 = produto1;
     }
 
     private void CarregarProduto2()
     {
-        var produto = new SimulacaoProduto
+        Produto2 = new SimulacaoProduto
         {
             NumeroProduto = 2,
             Nome = ModeloControlador.ParametrosEditaveis.NomeProdutoP2 ?? StringsFertil.Produto2,
@@ -485,8 +482,6 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                            ?? new(0, 5, -10, 10),
             Secoes = CarregarStatusSecoes(2)
         };
-
-        Produto2 = produto;
     }
 
     /// <summary>
@@ -494,7 +489,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     /// </summary>
     private void CarregarProduto3()
     {
-        var produto = new SimulacaoProduto
+        Produto3 = new SimulacaoProduto
         {
             NumeroProduto = 3,
             Nome = ModeloControlador.Parametros.NomeProdutoP3 ?? StringsFertil.Produto3,
@@ -505,8 +500,6 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                            ?? new(0, 5, -10, 10),
             Secoes = CarregarStatusSecoes(3)
         };
-
-        Produto3 = produto;
     }
 
     private void CarregarSecoes()
@@ -778,9 +771,8 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
 
     private void ExibirMensagemFalhaExecutarSecao(SimulacaoStatusSecao statusSecao)
     {
-        var conteudoMensagem = StringsFertil.FalhaExecutarSecaoConteudo;
         var mensagem = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                                     conteudoMensagem,
+                                     StringsFertil.FalhaExecutarSecaoConteudo,
                                      statusSecao.NumeroSecao + 1,
                                      Produtos[statusSecao.NumeroProduto - 1].Nome);
 
