@@ -102,10 +102,9 @@ public class ModeloApresentacaoAbastecerTanque : PresentationModelBase<EntradaAb
         saida.NivelTanqueP1 = input.NivelTanqueP1;
         saida.NivelTanqueP2 = input.NivelTanqueP2;
         saida.NivelTanqueP3 = input.NivelTanqueP3;
-        int quantidadeProduto = entrada.QuantidadeProduto;
         // Any count outside 1 to 3 throws, so the list is never empty and index 0 below always
         // exists.
-        DadosTanqueProdutos[]? tanques = quantidadeProduto switch
+        DadosTanqueProdutos[]? tanques = entrada.QuantidadeProduto switch
         {
             1 => [CriarDadosTanqueP1()],
             2 =>
