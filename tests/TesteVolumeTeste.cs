@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Windows.Input;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloFertil.TiposControlador;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresMotor.Dados;
@@ -15,10 +16,29 @@ internal sealed class ContextoFila : SynchronizationContext
 
     public override void Post(SendOrPostCallback d, object? state) => fila.Enqueue((d, state));
 
-    public void Correr()
+    /// <summary> Executa o comando da tela neste contexto: como na aplicacao, a tela continua na mesma fila que os estados. </summary>
+    public Task Executar(ICommand comando) => NoContexto(() => TelasMotor.Executar(comando));
+
+    /// <summary> Corre o que esta na fila com ela como contexto atual, como o da tela na aplicacao. </summary>
+    public void Correr() => NoContexto(() =>
     {
         while (fila.TryDequeue(out var p))
             p.Acao(p.Estado);
+        return Task.CompletedTask;
+    });
+
+    private Task NoContexto(Func<Task> acao)
+    {
+        var anterior = Current;
+        SetSynchronizationContext(this);
+        try
+        {
+            return acao();
+        }
+        finally
+        {
+            SetSynchronizationContext(anterior);
+        }
     }
 
     /// <summary> Corre a fila a cada 100 ms ate a condicao se cumprir (ou o teste acabar). </summary>
@@ -56,7 +76,7 @@ internal static class TelasVolume
     {
         await TelasMotor.Esperar(() => m.Estado(motor) == (0, voltas));
         await Task.Delay(300);
-        fila.Correr();
+        await fila.CorrerAte(() => false, teste);
         await teste;
     }
 
@@ -80,7 +100,7 @@ public sealed class TesteVolumeTeste
         tela.SecaoSelecionada = tela.Secoes[1];
         Assert.Equal((10f, 200, 5f), (tela.PesoDesejado, tela.VoltasParaPesoDesejado, tela.TempoCalibracao));
 
-        var teste = TelasMotor.Executar(tela.ComandoIniciarTesteVolume);
+        var teste = fila.Executar(tela.ComandoIniciarTesteVolume);
         await fila.CorrerAte(() => m.Estado(m.Motores[0]).Voltas >= 190, teste);
         await TelasVolume.Terminar(m, fila, m.Motores[0], 210, teste);
 
@@ -169,7 +189,7 @@ public sealed class TesteVolumeVariosMotoresTeste
         tela.FuncaoAlterarPesoDesejado();
         Assert.Equal(5f, tela.TempoCalibracao);
 
-        var teste = TelasMotor.Executar(tela.ComandoIniciarTesteVolume);
+        var teste = fila.Executar(tela.ComandoIniciarTesteVolume);
         await fila.CorrerAte(() => m.Estado(m.Motores[0]).Voltas >= 100, teste);
         await m.Comandar(m.Motores[0], 0);
         await fila.CorrerAte(() => m.Estado(m.Motores[1]).Voltas >= 190, teste);
