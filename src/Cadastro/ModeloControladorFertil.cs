@@ -322,7 +322,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
             // perda do sinal do gps
             if (Sensores.SolucaoGps.HasValue)
             {
-                if (DateTime.UtcNow.Subtract(Sensores.SolucaoGps.Value.DataHoraUltimoRecebimento).GetTotalMilliseconds() > (Parametros.TempoPerdaGps ?? 0) * 1000f || Sensores.SolucaoGps.Value.MensagemCorrompida)
+                if (DateTime.UtcNow.Subtract(Sensores.SolucaoGps.Value.DataHoraUltimoRecebimento).TotalMilliseconds > (Parametros.TempoPerdaGps ?? 0) * 1000f || Sensores.SolucaoGps.Value.MensagemCorrompida)
                 {
                     if (alarmePerdaSinalGps == null) alarmePerdaSinalGps = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.PerdaSinalGps);
                 }

@@ -30,8 +30,3 @@ public readonly record struct CoarseSolribexEpochDateTime(long Segundos)
 
     public static Second operator -(CoarseSolribexEpochDateTime a, CoarseSolribexEpochDateTime b) => new(a.Segundos - b.Segundos);
 }
-
-public static class ExtensoesTempo
-{
-    public static double GetTotalMilliseconds(this TimeSpan intervalo) => intervalo.TotalMilliseconds;
-}
