@@ -819,7 +819,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
                 // The layer is hidden unless TaxaVariadaMostrarLegenda is true, and null counts as
                 // false.
-                if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
+                if (Parametros.TaxaVariadaMostrarLegenda ?? false)
                 {
                     await Bus.Send(new AtualizarVisibilidadeImutavel(layer, true), cancellationToken).WithSync();
                 }
@@ -862,7 +862,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
                 KdTreeP2 = ConstruirKdtreeShape(shapepoligonoP2.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
 
-                if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
+                if (Parametros.TaxaVariadaMostrarLegenda ?? false)
                 {
                     await Bus.Send(new AtualizarVisibilidadeImutavel(layer, true), cancellationToken).WithSync();
                 }
@@ -904,7 +904,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
                 KdTreeP3 = ConstruirKdtreeShape(shapepoligonoP3.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
 
-                if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
+                if (Parametros.TaxaVariadaMostrarLegenda ?? false)
                 {
                     await Bus.Send(new AtualizarVisibilidadeImutavel(layer, true), cancellationToken).WithSync();
                 }

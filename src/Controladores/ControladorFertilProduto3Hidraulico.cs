@@ -83,7 +83,7 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
         if (Configurado)
         {
             var configurado = await InicializarEletronica(cancellationToken);
-            if (configurado == false)
+            if (!configurado)
             {
                 // Reached only when loading the motors failed; if no motors were ever resolved,
                 // initialization stops with a missing-component error instead of running with no
@@ -114,7 +114,7 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
         await base.ControladorFinalizado(cancellationToken);
         // Stop commands are sent only when every product's motors are known; each section's motor
         // in each product is set to zero rotation.
-        if (Configurado == true && controladorMotorsP1 is not null && controladorMotorsP2 is not null && controladorMotorsP3 is not null)
+        if (Configurado && controladorMotorsP1 is not null && controladorMotorsP2 is not null && controladorMotorsP3 is not null)
         {
             for (int i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
@@ -283,9 +283,9 @@ public class ControladorFertilProduto3Hidraulico : ModeloControladorFertil
     {
         // Only an unconfigured controller tries again; a newly registered motor may complete the
         // set that failed before.
-        if (Configurado == true) return;
+        if (Configurado) return;
         var configurado = await InicializarEletronica(cancellationToken).NoSync();
-        if (configurado == true)
+        if (configurado)
         {
             // Switches to the controller context only when the retry succeeded, since Configurado
             // is set there.
