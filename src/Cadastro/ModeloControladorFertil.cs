@@ -805,7 +805,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     "P1",
                     true,
                     true,
-                    new IdentidadeMapaLayerMutavelGeometria?(),
+                    null,
                     item.AttributesNames(),
                     item,
                     legenda), cancellationToken).WithSync();
@@ -855,7 +855,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     "P2",
                     true,
                     true,
-                    new IdentidadeMapaLayerMutavelGeometria?(),
+                    null,
                     item.AttributesNames(),
                     item,
                     legenda), cancellationToken).WithSync();
@@ -897,7 +897,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     "P3",
                     true,
                     true,
-                    new IdentidadeMapaLayerMutavelGeometria?(),
+                    null,
                     item.AttributesNames(),
                     item,
                     legenda), cancellationToken).WithSync();
