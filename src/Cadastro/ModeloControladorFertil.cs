@@ -1088,7 +1088,6 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
             for (var i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
-                polygonGeo = nearestResult.Value.Poligono;
                 var section = StatusControladorEditavel.Secoes[i];
                 // Each section is tested at its opening position, converted to geographic
                 // coordinates in the current UTM zone. The tractor position alone would give every
@@ -1119,7 +1118,6 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
             for (var i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
-                polygonGeo = nearestResult.Value.Poligono;
                 var section = StatusControladorEditavel.Secoes[i];
                 if (polygonGeo.IsAt(section.PosicaoAbertura.ToGcs(ZonaUtm())))
                 {
@@ -1147,7 +1145,6 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
             for (var i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
-                polygonGeo = nearestResult.Value.Poligono;
                 var section = StatusControladorEditavel.Secoes[i];
                 if (polygonGeo.IsAt(section.PosicaoAbertura.ToGcs(ZonaUtm())))
                 {
