@@ -201,11 +201,11 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
                   .ToArray();
 
             ControladorMotorPosicionalTeorico[] controladorTeorico = await ServicoComponenteControladorMotorPosicional.
-                   ObterTeorico(Bus, Solicitante, motoresList, cancellationToken)!;
+                   ObterTeorico(Bus, Solicitante, motoresList, cancellationToken);
 
             using AsyncAutoResetSignal signal = await semaphoreStatus.GetSignalAsync(cancellationToken);
             controladorMotors = await ServicoComponenteControladorMotorPosicional.
-                   Obter(Bus, Solicitante, motoresList, cancellationToken)!;
+                   Obter(Bus, Solicitante, motoresList, cancellationToken);
 
             // The configuration is not applied unless both the theoretical and the actual
             // controllers were obtained.

@@ -278,7 +278,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
         /// </summary>
         async Task EventoEletronica(ControladorMotorPosicionalDescadastrado notification, CancellationToken cancellationToken)
         {
-            using var semaphoreSignal = await semaphoreStatus!.GetSignalAsync(cancellationToken).NoSync();
+            using var semaphoreSignal = await semaphoreStatus.GetSignalAsync(cancellationToken).NoSync();
             if (controladorMotorsP1 != null && controladorMotorsP2 != null)
                 for (int i = 0; i < controladorMotorsP1.Length; i++)
                 {
@@ -286,7 +286,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
                         controladorMotorsP2[i].Identidade == notification.IdentidadeComponente)
                     {
                         // Configurado is changed on the controller's SynchronizationContext.
-                        await ContextSwitcher.SwitchTo(SynchronizationContext)!;
+                        await ContextSwitcher.SwitchTo(SynchronizationContext);
                         Configurado = false;
                     }
                 }
@@ -302,7 +302,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
             bool configurado = await InicializarEletronica(cancellationToken).NoSync();
             if (configurado)
             {
-                await ContextSwitcher.SwitchTo(SynchronizationContext)!;
+                await ContextSwitcher.SwitchTo(SynchronizationContext);
                 Configurado = true;
             }
         }
