@@ -80,7 +80,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Ba
             if (identidadeAlarme.IdentidadeTipoAplicacao == Cadastro.ServicoAplicacao
                 .DominioControlador.ModuloBase.TiposAplicacao.FabricaIdentidadeTipoAplicacao.Fertil)//é FERTIL
             {
-                IdentificarAlarmeFertil(identidadeAlarme, out  name, out prioridade);
+                IdentificarAlarmeFertil(identidadeAlarme, out name, out prioridade);
             }
             else if (identidadeAlarme.IdentidadeTipoAplicacao == Cadastro.ServicoAplicacao.
                 DominioControlador.ModuloBase.TiposAplicacao.FabricaIdentidadeTipoAplicacao.Navegacao)//é Navegacao

@@ -87,7 +87,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Ba
         /// Returns the first global section, or null if there is none.
         /// </summary>
         public DadosRpmMaximoSecao? ObterSecaoGlobal() =>
-            Secoes. FirstOrDefault(secao => secao.SecaoGlobal);
+            Secoes.FirstOrDefault(secao => secao.SecaoGlobal);
 
         /// <summary>
         /// The collection is get-only and changes in place. Additions and removals are notified by
