@@ -60,7 +60,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao.Co
 
         public override async Task<bool> ConfigurarAutomaticamente(CancellationToken cancellationToken = default)
         {
-            Solribex.Validation.Requires.NotNull(base.DispositivoControlando, nameof(base.DispositivoControlando));
+            Solribex.Validation.Requires.NotNull(DispositivoControlando, nameof(DispositivoControlando));
 
             var sessaoDeTrabalho = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus, Solicitante, DispositivoControlando.IdentidadeEletronica, cancellationToken);
 
