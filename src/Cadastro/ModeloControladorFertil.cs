@@ -322,7 +322,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
             // perda do sinal do gps
             if (Sensores.SolucaoGps.HasValue)
             {
-                if (DateTime.UtcNow.Subtract(Sensores.SolucaoGps.Value.DataHoraUltimoRecebimento).GetTotalMilliseconds() > (Parametros.TempoPerdaGps ?? 0) * 1000f || Sensores.SolucaoGps.Value.MensagemCorrompida)
+                if (DateTime.UtcNow.Subtract(Sensores.SolucaoGps.Value.DataHoraUltimoRecebimento).TotalMilliseconds > (Parametros.TempoPerdaGps ?? 0) * 1000f || Sensores.SolucaoGps.Value.MensagemCorrompida)
                 {
                     if (alarmePerdaSinalGps == null) alarmePerdaSinalGps = await CadastarAlarmeResumido(FabricaIdentidadeAlarmeFertil.PerdaSinalGps);
                 }
@@ -805,7 +805,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     "P1",
                     true,
                     true,
-                    new IdentidadeMapaLayerMutavelGeometria?(),
+                    null,
                     item.AttributesNames(),
                     item,
                     legenda), cancellationToken).WithSync();
@@ -819,7 +819,7 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
                 // The layer is hidden unless TaxaVariadaMostrarLegenda is true, and null counts as
                 // false.
-                if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
+                if (Parametros.TaxaVariadaMostrarLegenda ?? false)
                 {
                     await Bus.Send(new AtualizarVisibilidadeImutavel(layer, true), cancellationToken).WithSync();
                 }
@@ -855,14 +855,14 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     "P2",
                     true,
                     true,
-                    new IdentidadeMapaLayerMutavelGeometria?(),
+                    null,
                     item.AttributesNames(),
                     item,
                     legenda), cancellationToken).WithSync();
 
                 KdTreeP2 = ConstruirKdtreeShape(shapepoligonoP2.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
 
-                if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
+                if (Parametros.TaxaVariadaMostrarLegenda ?? false)
                 {
                     await Bus.Send(new AtualizarVisibilidadeImutavel(layer, true), cancellationToken).WithSync();
                 }
@@ -897,14 +897,14 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
                     "P3",
                     true,
                     true,
-                    new IdentidadeMapaLayerMutavelGeometria?(),
+                    null,
                     item.AttributesNames(),
                     item,
                     legenda), cancellationToken).WithSync();
 
                 KdTreeP3 = ConstruirKdtreeShape(shapepoligonoP3.Value.ListaPoligonos.SelectMany(x => x.Poligonos));
 
-                if ((Parametros.TaxaVariadaMostrarLegenda ?? false) == true)
+                if (Parametros.TaxaVariadaMostrarLegenda ?? false)
                 {
                     await Bus.Send(new AtualizarVisibilidadeImutavel(layer, true), cancellationToken).WithSync();
                 }
@@ -1088,7 +1088,6 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
             for (var i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
-                polygonGeo = nearestResult.Value.Poligono;
                 var section = StatusControladorEditavel.Secoes[i];
                 // Each section is tested at its opening position, converted to geographic
                 // coordinates in the current UTM zone. The tractor position alone would give every
@@ -1119,7 +1118,6 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
             for (var i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
-                polygonGeo = nearestResult.Value.Poligono;
                 var section = StatusControladorEditavel.Secoes[i];
                 if (polygonGeo.IsAt(section.PosicaoAbertura.ToGcs(ZonaUtm())))
                 {
@@ -1147,7 +1145,6 @@ public abstract partial class ModeloControladorFertil : ModeloControladorGeneric
 
             for (var i = 0; i < DispositivoControlando.Secoes.Count; i++)
             {
-                polygonGeo = nearestResult.Value.Poligono;
                 var section = StatusControladorEditavel.Secoes[i];
                 if (polygonGeo.IsAt(section.PosicaoAbertura.ToGcs(ZonaUtm())))
                 {
