@@ -780,9 +780,9 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
         ItensComboSecoes.Clear();
         ItensComboProdutos.Clear();
 
-        foreach (var calibracao in calibracoes.Select(c => c.NomeProduto).Distinct())
+        foreach (var produto in calibracoes.Select(c => c.NomeProduto).Distinct())
         {
-            ItensComboProdutos.Add(calibracao);
+            ItensComboProdutos.Add(produto);
         }
 
         var itensSecoes = calibracoes.Select(c => c.NomeSecao)
