@@ -53,7 +53,7 @@ public class ModeloApresentacaoTesteRpmMaximoHidraulico : ModeloApresentacaoTest
         ];
     }
 
-    protected override ValueTask<Boolean> ConfigurarSecaoEspecifico(DadosRpmMaximoSecao secao, Single rpmSetPointMax)
+    protected override ValueTask<bool> ConfigurarSecaoEspecifico(DadosRpmMaximoSecao secao, float rpmSetPointMax)
     {
         // An invalid component identity marks the section as without communication and returns
         // false, so the caller can skip it instead of sending commands.
@@ -67,7 +67,7 @@ public class ModeloApresentacaoTesteRpmMaximoHidraulico : ModeloApresentacaoTest
         return ValueTask.FromResult(true);
     }
 
-    protected override async Task<Boolean> EnviarComandoControlador(DadosRpmMaximoSecao secao, Single rpm)
+    protected override async Task<bool> EnviarComandoControlador(DadosRpmMaximoSecao secao, float rpm)
     {
         AvisosControladorMotor aviso = await Bus.Send(new AlterarComandoControladorMotor(SessaoDoDispositivo.Identidade.IdentidadeDispositivo, secao.IdentidadeComponente, new ComandoControladorMotor(rpm)), CancellationToken.None).WithSync();
 
@@ -131,7 +131,7 @@ public class ModeloApresentacaoTesteRpmMaximoHidraulico : ModeloApresentacaoTest
     /// <summary>
     /// No hydraulic-specific data to save, so saving always reports success.
     /// </summary>
-    protected override Task<Boolean> SalvarControladorEspecifico()
+    protected override Task<bool> SalvarControladorEspecifico()
     {
         return Task.FromResult(true);
     }

@@ -910,7 +910,7 @@ public abstract partial class ModeloApresentacaoTesteVolumeBase
             return true;
         }
 
-        var mensagemFormatada = String.Empty;
+        var mensagemFormatada = string.Empty;
 
         if (this.TodasSecoesSelecionadas)
         {
