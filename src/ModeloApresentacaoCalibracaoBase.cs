@@ -987,8 +987,8 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
                 string.Format(
                     CultureInfo.CurrentCulture,
                     CompositeFormat.Parse(StringsFertil.FalhaExecutarSecaoConteudo),
-                    calibracao?.NomeSecao ?? string.Empty,
-                    calibracao?.NomeProduto ?? string.Empty),
+                    calibracao.NomeSecao,
+                    calibracao.NomeProduto),
                 StringsFertil.FalhaExecutarSecaoTitulo,
                 eventLevel: EventLevel.Alert).Forget();
             return;

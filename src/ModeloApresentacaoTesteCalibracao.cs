@@ -752,8 +752,8 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             {
                 FuncaoComandoInterromperTesteCalibracao().Forget();
                 
-                string nomeSecao = calibracao?.NomeSecao ?? string.Empty;
-                string nomeProduto = calibracao?.NomeProduto ?? string.Empty;
+                string nomeSecao = calibracao.NomeSecao;
+                string nomeProduto = calibracao.NomeProduto;
                 CompositeFormat compositMensagemUmaSecao = CompositeFormat.Parse(StringsFertil.FalhaExecutarSecaoConteudo);
                 string mensagem = string.Format(CultureInfo.CurrentCulture, compositMensagemUmaSecao, [nomeSecao, nomeProduto]);
 
@@ -773,10 +773,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                     // aborts the command before the motor is started; a stop is always sent.
                     if (!pararMotor && identidadeComponente == calibracaoSelecionada?.IdentidadeComponente)
                     {
-                        ControladorMotor? controladorMotor = null;
                         Result<ControladorMotor, AvisosControladorMotor> consulta = await bus.Send(new ObterControladorMotor(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, true, true));
-                        if (!consulta.TryGetValue(out controladorMotor, out AvisosControladorMotor aviso) || aviso != AvisosControladorMotor.Nenhum || controladorMotor is null) return false;
-                        GiroInicialDoMotor = controladorMotor?.Status.TotalDeVoltas ?? 0;
+                        if (!consulta.TryGetValue(out ControladorMotor? controladorMotor, out AvisosControladorMotor aviso) || aviso != AvisosControladorMotor.Nenhum || controladorMotor is null) return false;
+                        GiroInicialDoMotor = controladorMotor.Status.TotalDeVoltas;
                     }
 
                     // An empty command stops the motor. Otherwise the motor is asked to run at the
@@ -787,10 +786,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 case TipoMotor.EletricoPosicional:
                     if (!pararMotor && identidadeComponente == calibracaoSelecionada?.IdentidadeComponente)
                     {
-                        ControladorMotorPosicional? controladorMotorPosicional = null;
                         Result<ControladorMotorPosicional, AvisosControladorMotorPosicional> consulta = await bus.Send(new ObterControladorMotorPosicional(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, true, true));
-                        if (!consulta.TryGetValue(out controladorMotorPosicional, out AvisosControladorMotorPosicional aviso) || aviso != AvisosControladorMotorPosicional.Nenhum || controladorMotorPosicional is null) return false;
-						GiroInicialDoMotor = controladorMotorPosicional?.Status.TotalDeVoltas ?? 0;
+                        if (!consulta.TryGetValue(out ControladorMotorPosicional? controladorMotorPosicional, out AvisosControladorMotorPosicional aviso) || aviso != AvisosControladorMotorPosicional.Nenhum || controladorMotorPosicional is null) return false;
+						GiroInicialDoMotor = controladorMotorPosicional.Status.TotalDeVoltas;
                     }
 
 					return await bus.Send(new AlterarComandoControladorMotorPosicional(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponente, pararMotor ? new() : new(rpm, (uint)voltas))) == AvisosControladorMotorPosicional.Nenhum;
