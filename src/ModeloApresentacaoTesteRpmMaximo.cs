@@ -351,7 +351,7 @@ public partial class ModeloApresentacaoTesteRpmMaximo : ModeloApresentacaoContro
         timerTestRpm.Elapsed -= TimerTestRpmElapsed;
         timerTestRpm.Elapsed += TimerTestRpmElapsed;
 
-        DisposableContainer newDisposable = new() { };
+        DisposableContainer newDisposable = new();
         // Positional and theoretical positional types report speed through
         // StatusControladorMotorPosicionalAlterado.
         if (IdentidadeTipoControlador is IdentidadeTipoControladorFertil.Produto1Posicional or IdentidadeTipoControladorFertil.Produto2Posicional or IdentidadeTipoControladorFertil.Produto3Posicional or IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia)
