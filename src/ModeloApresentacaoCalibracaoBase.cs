@@ -780,9 +780,9 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
         ItensComboSecoes.Clear();
         ItensComboProdutos.Clear();
 
-        foreach (var calibracao in calibracoes.Select(c => c.NomeProduto).Distinct())
+        foreach (var produto in calibracoes.Select(c => c.NomeProduto).Distinct())
         {
-            ItensComboProdutos.Add(calibracao);
+            ItensComboProdutos.Add(produto);
         }
 
         var itensSecoes = calibracoes.Select(c => c.NomeSecao)
@@ -987,8 +987,8 @@ public abstract partial class ModeloApresentacaoCalibracaoBase
                 string.Format(
                     CultureInfo.CurrentCulture,
                     CompositeFormat.Parse(StringsFertil.FalhaExecutarSecaoConteudo),
-                    calibracao?.NomeSecao ?? string.Empty,
-                    calibracao?.NomeProduto ?? string.Empty),
+                    calibracao.NomeSecao,
+                    calibracao.NomeProduto),
                 StringsFertil.FalhaExecutarSecaoTitulo,
                 eventLevel: EventLevel.Alert).Forget();
             return;
