@@ -454,7 +454,6 @@ public class ModeloApresentacaoConfiguracaoMotorHidraulico : ModeloApresentacaoC
 
         if (SecaoSelecionada.Equals("Todas", StringComparison.CurrentCultureIgnoreCase))
         {
-            indexProduto = NomesProdutos.IndexOf(ProdutoSelecionado);
             indexProduto = indexProduto < 0 ? 0 : indexProduto;
 
             return (indexProduto, 0);
