@@ -675,7 +675,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
             cancellationTokenValidacaoRpm?.Dispose();
             cancellationTokenValidacaoRpm = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenDispose.Token);
 
-            // This timer is local to the validation loop and separate from the two-second-free
+            // This timer is local to the validation loop and separate from the one-second
             // update timer field. It ticks every two seconds.
             using (var timer = new PeriodicTimer(TimeSpan.FromSeconds(2)))
             {
