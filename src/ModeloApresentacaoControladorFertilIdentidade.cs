@@ -83,7 +83,7 @@ public abstract class ModeloApresentacaoControladorFertilIdentidade :
         {
             await MessageDialog.ShowAsync 
             ($"Aviso: '{aviso}'.", 
-                $"Sessao do Dispositivo não inicializado", EventLevel.Warning, MessageDialogResult.Ok).WithSync ();
+                "Sessao do Dispositivo não inicializado", EventLevel.Warning, MessageDialogResult.Ok).WithSync ();
                     await this.TaskComandoVoltar ().WithSync ();
             return;
         }

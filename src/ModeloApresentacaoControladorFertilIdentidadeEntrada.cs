@@ -80,7 +80,7 @@ public abstract class ModeloApresentacaoControladorFertilIdentidadeEntrada<TEntr
         {
             await MessageDialog.ShowAsync 
             ($"Aviso: '{aviso}'.", 
-                $"Sessao do Dispositivo não inicializado", EventLevel.Warning, MessageDialogResult.Ok).WithSync ();
+                "Sessao do Dispositivo não inicializado", EventLevel.Warning, MessageDialogResult.Ok).WithSync ();
                     await this.TaskComandoVoltar ().WithSync ();
             return;
         }
