@@ -4282,9 +4282,9 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao {
         /// <summary>
         ///   Looks up a localized string similar to A dose retornou uma falha no estado atual. Para prosseguir, reconheça a falha na tela ou erde o comando correspondente a falha retornada..
         /// </summary>
-        public static object PopupDoseErroRetornou {
+        public static string PopupDoseErroRetornou {
             get {
-                return ResourceManager.GetObject("PopupDoseErroRetornou", resourceCulture);
+                return ResourceManager.GetString("PopupDoseErroRetornou", resourceCulture);
             }
         }
         
