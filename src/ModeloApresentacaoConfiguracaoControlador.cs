@@ -59,17 +59,17 @@ public partial class ModeloApresentacaoConfiguracaoControlador
 
         // DispositivoControlando is needed for the section count and width below, so the check
         // runs before any loading.
-        Requires.NotNull(ModeloControlador!.DispositivoControlando, "ModeloControlador!.DispositivoControlando");
+        Requires.NotNull(ModeloControlador.DispositivoControlando, "ModeloControlador!.DispositivoControlando");
 
         await DefinirValoresPadrao().WithSync();
 
         CarregaProdutos(input);
 
-        QuantidadeDeSessoes = ModeloControlador!.DispositivoControlando!.Secoes.Count;
+        QuantidadeDeSessoes = ModeloControlador.DispositivoControlando.Secoes.Count;
 
         // Every section must have a Largura value; a null one makes .Value throw. For example,
         // sections of 0.5 and 0.5 give a width of 1.0.
-        LarguraDoTrabalho = ModeloControlador!.DispositivoControlando!.Secoes
+        LarguraDoTrabalho = ModeloControlador.DispositivoControlando.Secoes
             .Sum(x => x.Largura!.Value);
 
         // The resource key is the enum name. When the key is missing, an empty string is shown
@@ -96,7 +96,7 @@ public partial class ModeloApresentacaoConfiguracaoControlador
             return false;
         }
 
-        var parametros = ModeloControlador!.ParametrosEditaveis;
+        var parametros = ModeloControlador.ParametrosEditaveis;
 
         // Atribui cada item ao parâmetro correto pelo índice da coleção
         foreach(var (produto, i) in Produtos.Select((p, i) => (p, i)))
@@ -226,16 +226,16 @@ public partial class ModeloApresentacaoConfiguracaoControlador
             // Only the selected product is checked, not the item that raised the event (s). The
             // save button state therefore reflects the product on screen together with the
             // simulated speed.
-            IsSalvarEnabled = ProdutoSelecionado!.RpmCalibracao > 0
-            && ProdutoSelecionado!.VoltasCalibracao > 0
+            IsSalvarEnabled = ProdutoSelecionado.RpmCalibracao > 0
+            && ProdutoSelecionado.VoltasCalibracao > 0
             && VelocidadeSimulada > 0;
         }
     }
 
     partial void OnVelocidadeSimuladaChanged(float value)
     {
-        IsSalvarEnabled = ProdutoSelecionado!.RpmCalibracao > 0
-        && ProdutoSelecionado!.VoltasCalibracao > 0
+        IsSalvarEnabled = ProdutoSelecionado.RpmCalibracao > 0
+        && ProdutoSelecionado.VoltasCalibracao > 0
         && VelocidadeSimulada > 0;
     }
 }

@@ -507,7 +507,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         var secoes = new ObservableCollection<StatusSecaoControlador>();
 
         // Sections are numbered from 0, one per section component of the controlled device.
-        for (byte numeroSecao = 0; numeroSecao < ModeloControlador!.DispositivoControlando.SecoesComponente.Count; numeroSecao++)
+        for (byte numeroSecao = 0; numeroSecao < ModeloControlador.DispositivoControlando.SecoesComponente.Count; numeroSecao++)
         {
             secoes.Add(new(numeroSecao, false));
         }
@@ -761,7 +761,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     private async Task FuncaoExibirTabelaCalibracao()
     {
         // A product that is not loaded is sent as a null dose, so the table does not list it.
-        var input = new EntradaTabelaCalibracao(ModeloControlador!.Identidade,
+        var input = new EntradaTabelaCalibracao(ModeloControlador.Identidade,
                                                 Produto1?.DoseTeorica ?? 0f,
                                                 Produto2?.DoseTeorica,
                                                 Produto3?.DoseTeorica);
