@@ -300,7 +300,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 return this.GerarConfiguracaoPadrao();
 
             var consultaControladorMotor = await this.bus.Send(
-                new ObterControladorMotorPosicionalTeorico(this.ModeloControlador!.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.Identidade!)
+                new ObterControladorMotorPosicionalTeorico(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.Identidade)
             );
 
             // A missing configuration, or one EstaZerada reports as zeroed, is replaced by
@@ -426,7 +426,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // A section with no component for this product is not queried and fails like a failed
             // query.
             var resultado = componenteTeorico == null ? null : await this.bus.Send(
-                new ObterControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente!, true, true)
+                new ObterControladorMotorPosicional(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente, true, true)
             );
 
             if (resultado == null || !resultado.TryGetValue(out var controlador, out _))
@@ -505,7 +505,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
             // A section with no component for this product is not sent and counts as a failed
             // send.
             var aviso = componenteTeorico == null ? AvisosControladorMotorPosicional.Generico : await this.Bus.Send(
-                new ConfigurarControladorMotorPosicional(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente, this.ConfiguracaoAtual)
+                new ConfigurarControladorMotorPosicional(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.IdentidadeComponente, this.ConfiguracaoAtual)
             );
 
             // With salvando set, a device warning is neither shown nor reported as failure, so a
@@ -612,7 +612,7 @@ namespace Solribex.Maquina.Controladores.ControladorFertil.ModeloApresentacao
                 this.configuracaoProdutoMotor[indexProduto][indexSecao] = this.ConfiguracaoAtual.Clone();
 
                 var aviso = await this.bus.Send(
-                    new ConfigurarControladorMotorPosicionalTeorico(this.ModeloControlador!.SessaoDoDispositivo!.Identidade!.IdentidadeDispositivo, componenteTeorico.Identidade, this.ConfiguracaoAtual)
+                    new ConfigurarControladorMotorPosicionalTeorico(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, componenteTeorico.Identidade, this.ConfiguracaoAtual)
                 );
                 // A configuration stored without reaching the device counts as success. Any other
                 // warning makes the save report failure.
