@@ -28,9 +28,9 @@ public class ModeloApresentacaoSimulacaoHidraulico : ModeloApresentacaoSimulacao
 
     protected override Task OnRunStarting(ModeloControladorFertil input)
     {
-        IdentidadeTipoControladorFertil? identidade = input.Identidade;
-        // Only the four hydraulic identities pass; a null Identidade also fails every comparison
-        // and throws, so the base run never starts without a known controller type.
+        IdentidadeTipoControladorFertil identidade = input.Identidade;
+        // Only the four hydraulic identities pass; any other throws, so the base run never starts
+        // without a known controller type.
         if (identidade != IdentidadeTipoControladorFertil.Produto1Hidraulico
             && identidade != IdentidadeTipoControladorFertil.Produto1HidraulicoZalrevia
             && identidade != IdentidadeTipoControladorFertil.Produto2Hidraulico
@@ -75,9 +75,9 @@ public class ModeloApresentacaoSimulacaoPosicional : ModeloApresentacaoSimulacao
 
     protected override async Task OnRunStarting(ModeloControladorFertil input)
     {
-        IdentidadeTipoControladorFertil? identidade = input.Identidade;
-        // Only the four positional identities are accepted; a null or hydraulic identity throws
-        // before base.OnRunStarting runs.
+        IdentidadeTipoControladorFertil identidade = input.Identidade;
+        // Only the four positional identities are accepted; a hydraulic identity throws before
+        // base.OnRunStarting runs.
         if (identidade != IdentidadeTipoControladorFertil.Produto1Posicional
             && identidade != IdentidadeTipoControladorFertil.Produto1PosicionalZalrevia
             && identidade != IdentidadeTipoControladorFertil.Produto2Posicional
