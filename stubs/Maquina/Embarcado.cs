@@ -195,45 +195,18 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
             IEnumerable<ComponenteTeorico> motores, IEnumerable<ComponenteTeorico> adicionais, CancellationToken cancellationToken = default)
         {
             var todos = await bus.Send(new ObterTodosControladoresMotor(solicitante, microcontrolador), cancellationToken).ConfigureAwait(false);
-            var lugares = motores.ToList();
-            if (!todos.Success || todos.Value.Length < lugares.Count)
-                return false;
-            foreach (var (lugar, motor) in lugares.Concat(adicionais).Zip(todos.Value))
-                lugar.IdentidadeComponente = motor.Identidade;
-            return true;
+            return todos.Success && Lugares.Atribuir(motores, adicionais, todos.Value.Select(m => m.Identidade));
         }
 
         /// <summary> Configuracoes guardadas, uma por lugar e pela ordem pedida; null se falta alguma. </summary>
-        public static async Task<ControladorMotorTeorico[]?> ObterTeorico(Bus bus, IdentidadeDispositivo solicitante, IEnumerable<ComponenteTeorico> motores,
-            CancellationToken cancellationToken = default)
-        {
-            var lista = new List<ControladorMotorTeorico>();
-            foreach (var motor in motores)
-            {
-                var r = await bus.Send(new ObterControladorMotorTeorico(solicitante, motor.Identidade), cancellationToken).ConfigureAwait(false);
-                if (!r.Success)
-                    return null;
-                lista.Add(r.Value);
-            }
-
-            return [.. lista];
-        }
+        public static Task<ControladorMotorTeorico[]?> ObterTeorico(Bus bus, IdentidadeDispositivo solicitante, IEnumerable<ComponenteTeorico> motores,
+            CancellationToken cancellationToken = default) =>
+            Lugares.Obter(motores, m => bus.Send(new ObterControladorMotorTeorico(solicitante, m.Identidade), cancellationToken));
 
         /// <summary> Os motores reais, um por lugar e pela ordem pedida; null se algum nao responde. </summary>
-        public static async Task<ControladorMotor[]?> Obter(Bus bus, IdentidadeDispositivo solicitante, IEnumerable<ComponenteTeorico> motores,
-            CancellationToken cancellationToken = default)
-        {
-            var lista = new List<ControladorMotor>();
-            foreach (var motor in motores)
-            {
-                var r = await bus.Send(new ObterControladorMotor(solicitante, motor.IdentidadeComponente, true, true), cancellationToken).ConfigureAwait(false);
-                if (!r.Success)
-                    return null;
-                lista.Add(r.Value);
-            }
-
-            return [.. lista];
-        }
+        public static Task<ControladorMotor[]?> Obter(Bus bus, IdentidadeDispositivo solicitante, IEnumerable<ComponenteTeorico> motores,
+            CancellationToken cancellationToken = default) =>
+            Lugares.Obter(motores, m => bus.Send(new ObterControladorMotor(solicitante, m.IdentidadeComponente, true, true), cancellationToken));
 
         public static async Task<ControladorMotor?> Obter(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico motor, CancellationToken cancellationToken = default) =>
             (await Obter(bus, solicitante, [motor], cancellationToken).ConfigureAwait(false))?[0];

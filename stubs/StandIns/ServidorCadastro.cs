@@ -46,9 +46,8 @@ public sealed partial class ServidorCadastro : IDisposable
             parametros[(m.Dispositivo, m.Tipo)] = Copia(m.Parametros);
             return Task.FromResult(AvisosCadastro.Nenhum);
         }),
-        bus.RegisterHandler<ObterControladorMotorTeorico, Result<ControladorMotorTeorico, AvisosControladorMotorTeorico>>((m, _) => Task.FromResult(
-            teoricos.TryGetValue(m.Componente, out var t) ? Result<ControladorMotorTeorico, AvisosControladorMotorTeorico>.Ok(Copia(t))
-            : Result<ControladorMotorTeorico, AvisosControladorMotorTeorico>.Falha(AvisosControladorMotorTeorico.NaoEncontrado))),
+        bus.RegisterHandler<ObterControladorMotorTeorico, Result<ControladorMotorTeorico, AvisosControladorMotorTeorico>>((m, _) =>
+            Task.FromResult(Teorico(teoricos, m.Componente, AvisosControladorMotorTeorico.NaoEncontrado))),
         bus.RegisterHandler<CadastrarApontamentoAlarmeResumido, bool>((m, _) => Apontar(m.Apontamento, true)),
         bus.RegisterHandler<DescadastrarApontamentoAlarmeResumido, bool>((m, _) => Apontar(m.Apontamento, false)),
         bus.RegisterHandler<CriarSessaoDeTrabalho, SessaoDeTrabalho>((m, _) =>
